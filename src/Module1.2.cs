@@ -10,11 +10,11 @@ internal static partial class Module1
         byte result;
         if (address >= 0x6000 & address <= 0x7FFF)
         {
-            result = atx(e, address, val);
+            result = Mapper5WritePrgRam(e, address, val);
         }
         else if (address >= 0x5000 & address <= 0x5015)
         {
-            result = atw(e, address, val);
+            result = Mapper5Write(e, address, val);
         }
         else
         {
@@ -194,9 +194,9 @@ internal static partial class Module1
                     e->internal_exram[address - 0x5C00] = val;
                 }
             }
-            // atu runs after every write not routed to atx or atw, including addresses that no
+            // Mapper5Apply runs after every write not routed to Mapper5WritePrgRam or Mapper5Write, including addresses that no
             // case matches.
-            atu(e);
+            Mapper5Apply(e);
             result = val;
         }
         return result;
@@ -211,20 +211,20 @@ internal static partial class Module1
         if (bank < 0)
         {
             byte totalPageCount;
-            // A negative bank counts back from the end. Example: a 256 KB PRG with 8 KB pages has
+            // A negative bank counts back from the end. Example: a 256 KB CHR with 8 KB pages has
             // 32 pages, so bank -1 becomes 31.
-            totalPageCount = (byte)((uint)e->prg_size / (uint)(pageSize * 1024));
+            totalPageCount = (byte)((uint)e->chr_size / (uint)(pageSize * 1024));
             bank = bank + totalPageCount;
         }
 
         // Fills pageSize consecutive 1 KB entries starting at pageSize * slot. Offsets wrap modulo
-        // prg_size, so banks past the end mirror. Example: pageSize 8, slot 2, bank 3 sets entries
+        // chr_size, so banks past the end mirror. Example: pageSize 8, slot 2, bank 3 sets entries
         // 16-23 to 24576, 25600 and so on.
         for (i = 0; i <= pageSize - 1; i++)
         {
             byte pageIndex;
             pageIndex = (byte)(pageSize * slot + i);
-            e->page_ptr[pageIndex] = (int)((uint)(pageSize * 1024 * bank + i * 1024) % (uint)e->prg_size);
+            e->page_ptr[pageIndex] = (int)((uint)(pageSize * 1024 * bank + i * 1024) % (uint)e->chr_size);
         }
     }
 
@@ -435,15 +435,15 @@ internal static partial class Module1
                 {
                     if (cmdPart == 0)
                     {
-                        apg((Mapper*)e, 1, 0, e->bank_data);
+                        MapChr((Mapper*)e, 1, 0, e->bank_data);
                         if (!use8K)
-                            apg((Mapper*)e, 1, 1, e->bank_data);
+                            MapChr((Mapper*)e, 1, 1, e->bank_data);
                     }
                     else
                     {
-                        apg((Mapper*)e, 1, 4, e->bank_data);
+                        MapChr((Mapper*)e, 1, 4, e->bank_data);
                         if (!use8K)
-                            apg((Mapper*)e, 1, 5, e->bank_data);
+                            MapChr((Mapper*)e, 1, 5, e->bank_data);
                     }
 
                     break;
@@ -453,15 +453,15 @@ internal static partial class Module1
                 {
                     if (cmdPart == 0)
                     {
-                        apg((Mapper*)e, 1, 2, e->bank_data);
+                        MapChr((Mapper*)e, 1, 2, e->bank_data);
                         if (!use8K)
-                            apg((Mapper*)e, 1, 3, e->bank_data);
+                            MapChr((Mapper*)e, 1, 3, e->bank_data);
                     }
                     else
                     {
-                        apg((Mapper*)e, 1, 6, e->bank_data);
+                        MapChr((Mapper*)e, 1, 6, e->bank_data);
                         if (!use8K)
-                            apg((Mapper*)e, 1, 7, e->bank_data);
+                            MapChr((Mapper*)e, 1, 7, e->bank_data);
                     }
 
                     break;
@@ -471,11 +471,11 @@ internal static partial class Module1
                 {
                     if (cmdPart == 0)
                     {
-                        apg((Mapper*)e, 1, 4, e->bank_data);
+                        MapChr((Mapper*)e, 1, 4, e->bank_data);
                     }
                     else
                     {
-                        apg((Mapper*)e, 1, 0, e->bank_data);
+                        MapChr((Mapper*)e, 1, 0, e->bank_data);
                     }
 
                     break;
@@ -485,11 +485,11 @@ internal static partial class Module1
                 {
                     if (cmdPart == 0)
                     {
-                        apg((Mapper*)e, 1, 5, e->bank_data);
+                        MapChr((Mapper*)e, 1, 5, e->bank_data);
                     }
                     else
                     {
-                        apg((Mapper*)e, 1, 1, e->bank_data);
+                        MapChr((Mapper*)e, 1, 1, e->bank_data);
                     }
 
                     break;
@@ -499,11 +499,11 @@ internal static partial class Module1
                 {
                     if (cmdPart == 0)
                     {
-                        apg((Mapper*)e, 1, 6, e->bank_data);
+                        MapChr((Mapper*)e, 1, 6, e->bank_data);
                     }
                     else
                     {
-                        apg((Mapper*)e, 1, 2, e->bank_data);
+                        MapChr((Mapper*)e, 1, 2, e->bank_data);
                     }
 
                     break;
@@ -513,11 +513,11 @@ internal static partial class Module1
                 {
                     if (cmdPart == 0)
                     {
-                        apg((Mapper*)e, 1, 7, e->bank_data);
+                        MapChr((Mapper*)e, 1, 7, e->bank_data);
                     }
                     else
                     {
-                        apg((Mapper*)e, 1, 3, e->bank_data);
+                        MapChr((Mapper*)e, 1, 3, e->bank_data);
                     }
 
                     break;
@@ -527,11 +527,11 @@ internal static partial class Module1
                 {
                     if ((e->bank_control & 0x40) == 0)
                     {
-                        apf((Mapper*)e, 8, 0, e->bank_data);
+                        MapPrg((Mapper*)e, 8, 0, e->bank_data);
                     }
                     else
                     {
-                        apf((Mapper*)e, 8, 1, e->bank_data);
+                        MapPrg((Mapper*)e, 8, 1, e->bank_data);
                     }
 
                     break;
@@ -541,11 +541,11 @@ internal static partial class Module1
                 {
                     if ((e->bank_control & 0x40) == 0)
                     {
-                        apf((Mapper*)e, 8, 1, e->bank_data);
+                        MapPrg((Mapper*)e, 8, 1, e->bank_data);
                     }
                     else
                     {
-                        apf((Mapper*)e, 8, 2, e->bank_data);
+                        MapPrg((Mapper*)e, 8, 2, e->bank_data);
                     }
 
                     break;
@@ -557,12 +557,12 @@ internal static partial class Module1
                     {
                         if (use8K)
                         {
-                            apg((Mapper*)e, 1, 1, e->bank_data);
+                            MapChr((Mapper*)e, 1, 1, e->bank_data);
                         }
                     }
                     else if (use8K)
                     {
-                        apg((Mapper*)e, 1, 5, e->bank_data);
+                        MapChr((Mapper*)e, 1, 5, e->bank_data);
                     }
 
                     break;
@@ -574,12 +574,12 @@ internal static partial class Module1
                     {
                         if (use8K)
                         {
-                            apg((Mapper*)e, 1, 3, e->bank_data);
+                            MapChr((Mapper*)e, 1, 3, e->bank_data);
                         }
                     }
                     else if (use8K)
                     {
-                        apg((Mapper*)e, 1, 7, e->bank_data);
+                        MapChr((Mapper*)e, 1, 7, e->bank_data);
                     }
 
                     break;
@@ -589,11 +589,11 @@ internal static partial class Module1
                 {
                     if ((e->bank_control & 0x40) == 0)
                     {
-                        apf((Mapper*)e, 8, 2, e->bank_data);
+                        MapPrg((Mapper*)e, 8, 2, e->bank_data);
                     }
                     else
                     {
-                        apf((Mapper*)e, 8, 0, e->bank_data);
+                        MapPrg((Mapper*)e, 8, 0, e->bank_data);
                     }
 
                     break;
@@ -702,8 +702,8 @@ internal static partial class Module1
 
     internal static unsafe void aur(Mapper66* e)
     {
-        apf((Mapper*)e, 32, 0, e->bank_num >> 4);
-        apg((Mapper*)e, 8, 0, e->bank_num & 3);
+        MapPrg((Mapper*)e, 32, 0, e->bank_num >> 4);
+        MapChr((Mapper*)e, 8, 0, e->bank_num & 3);
     }
 
     internal static unsafe byte aus(Mapper66* e, ushort address, byte val)
@@ -728,13 +728,13 @@ internal static partial class Module1
     /// </summary>
     internal static unsafe void aux(Mapper69* e)
     {
-        apf((Mapper*)e, 8, 0, e->PRG_banks[1]);
-        apf((Mapper*)e, 8, 1, e->PRG_banks[2]);
-        apf((Mapper*)e, 8, 2, e->PRG_banks[3]);
-        apf((Mapper*)e, 8, 3, -1);
+        MapPrg((Mapper*)e, 8, 0, e->PRG_banks[1]);
+        MapPrg((Mapper*)e, 8, 1, e->PRG_banks[2]);
+        MapPrg((Mapper*)e, 8, 2, e->PRG_banks[3]);
+        MapPrg((Mapper*)e, 8, 3, -1);
         for (int i = 0; i <= 7; i++)
         {
-            apg((Mapper*)e, 1, i, e->CHR_banks[i]);
+            MapChr((Mapper*)e, 1, i, e->CHR_banks[i]);
         }
 
         switch (e->reg_9)
@@ -829,8 +829,8 @@ internal static partial class Module1
 
     internal static unsafe void avg(Mapper7* e)
     {
-        apf((Mapper*)e, 32, 0, e->bank_num & 7);
-        apg((Mapper*)e, 8, 0, 0);
+        MapPrg((Mapper*)e, 32, 0, e->bank_num & 7);
+        MapChr((Mapper*)e, 8, 0, 0);
         PPU.Mirroring mirror;
         // Bits 0-2 pick the 32 KB PRG bank, and bit 4 picks the single-screen page. CHR stays at
         // bank 0.
@@ -854,9 +854,9 @@ internal static partial class Module1
 
     internal static unsafe void avk(Mapper9* e)
     {
-        apf((Mapper*)e, 8, 0, e->PRG_reg_0);
-        apg((Mapper*)e, 4, 0, e->CHR_bank_0);
-        apg((Mapper*)e, 4, 1, e->CHR_bank_1);
+        MapPrg((Mapper*)e, 8, 0, e->PRG_reg_0);
+        MapChr((Mapper*)e, 4, 0, e->CHR_bank_0);
+        MapChr((Mapper*)e, 4, 1, e->CHR_bank_1);
         PPU.Mirroring mirror;
         mirror = e->mirror_hori != 0 ? PPU.Mirroring.Horizontal : PPU.Mirroring.Vertical;
         bxp(mirror);

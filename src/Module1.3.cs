@@ -94,39 +94,39 @@ internal partial class Module1
 
     internal static unsafe uint bco(std.cz* str, sbyte* _Ptr, uint _Off)
     {
-        std.fg* data = apz((std.ey*)str);
-        return bfm(apx(data), (uint)(*(int*)((byte*)data + 16)), _Off, _Ptr, bbp(_Ptr));
+        std.fg* data = GetStringValConst((std.ey*)str);
+        return bfm(StringPtr(data), (uint)(*(int*)((byte*)data + 16)), _Off, _Ptr, bbp(_Ptr));
     }
 
-    internal static unsafe uint bfe(std.cz* str) => (uint)(*(int*)((byte*)apz((std.ey*)str) + 16));
+    internal static unsafe uint bfe(std.cz* str) => (uint)(*(int*)((byte*)GetStringValConst((std.ey*)str) + 16));
 
     internal static unsafe std.cz* bda(std.cz* str, sbyte* _Ptr) => bda(str, _Ptr, bbs(bbp(_Ptr)));
 
     internal static unsafe std.cz* bda(std.cz* str, std.cz* _Right)
     {
-        std.fg* data = apz((std.ey*)_Right);
-        return bda(str, apx(data), (uint)(*(int*)((byte*)data + 16)));
+        std.fg* data = GetStringValConst((std.ey*)_Right);
+        return bda(str, StringPtr(data), (uint)(*(int*)((byte*)data + 16)));
     }
 
     internal static unsafe std.cz* bff(std.cz* str, std.cz* _Right)
     {
         if (str != bfn(_Right))
         {
-            bfh((std.ey*)str, aqa((std.ey*)_Right));
+            bfh((std.ey*)str, GetStringAllocatorConst((std.ey*)_Right));
             std.fg* data;
-            data = apz((std.ey*)_Right);
-            bcy(str, apx(data), (uint)(*(int*)((byte*)data + 16)));
+            data = GetStringValConst((std.ey*)_Right);
+            bcy(str, StringPtr(data), (uint)(*(int*)((byte*)data + 16)));
         }
         return str;
     }
 
-    internal static unsafe void bfg(std.ey* str, std.fl* _Al) => bfp(cec(str), _Al);
+    internal static unsafe void bfg(std.ey* str, std.fl* _Al) => bfp(GetStringAllocator(str), _Al);
 
-    internal static unsafe void bfh(std.ey* str, std.fl* _Al) => bfq(cec(str), _Al);
+    internal static unsafe void bfh(std.ey* str, std.fl* _Al) => bfq(GetStringAllocator(str), _Al);
 
     internal static unsafe std.fl* bfi(std.cz* str, std.fl* allocator)
     {
-        aqa((std.ey*)str);
+        GetStringAllocatorConst((std.ey*)str);
         return allocator;
     }
 
@@ -135,10 +135,10 @@ internal partial class Module1
     internal static unsafe std.cz* bcy(std.cz* str, std.cz* _Right, uint _Roff, uint _Count)
     {
         std.fg* data;
-        data = apz((std.ey*)_Right);
+        data = GetStringValConst((std.ey*)_Right);
         bct(data, _Roff);
         _Count = bcs(data, _Roff, _Count);
-        std.cz* result = bcy(str, apx(data) + _Roff, _Count);
+        std.cz* result = bcy(str, StringPtr(data) + _Roff, _Count);
         return result;
     }
 
@@ -739,8 +739,8 @@ internal partial class Module1
 
     /// <summary>
     /// Adds one budget of 29781 to yr and then loops until bha calls inside the loop push yr back
-    /// down to zero or below. Any overrun carries into the next call. An IRQ is raised only when yf
-    /// is set and yk is clear, and an NMI only when yp is set and yn is clear.
+    /// down to zero or below. Any overrun carries into the next call. An NMI is raised only when yf
+    /// is set and yk is clear, and an IRQ only when yp is set and yn is clear.
     /// </summary>
     internal static void bjy()
     {
@@ -754,11 +754,11 @@ internal partial class Module1
             beg();
             if (yf && !yk)
             {
-                bjv(CPU.InteruptType.IRQ);
+                bjv(CPU.InteruptType.NMI);
             }
             if (yp && !yn)
             {
-                bjv(CPU.InteruptType.NMI);
+                bjv(CPU.InteruptType.IRQ);
             }
         }
         bch(bgj());
@@ -872,13 +872,13 @@ internal partial class Module1
 
     internal static unsafe sbyte* bly(std.cz* str)
     {
-        sbyte* result = apx(apz((std.ey*)str));
+        sbyte* result = StringPtr(GetStringValConst((std.ey*)str));
         return result;
     }
 
     internal static unsafe sbyte* blz(std.cz* str)
     {
-        sbyte* result = apx(apz((std.ey*)str));
+        sbyte* result = StringPtr(GetStringValConst((std.ey*)str));
         return result;
     }
 
@@ -938,21 +938,21 @@ internal partial class Module1
     internal static unsafe void bmz(std.cz* str)
     {
         std.fg* data;
-        data = ceb((std.ey*)str);
-        any((std._Container_base0*)data);
+        data = GetStringVal((std.ey*)str);
+        OrphanAll((std._Container_base0*)data);
         sbyte* heapBuffer = *(sbyte**)data;
-        std.fl* allocator = cec((std.ey*)str);
-        arg(allocator, arf((sbyte**)data));
+        std.fl* allocator = GetStringAllocator((std.ey*)str);
+        DestroyCharPtr(allocator, AddressOfCharPtr((sbyte**)data));
         // Moves the contents back into the inline buffer, including the terminator, and frees the
         // heap block. Capacity 15 marks the string as using inline storage again.
-        anw((sbyte*)data, aqz(heapBuffer), (uint)(*(int*)((byte*)data + 16) + 1));
-        aqj(allocator, heapBuffer, (uint)(*(int*)((byte*)data + 20) + 1));
+        anw((sbyte*)data, UnfancyChars(heapBuffer), (uint)(*(int*)((byte*)data + 16) + 1));
+        DeallocateChars(allocator, heapBuffer, (uint)(*(int*)((byte*)data + 20) + 1));
         *(int*)((byte*)data + 20) = 15;
     }
 
     internal static unsafe std.fj* bna(std.cz* str, std.fj* iterator)
     {
-        bnp(iterator, bnx(cea(bdn(ceb((std.ey*)str)))), (std._Container_base0*)bdn(ceb((std.ey*)str)));
+        bnp(iterator, bnx(StringPtr(bdn(GetStringVal((std.ey*)str)))), (std._Container_base0*)bdn(GetStringVal((std.ey*)str)));
         return iterator;
     }
 
@@ -1040,7 +1040,7 @@ internal partial class Module1
     internal static unsafe std.cz* bcr(std.cz* str, uint _Off)
     {
         std.cz* result;
-        std.fg* data = ceb((std.ey*)str);
+        std.fg* data = GetStringVal((std.ey*)str);
         bct(data, _Off);
         bcw(str, _Off);
         result = str;
@@ -1147,8 +1147,8 @@ internal partial class Module1
 
     internal static unsafe void boz(DispMessage* emuMessage)
     {
-        SDL_RenderCopy(*(SDL_Renderer**)((byte*)emuMessage + 48), *(SDL_Texture**)((byte*)emuMessage + 28), null, (SDL_Rect*)((byte*)emuMessage + 32));
-        SDL_RenderCopy(*(SDL_Renderer**)((byte*)emuMessage + 48), *(SDL_Texture**)((byte*)emuMessage + 4), null, (SDL_Rect*)((byte*)emuMessage + 8));
+        SDL_RenderCopy(*(SDL_Renderer**)((byte*)emuMessage + 48), *(SDL_Texture**)((byte*)emuMessage + 24), null, (SDL_Rect*)((byte*)emuMessage + 32));
+        SDL_RenderCopy(*(SDL_Renderer**)((byte*)emuMessage + 48), *(SDL_Texture**)((byte*)emuMessage + 0), null, (SDL_Rect*)((byte*)emuMessage + 8));
     }
 
     /// <summary>

@@ -217,7 +217,7 @@ internal static void bqi(SDL_Renderer *renderer, SDL_Renderer *ntRenderer, SDL_R
     SDL_Texture *texture;
     int texDim;
     
-    texture = agh ? filteredTexture : gameTexture;
+    texture = bEnableFiltering ? filteredTexture : gameTexture;
     texDim = 255;
     if(bpl())
         texDim = 32;
@@ -420,7 +420,7 @@ internal static bool bra(Joypad.InputConfig *e, int index) {
 }
 
 /// <summary>
-/// Same as bra but also matches the per-entry value at offset 200 against dir.
+/// Same as bra but also matches the per-entry axis direction at offset 80 against dir.
 /// </summary>
 [return: MarshalAs(UnmanagedType.U1)]
 internal static bool brb(Joypad.InputConfig *e, int index, int dir) {
@@ -429,7 +429,7 @@ internal static bool brb(Joypad.InputConfig *e, int index, int dir) {
 
     for(; i < 10; i += 1)
     {
-        if(*(int*)((byte*)e + 120 + i * 4) == index && *(int*)((byte*)e + 200 + i * 4) == dir)
+        if(*(int*)((byte*)e + 120 + i * 4) == index && *(int*)((byte*)e + 80 + i * 4) == dir)
             return true;
     }
 
@@ -438,7 +438,7 @@ internal static bool brb(Joypad.InputConfig *e, int index, int dir) {
 }
 
 /// <summary>
-/// Same as bra but also matches the per-entry value at offset 160 against targetType.
+/// Same as bra but also matches the per-entry bind type at offset 40 against targetType.
 /// </summary>
 [return: MarshalAs(UnmanagedType.U1)]
 internal static bool brc(Joypad.InputConfig *e, int index, int targetType) {
@@ -449,7 +449,7 @@ internal static bool brc(Joypad.InputConfig *e, int index, int targetType) {
     for(; i < 10; i += 1)
     {
         deviceIndex = *(int*)((byte*)e + 120 + i * 4);
-        if(deviceIndex == index && *(int*)((byte*)e + i * 4 + 160) == targetType)
+        if(deviceIndex == index && *(int*)((byte*)e + i * 4 + 40) == targetType)
             return true;
     }
 
@@ -494,16 +494,16 @@ internal static void bth(InputUI *e, int nOff, int nTop) {
 /// </summary>
 internal static void btl(ConnScreen *e) {
     
-    if(*(int*)e != 0)
+    if(*(SDL_Window**)e != null)
     {
-        SDL_DestroyWindow((SDL_Window*)*(int*)e);
-        *(int*)e = 0;
+        SDL_DestroyWindow(*(SDL_Window**)e);
+        *(SDL_Window**)e = null;
     }
 
-    if(*(int*)((byte*)e + 4) != 0)
+    if(*(SDL_Renderer**)((byte*)e + 8) != null)
     {
-        SDL_DestroyRenderer((SDL_Renderer*)*(int*)((byte*)e + 4));
-        *(int*)((byte*)e + 4) = 0;
+        SDL_DestroyRenderer(*(SDL_Renderer**)((byte*)e + 8));
+        *(SDL_Renderer**)((byte*)e + 8) = null;
     }
 
 }
@@ -923,7 +923,7 @@ internal static uint bvp(std.mg *e) {
 
 internal static SDL_Rect *bvq(std.mo *e, uint _Count) {
     
-  return (SDL_Rect*)aod(_Count, 16, true);
+  return (SDL_Rect*)Allocate(_Count, 16, true);
     
 }
 
@@ -983,7 +983,7 @@ internal static std.mo *cep(std.mn *e) {
 
 internal static void bvw(std.mn *e) {
     
-  any((std._Container_base0*)bvv(e));
+  OrphanAll((std._Container_base0*)bvv(e));
     
 }
 

@@ -1,0 +1,13 @@
+using System;
+
+/// <summary>
+/// Sound: the APU's registers, its frames and the SDL audio device.
+/// </summary>
+unsafe partial class Module1
+{
+    internal static void bch(int cycles) => throw new NotImplementedException();
+    internal static byte bci(int cycles, ushort address, byte val) => throw new NotImplementedException();
+    internal static byte bcj(int cycles) => throw new NotImplementedException();
+    internal static void bcl() => throw new NotImplementedException();
+    internal static void bcn() => throw new NotImplementedException();
+}

@@ -1,0 +1,16 @@
+using System;
+using System.Windows.Forms;
+
+/// <summary>
+/// Controllers: key and joystick state into $4016/$4017, and the input window.
+/// </summary>
+unsafe partial class Module1
+{
+    internal static void brm(bool strobe) => throw new NotImplementedException();
+    internal static void brn(int deviceIndex, SDL_Joystick* joystick) => throw new NotImplementedException();
+    internal static byte brp(int port) => throw new NotImplementedException();
+    /// <summary>A key of the menu window went down or up.</summary>
+    internal static void KeyChanged(Keys key, bool down) => throw new NotImplementedException();
+    /// <summary>The INPUT command: opens the input window.</summary>
+    internal static void ShowInputWindow() => throw new NotImplementedException();
+}
