@@ -5,9 +5,9 @@ using System;
 /// </summary>
 unsafe partial class Module1
 {
-    internal static void bch(int cycles) => throw new NotImplementedException();
-    internal static byte bci(int cycles, ushort address, byte val) => throw new NotImplementedException();
-    internal static byte bcj(int cycles) => throw new NotImplementedException();
+    internal static void bch(int cycles) { }
+    internal static byte bci(int cycles, ushort address, byte val) => val;
+    internal static byte bcj(int cycles) => 0;
     internal static void bcl() => throw new NotImplementedException();
-    internal static void bcn() => throw new NotImplementedException();
+    internal static void bcn() { }
 }

@@ -136,7 +136,7 @@ unsafe partial class Module1
     internal static MAPPER.SaveData* aou(MAPPER.SaveData* d) => throw new NotImplementedException();
     internal static MAPPER.SaveData* aou(MAPPER.SaveData* d, int a, int b, bool flag, uint* prgMap, uint* chrMap) => throw new NotImplementedException();
     /// <summary>Clocks the mapper once per CPU cycle run since the last call.</summary>
-    internal static void beg() => throw new NotImplementedException();
+    internal static void beg() { }
     /// <summary>CPU read of $4020-$FFFF.</summary>
     internal static byte CartCpuRead(ushort address) => throw new NotImplementedException();
     /// <summary>CPU write of $4020-$FFFF.</summary>
@@ -146,5 +146,5 @@ unsafe partial class Module1
     /// <summary>PPU write of pattern memory $0000-$1FFF.</summary>
     internal static void CartPpuWrite(ushort address, byte val) => throw new NotImplementedException();
     /// <summary>The PPU's scanline signal, once per rendered line.</summary>
-    internal static void CartScanline() => throw new NotImplementedException();
+    internal static void CartScanline() { }
 }

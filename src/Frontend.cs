@@ -29,7 +29,10 @@ unsafe partial class Module1
     internal static DispMessage* blf() => throw new NotImplementedException();
     internal static DispMessage* bos() => throw new NotImplementedException();
     /// <summary>A finished 256x240 frame (ARGB) from the PPU, for the game screen.</summary>
-    internal static void PresentFrame(uint* pixels) => throw new NotImplementedException();
+    internal static void PresentFrame(uint* pixels)
+    {
+        if (gameTexture != null) SDL_UpdateTexture(gameTexture, null, pixels, 1024);
+    }
     /// <summary>Sets a message's text and shows it for a count of frames.</summary>
     internal static void ShowMessage(DispMessage* message, string text, int frames) => throw new NotImplementedException();
 }

@@ -11,12 +11,12 @@ namespace PPU
 /// </summary>
 unsafe partial class Module1
 {
-    internal static void bzc() => throw new NotImplementedException();
-    internal static void bzd() => throw new NotImplementedException();
+    internal static void bzc() { }
+    internal static void bzd() { }
     internal static int bxb() => throw new NotImplementedException();
     internal static int bxj() => throw new NotImplementedException();
     internal static bool byf() => throw new NotImplementedException();
-    internal static void bxp(PPU.Mirroring mirroring) => throw new NotImplementedException();
+    internal static void bxp(PPU.Mirroring mirroring) { }
     internal static void bwy() => throw new NotImplementedException();
     /// <summary>CPU read of $2000-$3FFF.</summary>
     internal static byte PpuRegisterRead(ushort address) => throw new NotImplementedException();
