@@ -1,0 +1,112 @@
+using Xunit;
+
+public unsafe class PpuTests
+{
+    static void Reset(PPU.Mirroring m = PPU.Mirroring.Vertical) { Module1.bxp(m); Module1.bzd(); }
+    static void Cycles(int n) { Module1.ys += n; Module1.bzc(); }
+    static void W(int r, int v) => Module1.PpuRegisterWrite((ushort)(0x2000 + r), (byte)v);
+    static byte R(int r) => Module1.PpuRegisterRead((ushort)(0x2008 + r));
+    static void Address(int a) { W(6, a >> 8); W(6, a); }
+
+    [Fact]
+    public void StatusReadClearsVblankAndTheToggle()
+    {
+        Reset();
+        Cycles(241 * 341 / 3 + 1);
+        W(6, 0x21);
+        Assert.Equal(0x80, R(2) & 0x80);
+        Assert.Equal(0, R(2) & 0x80);
+        Address(0x2345);
+        Assert.Equal(0x2345, Module1.ps.v);
+    }
+
+    [Fact]
+    public void DataReadsAreBufferedAndIncrementBy1Or32()
+    {
+        Reset();
+        Address(0x2400);
+        W(7, 1);
+        W(7, 2);
+        W(0, 4);
+        W(7, 5);
+        W(7, 6);
+        W(0, 0);
+        Address(0x2400);
+        R(7);
+        Assert.Equal(new byte[] { 1, 2, 5 }, new[] { R(7), R(7), R(7) });
+        W(0, 4);
+        Address(0x2402);
+        R(7);
+        Assert.Equal(5, R(7));
+        Assert.Equal(6, R(7));
+        // Palette reads are not buffered; the buffer takes the nametable byte beneath ($2F01).
+        Address(0x2F01);
+        W(7, 0x77);
+        Address(0x3F01);
+        W(7, 0x21);
+        Address(0x3F01);
+        Assert.Equal(0x21, R(7));
+        Address(0x2000);
+        Assert.Equal(0x77, R(7));
+    }
+
+    [Fact]
+    public void PaletteMirrors()
+    {
+        Reset();
+        Address(0x3F00);
+        for (int i = 0; i < 32; i++)
+            W(7, i);
+        Address(0x3F00);
+        for (int i = 0; i < 32; i++)
+            Assert.Equal((i & 3) == 0 ? i | 0x10 : i, R(7));
+        Address(0x3F24);
+        Assert.Equal(0x14, R(7));
+    }
+
+    /// <summary>As the test ROMs do: $A0-$A3 to the four nametables, read back, then what page 0 holds.</summary>
+    [Theory]
+    [InlineData(PPU.Mirroring.Vertical, "A2A3A2A3A2")]
+    [InlineData(PPU.Mirroring.Horizontal, "A1A1A3A3A1")]
+    [InlineData(PPU.Mirroring.SingleScreenA, "A3A3A3A3A3")]
+    [InlineData(PPU.Mirroring.SingleScreenB, "A3A3A3A300")]
+    [InlineData(PPU.Mirroring.FourScreen, "A0A1A2A3A0")]
+    public void MirroringMapsTheFourNametables(PPU.Mirroring m, string expected)
+    {
+        Reset(m);
+        string seen = "";
+        for (int n = 0; n < 4; n++)
+        {
+            Address(0x21E0 + n * 0x400);
+            W(7, 0xA0 + n);
+        }
+        for (int n = 0; n < 5; n++)
+        {
+            if (n == 4)
+                Module1.bxp(PPU.Mirroring.OneScreenLow);
+            Address(0x21E0 + n % 4 * 0x400);
+            R(7);
+            seen += R(7).ToString("X2");
+        }
+        Assert.Equal(expected, seen);
+    }
+
+    [Fact]
+    public void OneNmiPerFrameWhenEnabled()
+    {
+        Reset();
+        Cycles(242 * 341 / 3);
+        Assert.False(Module1.yf);
+        W(0, 0x80);
+        Assert.True(Module1.yf);
+        int nmis = 0;
+        for (int i = 0; i < 3 * 29781; i++)
+        {
+            Module1.yf = false;
+            Cycles(1);
+            if (Module1.yf)
+                nmis++;
+        }
+        Assert.Equal(3, nmis);
+    }
+}
