@@ -1,0 +1,140 @@
+using System;
+using System.Runtime.InteropServices;
+using Xunit;
+using static Module1;
+
+public unsafe class CpuTests
+{
+    /// <summary>Clears RAM and registers and puts the program at $0200 (S = $FD, flags 0).</summary>
+    static void Load(params byte[] program)
+    {
+        for (int i = 0; i < 2048; i++) cpuRam[i] = 0;
+        Marshal.Copy(program, 0, (IntPtr)(cpuRam + 0x200), program.Length);
+        yt = yg = yh = 0;
+        yo = 0xFD;
+        bfy(cpuFlags, 0);
+        ym = 0x200;
+        ys = 0;
+        yr = 0;
+        yj = 1;
+        yf = yk = yp = yn = false;
+    }
+
+    /// <summary>Runs n instructions and returns the status byte.</summary>
+    static byte Step(int n = 1)
+    {
+        for (int i = 0; i < n; i++) bjw();
+        return bfz(cpuFlags);
+    }
+
+    [Fact]
+    public void AddAndSubtractSetCarryAndOverflow()
+    {
+        Load(0x18, 0xA9, 0x50, 0x69, 0x50,   // CLC; LDA #$50; ADC #$50
+             0x18, 0xA9, 0xFF, 0x69, 0x01,   // CLC; LDA #$FF; ADC #$01
+             0x38, 0xA9, 0x00, 0xE9, 0x01,   // SEC; LDA #$00; SBC #$01
+             0x38, 0xA9, 0x80, 0xE9, 0x01);  // SEC; LDA #$80; SBC #$01
+        Assert.Equal(0xE0, Step(3)); Assert.Equal(0xA0, yt);
+        Assert.Equal(0x23, Step(3)); Assert.Equal(0x00, yt);
+        Assert.Equal(0xA0, Step(3)); Assert.Equal(0xFF, yt);
+        Assert.Equal(0x61, Step(3)); Assert.Equal(0x7F, yt);
+    }
+
+    [Fact]
+    public void CompareAndBitSetFlags()
+    {
+        Load(0xA9, 0x40, 0xC9, 0x40,   // LDA #$40; CMP #$40
+             0xE0, 0x01,               // CPX #$01 (X = 0)
+             0xA0, 0x05, 0xC0, 0x03,   // LDY #$05; CPY #$03
+             0x24, 0x10);              // BIT $10 (= $80): Z from A AND $80
+        cpuRam[0x10] = 0x80;
+        Assert.Equal(0x23, Step(2));
+        Assert.Equal(0xA0, Step());
+        Assert.Equal(0x21, Step(2));
+        Assert.Equal(0xA3, Step());
+    }
+
+    [Fact]
+    public void ShiftsRotateThroughCarryAndStepsWrap()
+    {
+        Load(0x38, 0xA9, 0x81, 0x2A,   // SEC; LDA #$81; ROL A
+             0x66, 0x10, 0x46, 0x10,   // ROR $10; LSR $10
+             0x0A, 0xC6, 0x11, 0xE6, 0x11);  // ASL A; DEC $11; INC $11
+        cpuRam[0x10] = 0x02;
+        Assert.Equal(0x21, Step(3)); Assert.Equal(0x03, yt);
+        Assert.Equal(0xA0, Step()); Assert.Equal(0x81, cpuRam[0x10]);
+        Assert.Equal(0x21, Step()); Assert.Equal(0x40, cpuRam[0x10]);
+        Assert.Equal(0x20, Step()); Assert.Equal(0x06, yt);
+        Assert.Equal(0xA0, Step()); Assert.Equal(0xFF, cpuRam[0x11]);
+        Assert.Equal(0x22, Step()); Assert.Equal(0x00, cpuRam[0x11]);
+    }
+
+    [Fact]
+    public void ZeroPageIndexAndStackWrapAround()
+    {
+        Load(0xA2, 0x20, 0xB5, 0xF0,   // LDX #$20; LDA $F0,X reads $10
+             0xA2, 0x01, 0xA1, 0xFE,   // LDX #$01; LDA ($FE,X): pointer at $FF and $00
+             0xA2, 0x00, 0x9A, 0x48,   // LDX #$00; TXS; PHA
+             0xA9, 0x00, 0x68);        // LDA #$00; PLA
+        cpuRam[0x10] = 0x77; cpuRam[0x110] = 0x55;
+        cpuRam[0xFF] = 0x34; cpuRam[0x00] = 0x03; cpuRam[0x334] = 0x99;
+        Step(2); Assert.Equal(0x77, yt);
+        Step(2); Assert.Equal(0x99, yt);
+        Step(3); Assert.Equal(0x99, cpuRam[0x100]); Assert.Equal(0xFF, yo);
+        Step(2); Assert.Equal(0x99, yt); Assert.Equal(0, yo);
+    }
+
+    [Fact]
+    public void PageCrossAndBranchesCostTheirCycles()
+    {
+        Load(0xA2, 0x20,         // LDX #$20: 2
+             0xBD, 0xF0, 0x02,   // LDA $02F0,X crosses: 5
+             0xBD, 0x00, 0x02,   // LDA $0200,X: 4
+             0x18, 0xB0, 0x10,   // CLC: 2; BCS not taken: 2
+             0x90, 0x00,         // BCC taken: 3
+             0x90, 0xF0);        // BCC taken to $01FF: 4
+        var cycles = new int[7];
+        for (int i = 0, before = 0; i < 7; i++, before = ys) { Step(); cycles[i] = ys - before; }
+        Assert.Equal(new[] { 2, 5, 4, 2, 2, 3, 4 }, cycles);
+        Assert.Equal(0x1FF, ym);
+    }
+
+    [Fact]
+    public void JsrRtsAndRtiUseTheStack()
+    {
+        Load(0x20, 0x10, 0x02, 0x40);   // JSR $0210; RTI
+        cpuRam[0x210] = 0x60;            // RTS
+        Step();
+        Assert.Equal(0x210, ym); Assert.Equal(0xFB, yo);
+        Assert.Equal(0x02, cpuRam[0x1FD]); Assert.Equal(0x02, cpuRam[0x1FC]);
+        Step();
+        Assert.Equal(0x203, ym); Assert.Equal(12, ys);
+        yo = 0xFA; cpuRam[0x1FB] = 0xFF; cpuRam[0x1FC] = 0x34; cpuRam[0x1FD] = 0x12;
+        Assert.Equal(0xEF, Step());
+        Assert.Equal(0x1234, ym); Assert.Equal(0xFD, yo); Assert.Equal(18, ys);
+    }
+
+    [Fact]
+    public void FrameRunsItsCycles()
+    {
+        Load(0x4C, 0x00, 0x02);   // JMP $0200
+        bjy();
+        Assert.Equal(29781, ys);
+        Assert.Equal(0.0, yr);
+    }
+
+    [Fact]
+    public void SaveAndLoadRestoreTheCpu()
+    {
+        Load(0xE8);
+        yt = 1; yo = 0x80; ys = 1234; yr = -2; yp = true;
+        var d = (CPU.SaveData*)Marshal.AllocHGlobal(sizeof(CPU.SaveData));
+        cpuRam[0x7FF] = 9;
+        CpuSave(d);
+        Load(0xEA);
+        CpuLoad(d);
+        Marshal.FreeHGlobal((IntPtr)d);
+        Assert.Equal(0x200, ym); Assert.Equal(9, cpuRam[0x7FF]); Assert.Equal(0xE8, cpuRam[0x200]);
+        Assert.True(yt == 1 && yo == 0x80 && ys == 1234 && yr == -2 && yp && !yf);
+    }
+}
