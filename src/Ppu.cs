@@ -11,7 +11,8 @@ namespace PPU
     {
         public byte ctrl, mask, status, oamAddr, buffer, x, w, mirroring, odd, bus;
         public ushort v, t;
-        public int line, dot;
+        /// <summary>The line, the dot, and the CPU cycle (ys) the PPU has caught up to.</summary>
+        public int line, dot, cycle;
         public fixed byte oam[256];
         public fixed byte palette[32];
         public fixed byte vram[4096];
@@ -26,8 +27,6 @@ namespace PPU
 unsafe partial class Module1
 {
     internal static PPU.SaveData ps;
-    /// <summary>The CPU cycle (ys) the PPU has caught up to.</summary>
-    internal static int ppuCycle;
     internal static uint* frameBuffer = (uint*)Marshal.AllocHGlobal(256 * 240 * 4), viewerBuffer = (uint*)Marshal.AllocHGlobal(512 * 480 * 4);
     internal static readonly uint[] colours = new uint[64];
     /// <summary>The 2C02's 64 colours as 0xRRGGBB.</summary>
@@ -40,8 +39,8 @@ unsafe partial class Module1
     /// <summary>Runs the dots of the CPU cycles since the last call, stopping at each dot where something happens.</summary>
     internal static void bzc()
     {
-        int left = unchecked(ys - ppuCycle) * 3;
-        ppuCycle = ys;
+        int left = unchecked(ys - ps.cycle) * 3;
+        ps.cycle = ys;
         while (left > 0)
         {
             int end = ps.line == 261 && ps.odd != 0 && byf() ? 340 : 341;
@@ -263,7 +262,7 @@ unsafe partial class Module1
         byte mirroring = ps.mirroring;
         ps = default;
         ps.mirroring = mirroring;
-        ppuCycle = ys;
+        ps.cycle = ys;
     }
 
     internal static int bxb() => ps.line;
@@ -353,10 +352,5 @@ unsafe partial class Module1
 
     internal static void PpuSave(PPU.SaveData* d) => *d = ps;
 
-    /// <summary>Restores the picture state; the PPU counts on from the CPU's present cycle.</summary>
-    internal static void PpuLoad(PPU.SaveData* d)
-    {
-        ps = *d;
-        ppuCycle = ys;
-    }
+    internal static void PpuLoad(PPU.SaveData* d) => ps = *d;
 }
