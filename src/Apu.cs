@@ -5,7 +5,10 @@ using System;
 /// </summary>
 unsafe partial class Module1
 {
-    /// <summary>The APU and its Blip_Buffer (set up by bcl), the audio device (0: silent) and the last frame's samples.</summary>
+    /// <summary>
+    /// The APU and its Blip_Buffer, the audio device (0: silent) and the last frame's samples. Until
+    /// bcl has set the APU up, writes and snapshots are skipped, $4015 reads 0 and frames give no samples.
+    /// </summary>
     internal static Nes_Apu* apu;
     internal static Blip_Buffer* apuBuffer;
     internal static uint audioDevice;
@@ -18,6 +21,8 @@ unsafe partial class Module1
     /// </summary>
     internal static void bch(int cycles)
     {
+        if (apu == null)
+            return;
         NesApuEndFrame(apu, cycles);
         apuSampleCount = BlipReadSamples(apuBuffer, apuSamples, BlipSize);
         if (audioDevice != 0 && SDL_GetQueuedAudioSize(audioDevice) < 44100 / 5 * 2)
@@ -26,11 +31,12 @@ unsafe partial class Module1
 
     internal static byte bci(int cycles, ushort address, byte val)
     {
-        NesApuWrite(apu, cycles, address, val);
+        if (apu != null)
+            NesApuWrite(apu, cycles, address, val);
         return val;
     }
 
-    internal static byte bcj(int cycles) => NesApuRead(apu, cycles);
+    internal static byte bcj(int cycles) => apu == null ? (byte)0 : NesApuRead(apu, cycles);
 
     /// <summary>
     /// Sets up the APU with a 44100 Hz buffer for the 1789773 Hz clock and opens a mono S16 device;
@@ -60,11 +66,17 @@ unsafe partial class Module1
         SDL_PauseAudioDevice(audioDevice, 0);
     }
 
-    internal static void bcn() => NesApuReset(apu);
+    internal static void bcn()
+    {
+        if (apu != null)
+            NesApuReset(apu);
+    }
 
     /// <summary>The APU part of a save state; the oscillators go through avz/avy/avx/avw.</summary>
     internal static void ApuSave(apu_snapshot_t* s)
     {
+        if (apu == null)
+            return;
         for (int i = 0; i < 0x14; i++)
             s->w40xx[i] = ApuOsc(apu, i >> 2)->regs[i & 3];
         s->w4015 = apu->w4015;
@@ -83,6 +95,8 @@ unsafe partial class Module1
 
     internal static void ApuLoad(apu_snapshot_t* s)
     {
+        if (apu == null)
+            return;
         for (int i = 0; i < 0x14; i++)
             ApuOsc(apu, i >> 2)->regs[i & 3] = s->w40xx[i];
         apu->w4015 = s->w4015;
