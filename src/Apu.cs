@@ -16,8 +16,9 @@ unsafe partial class Module1
     internal static int apuSampleCount;
 
     /// <summary>
-    /// Ends the APU frame at cycles, reads its samples into apuSamples and queues them; a frame is
-    /// dropped while more than 0.2 s waits in the queue.
+    /// Ends the APU frame at cycles, reads its samples into apuSamples and queues them. A frame is
+    /// dropped while more than 0.2 s waits; a queue run dry first gets 2048 samples of silence, so
+    /// a slow frame rate makes a rare gap rather than a short one every few frames.
     /// </summary>
     internal static void bch(int cycles)
     {
@@ -25,7 +26,15 @@ unsafe partial class Module1
             return;
         NesApuEndFrame(apu, cycles);
         apuSampleCount = BlipReadSamples(apuBuffer, apuSamples, BlipSize);
-        if (audioDevice != 0 && SDL_GetQueuedAudioSize(audioDevice) < 44100 / 5 * 2)
+        if (audioDevice == 0)
+            return;
+        uint queued = SDL_GetQueuedAudioSize(audioDevice);
+        if (queued == 0)
+        {
+            short* silence = stackalloc short[2048];
+            SDL_QueueAudio(audioDevice, silence, 2048 * 2);
+        }
+        if (queued < 44100 / 5 * 2)
             SDL_QueueAudio(audioDevice, apuSamples, (uint)apuSampleCount * 2);
     }
 
