@@ -121,6 +121,7 @@ internal static partial class Module1
                         // these registers to affect them. Example: 0x5130 = 2 gives 0x80, then
                         // 0x5125 = 0x05 stores 0x85 in bank_CHR[5].
                         e->bank_CHR[index] = (byte)(val | e->upper_CHR_bits);
+                        e->chr_upper_last = (byte)(index >> 3);
                         break;
                     }
 
@@ -655,7 +656,8 @@ internal static partial class Module1
                     withBlock->IRQ_enabled = 0;
                     if (withBlock->IRQ_pending != 0)
                     {
-                        bgh();
+                        withBlock->IRQ_pending = 0;
+                        bgi();
                     }
                 }
                 else
@@ -692,7 +694,7 @@ internal static partial class Module1
         }
     }
 
-    internal static unsafe void aup(Mapper64* e, MAPPER.SaveData loadedData)
+    internal static unsafe void aup(Mapper64* e, in MAPPER.SaveData loadedData)
     {
         api((Mapper*)e, loadedData);
         // api restores the saved fields, then auk re-derives mapping and mirroring from the

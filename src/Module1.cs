@@ -633,9 +633,9 @@ internal partial class Module1
         {
             short* irqCounter = (short*)((byte*)mapper + 110);
             *irqCounter = (short)(*irqCounter + 1);
-            // The counter reloads from the latch at offset 104 when it reaches 222, rather than at
-            // an 8-bit overflow, and each reload fires the IRQ through bgh.
-            if (*irqCounter == 222) {
+            // The counter reloads from the latch at offset 104 when it overflows 8 bits, and each
+            // reload fires the IRQ through bgh.
+            if (*irqCounter == 256) {
                 *irqCounter = *((byte*)mapper + 104);
                 bgh();
             }
@@ -803,8 +803,9 @@ internal partial class Module1
                     }
                     break;
             }
-            // The second pass maps the upper CHR set after the first, so for any slot both sets
-            // write, the upper set is what remains mapped.
+            // The second pass maps the upper CHR set over the first only when it was written last
+            // (the flag at 124).
+            if (fields[124] != 0)
             switch (fields[85]) {
                 case 0:
                     aua(mapper, 8, 0, upperChrBanks[3]);
@@ -836,6 +837,17 @@ internal partial class Module1
         internal static unsafe byte Mapper5Read(Mapper5* mapper, ushort address)
         {
             byte result = 0;
+            // $5204: bit 7 IRQ pending (reading acknowledges it), bit 6 in frame; $5205/$5206 the
+            // product's low and high byte; $5C00-$5FFF exram.
+            if (address == 0x5204) {
+                result = (byte)(mapper->irq_pending << 7 | mapper->ppu_in_frame << 6);
+                mapper->irq_pending = 0;
+                bgi();
+            } else if (address == 0x5205 || address == 0x5206) {
+                result = (byte)(mapper->multiplicand * mapper->multiplier >> (address - 0x5205) * 8);
+            } else if (address >= 0x5C00) {
+                result = mapper->internal_exram[address - 0x5C00];
+            }
             return result;
         }
         internal static unsafe byte Mapper5Write(Mapper5* mapper, ushort address, byte val)
