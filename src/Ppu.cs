@@ -205,7 +205,7 @@ unsafe partial class Module1
     {
         for (int y = 0; y < 8; y++)
         {
-            int lo = CartPpuRead((ushort)(address + y)), hi = CartPpuRead((ushort)(address + y + 8));
+            int lo = PatternPeek(address + y), hi = PatternPeek(address + y + 8);
             for (int px = 0; px < 8; px++)
             {
                 int pixel = (lo >> (7 - px) & 1) | (hi >> (7 - px) & 1) << 1;
@@ -213,6 +213,9 @@ unsafe partial class Module1
             }
         }
     }
+
+    /// <summary>A pattern byte for the viewers, read without setting the MMC2/MMC4 latches as CartPpuRead does.</summary>
+    static byte PatternPeek(int address) => xu->rom[xu->prgSize + xu->chrMap[address >> 10 & 7] + (address & 0x3FF)];
 
     /// <summary>$3F10/$14/$18/$1C are $3F00/$04/$08/$0C.</summary>
     static int PaletteIndex(int address) => (address & 0x13) == 0x10 ? address & 0x0F : address & 0x1F;

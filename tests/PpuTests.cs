@@ -1,8 +1,22 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
 using Xunit;
 
 public unsafe class PpuTests
 {
-    static void Reset(PPU.Mirroring m = PPU.Mirroring.Vertical) { Module1.bxp(m); Module1.bzd(); }
+    /// <summary>Mapper 0, 16 KB PRG, 8 KB CHR RAM.</summary>
+    static readonly IntPtr rom = Marshal.StringToHGlobalAnsi(Path.GetTempFileName());
+
+    static void Reset(PPU.Mirroring m = PPU.Mirroring.Vertical)
+    {
+        File.WriteAllBytes(Marshal.PtrToStringAnsi(rom), new byte[] { 0x4E, 0x45, 0x53, 0x1A, 1 }.Concat(new byte[16 + 16379]).ToArray());
+        Assert.True(Module1.ben((sbyte*)rom));
+        Module1.bxp(m);
+        Module1.bzd();
+    }
+
     static void Cycles(int n) { Module1.ys += n; Module1.bzc(); }
     static void W(int r, int v) => Module1.PpuRegisterWrite((ushort)(0x2000 + r), (byte)v);
     static byte R(int r) => Module1.PpuRegisterRead((ushort)(0x2008 + r));
@@ -108,5 +122,45 @@ public unsafe class PpuTests
                 nmis++;
         }
         Assert.Equal(3, nmis);
+    }
+
+    /// <summary>
+    /// Tile 1 (rows of colours 1 1 3 3 2 2 0 0) at column 2, row 1 with palette 1; sprite 0 is tile 1
+    /// flipped, palette 1, on lines 9-16 at x, in front or behind. Line 9 from x = 16, and the hit.
+    /// </summary>
+    [Theory]
+    [InlineData(0x41, 18, "11 11 13 13 22 22 23 23 21 21 01 01", true)]
+    [InlineData(0x61, 18, "11 11 13 13 12 12 23 23 21 21 01 01", true)]
+    [InlineData(0x41, 20, "11 11 13 13 12 12 22 22 23 23 21 21", false)]
+    public void FramePixelsAndSprite0Hit(int attr, int x, string expected, bool hit)
+    {
+        Reset();
+        Module1.bwy();
+        for (int table = 0; table < 0x2000; table += 0x1000)
+        {
+            Address(table + 0x10);
+            for (int i = 0; i < 16; i++)
+                W(7, i < 8 ? 0xF0 : 0x3C);
+        }
+        Address(0x2022);
+        W(7, 1);
+        Address(0x23C0);
+        W(7, 0x04);
+        foreach (int[] p in new[] { new[] { 0x3F00, 0x01 }, new[] { 0x3F05, 0x11, 0x12, 0x13 }, new[] { 0x3F15, 0x21, 0x22, 0x23 } })
+        {
+            Address(p[0]);
+            for (int i = 1; i < p.Length; i++)
+                W(7, p[i]);
+        }
+        foreach (int b in new[] { 8, 1, attr, x })
+            W(4, b);
+        W(0, 0x08);
+        W(5, 0);
+        W(5, 0);
+        W(1, 0x1E);
+        Cycles((262 + 100) * 341 / 3);
+        string seen = string.Join(" ", Enumerable.Range(16, 12).Select(i => Array.IndexOf(Module1.colours, Module1.frameBuffer[9 * 256 + i]).ToString("X2")));
+        Assert.Equal(expected, seen);
+        Assert.Equal(hit, (R(2) & 0x40) != 0);
     }
 }
