@@ -4,7 +4,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using Xunit;
 
-public unsafe class PpuTests
+public unsafe class PpuTests : IDisposable
 {
     /// <summary>Mapper 0, 16 KB PRG, 8 KB CHR RAM.</summary>
     static readonly IntPtr rom = Marshal.StringToHGlobalAnsi(Path.GetTempFileName());
@@ -16,6 +16,9 @@ public unsafe class PpuTests
         Module1.bxp(m);
         Module1.bzd();
     }
+
+    /// <summary>Leaves the PPU at power-on (NMI and rendering off) for the tests that run frames.</summary>
+    public void Dispose() => Module1.bzd();
 
     static void Cycles(int n) { Module1.ys += n; Module1.bzc(); }
     static void W(int r, int v) => Module1.PpuRegisterWrite((ushort)(0x2000 + r), (byte)v);
