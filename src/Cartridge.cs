@@ -6,7 +6,7 @@ namespace MAPPER
 {
     /// <summary>
     /// A mapper's state in a save block: +0 CHR units, +4 PRG units, +8 battery, +12 PRG page
-    /// table, +28 CHR page table, +64 the 8 KB CHR RAM (when CHR is RAM), +8256 the mapper's bytes
+    /// table, +28 CHR page table, +60 the CPU cycle the mapper clock has caught up with, +64 the 8 KB CHR RAM (when CHR is RAM), +8256 the mapper's bytes
     /// after its base (MMC5: registers, the first 8 KB of PRG RAM, ExRAM and nametables; the other
     /// 56 KB of PRG RAM do not fit).
     /// </summary>
@@ -298,16 +298,17 @@ unsafe partial class Module1
     internal static void CartSave(MAPPER.SaveData* d)
     {
         GetSaveData(xu, d);
+        *(int*)(d->data + 60) = mapperClockCycle;
         if (xu->chrIsRam != 0) { Buffer.MemoryCopy(xu->rom + xu->prgSize, d->data + 64, 8192, 8192); }
         CopyMapperState(xu, d->data + 8256, true);
     }
 
-    /// <summary>Restores a save block of the loaded cartridge; call it after the CPU's cycle count is restored.</summary>
+    /// <summary>Restores a save block of the loaded cartridge.</summary>
     internal static void CartLoad(MAPPER.SaveData* d)
     {
         if (xu->chrIsRam != 0) { Buffer.MemoryCopy(d->data + 64, xu->rom + xu->prgSize, 8192, 8192); }
         CopyMapperState(xu, d->data + 8256, false);
-        mapperClockCycle = ys;
+        mapperClockCycle = *(int*)(d->data + 60);
         // The Apply methods set the mirroring; api then puts back the exact page tables.
         CartApply(xu);
         if (xu->number == 64) { aup((Mapper64*)xu, *d); } else { api(xu, *d); }

@@ -623,7 +623,6 @@ internal static partial class Module1
                 else
                 {
                     // Only the data write remaps banks, so bank_control must be written first.
-                    // Mirroring set at 0xA000 takes effect at the next data write.
                     withBlock->bank_data = val;
                     auk(e);
                 }
@@ -634,6 +633,7 @@ internal static partial class Module1
                 if (evenaddress)
                 {
                     withBlock->mirror_horiz = (byte)(val & 1);
+                    bxp(withBlock->mirror_horiz != 0 ? PPU.Mirroring.Horizontal : PPU.Mirroring.Vertical);
                 }
             }
             else if (address >= 0xC000 & address <= 0xDFFF)

@@ -23,17 +23,20 @@ public unsafe class CartridgeTests
         fixed (byte* p = Encoding.UTF8.GetBytes(path + "\0")) return Module1.ben((sbyte*)p);
     }
 
-    static void Load(int mapper, int prg16, int chr8) => Assert.True(Load(Rom(mapper, prg16, chr8)));
-    static void W(int address, int val) => Module1.CartCpuWrite((ushort)address, (byte)val);
-    static string Prg() => string.Join(" ", Enumerable.Range(0, 4).Select(i => Module1.CartCpuRead((ushort)(0x8000 + i * 0x2000))));
+    static void Load(int mapper, int prg16, int chr8, int flags6 = 0) => Assert.True(Load(Rom(mapper, prg16, chr8, flags6)));
+    static void W(int address, int val) => Module1.bgy((ushort)address, (byte)val);
+    static int R(int address) => Module1.bgz((ushort)address);
+    static string Prg() => string.Join(" ", Enumerable.Range(0, 4).Select(i => R(0x8000 + i * 0x2000)));
+    static PPU.Mirroring Mirroring => (PPU.Mirroring)Module1.ps.mirroring;
     static string Chr() => string.Join(" ", Enumerable.Range(0, 8).Select(i => Module1.CartPpuRead((ushort)(i * 0x400))));
     static void Cycles(int n) { Module1.ys += n; Module1.beg(); }
 
     [Fact]
     public void NromMirrors16KbAndKeepsChrRomReadOnly()
     {
-        Load(0, 1, 1);
+        Load(0, 1, 1, 1);
         Assert.Equal("0 1 0 1", Prg());
+        Assert.Equal(PPU.Mirroring.Vertical, Mirroring);
         Module1.CartPpuWrite(0x0400, 99);
         Assert.Equal("0 1 2 3 4 5 6 7", Chr());
     }
@@ -54,16 +57,17 @@ public unsafe class CartridgeTests
     }
 
     [Theory]
-    [InlineData(3, 2, 4, 2, "0 1 2 3", 16)]
-    [InlineData(7, 8, 0, 0x12, "8 9 10 11", 0)]
-    [InlineData(11, 8, 16, 0x52, "8 9 10 11", 40)]
-    [InlineData(66, 8, 4, 0x21, "8 9 10 11", 8)]
-    public void DiscreteBoardsSwitchOnOneRegister(int mapper, int prg16, int chr8, int val, string prg, int chr0)
+    [InlineData(3, 2, 4, 2, "0 1 2 3", 16, PPU.Mirroring.Horizontal)]
+    [InlineData(7, 8, 0, 0x12, "8 9 10 11", 0, PPU.Mirroring.OneScreenHigh)]
+    [InlineData(11, 8, 16, 0x52, "8 9 10 11", 40, PPU.Mirroring.Horizontal)]
+    [InlineData(66, 8, 4, 0x21, "8 9 10 11", 8, PPU.Mirroring.Horizontal)]
+    public void DiscreteBoardsSwitchOnOneRegister(int mapper, int prg16, int chr8, int val, string prg, int chr0, PPU.Mirroring mirroring)
     {
         Load(mapper, prg16, chr8);
         W(0xFFF0, val);
         Assert.Equal(prg, Prg());
         Assert.Equal(chr0, Module1.CartPpuRead(0));
+        Assert.Equal(mirroring, Mirroring);
     }
 
     static void Mmc1(int address, int val) { for (int i = 0; i < 5; i++) W(address, val >> i); }
@@ -79,6 +83,7 @@ public unsafe class CartridgeTests
         Mmc1(0xC000, 26);
         Assert.Equal("0 1 12 13", Prg());
         Assert.Equal("20 21 22 23 104 105 106 107", Chr());
+        Assert.Equal(PPU.Mirroring.Vertical, Mirroring);
         W(0xE000, 1);
         W(0x8000, 0x80);
         Assert.Equal("12 13 30 31", Prg());
@@ -96,8 +101,9 @@ public unsafe class CartridgeTests
         W(0x8000, 0xC0);
         Assert.Equal("62 40 5 63", Prg());
         Assert.Equal("228 0 0 0 10 11 0 1", Chr());
-        W(0x6123, 77);
-        Assert.Equal(77, Module1.CartCpuRead(0x6123));
+        W(0x6123, 77); W(0xA000, 1);
+        Assert.Equal(77, R(0x6123));
+        Assert.Equal(PPU.Mirroring.Horizontal, Mirroring);
         W(0xC000, 2); W(0xC001, 0); W(0xE001, 0);
         Module1.yp = false;
         Module1.CartScanline(); Module1.CartScanline();
@@ -117,14 +123,14 @@ public unsafe class CartridgeTests
         Assert.Equal("1 2 3 63", Prg());
         Assert.Equal("16 17 18 19 20 21 22 23", Chr());
         W(0x5102, 2); W(0x5103, 1); W(0x6010, 9);
-        Assert.Equal(9, Module1.CartCpuRead(0x6010));
+        Assert.Equal(9, R(0x6010));
         W(0x5205, 0xC3); W(0x5206, 0x5A);
-        Assert.Equal(0x448E, Module1.CartCpuRead(0x5205) | Module1.CartCpuRead(0x5206) << 8);
+        Assert.Equal(0x448E, R(0x5205) | R(0x5206) << 8);
         W(0x5203, 2); W(0x5204, 0x80);
         Module1.yp = false;
         for (int i = 0; i < 3; i++) Module1.CartScanline();
         Assert.True(Module1.yp);
-        Assert.Equal(0xC0, Module1.CartCpuRead(0x5204));
+        Assert.Equal(0xC0, R(0x5204));
         Assert.False(Module1.yp);
     }
 
@@ -134,8 +140,9 @@ public unsafe class CartridgeTests
     public void Mmc2AndMmc4LatchesFollowTilesFdAndFe(int mapper, string prg, string chr0)
     {
         Load(mapper, 8, 16);
-        W(0xA000, 3); W(0xB000, 4); W(0xC000, 5); W(0xD000, 6); W(0xE000, 7);
+        W(0xA000, 3); W(0xB000, 4); W(0xC000, 5); W(0xD000, 6); W(0xE000, 7); W(0xF000, 1);
         Assert.Equal(prg, Prg());
+        Assert.Equal(PPU.Mirroring.Horizontal, Mirroring);
         Assert.Equal("20 28", Module1.CartPpuRead(0) + " " + Module1.CartPpuRead(0x1000));
         Module1.CartPpuRead(0x0FDA);
         string seen = Module1.CartPpuRead(0) + " ";
@@ -154,6 +161,8 @@ public unsafe class CartridgeTests
         Assert.Equal("3 17 30 31", Prg());
         W(0xB000, 5); W(0xB002, 2); W(0xB004, 7); W(0xB00C, 1);
         Assert.Equal("37 23 0 0 0 0 0 0", Chr());
+        W(0x9000, 3);
+        Assert.Equal(PPU.Mirroring.OneScreenHigh, Mirroring);
         W(0xF000, 0xD); W(0xF008, 0xF); W(0xF004, 6);
         Module1.yp = false;
         Cycles(2);
@@ -172,6 +181,8 @@ public unsafe class CartridgeTests
         W(0x8000, 0x20); W(0x8001, 5); W(0x8000, 0x28); W(0x8001, 6);
         Assert.Equal("2 5 9 15", Prg());
         Assert.Equal("5 6 2 3 4 5 6 7", Chr());
+        W(0xA000, 0);
+        Assert.Equal(PPU.Mirroring.Vertical, Mirroring);
         W(0xC000, 1); W(0xC001, 0); W(0xE001, 0);
         Module1.yp = false;
         Module1.CartScanline();
@@ -191,11 +202,12 @@ public unsafe class CartridgeTests
     public void Fme7CommandsMapPrgChrAndRomAt6000AndCountCycles()
     {
         Load(69, 16, 32);
-        int[] commands = { 9, 1, 10, 2, 11, 3, 8, 7, 0, 0x26, 14, 2, 15, 0, 13, 0x81 };
+        int[] commands = { 9, 1, 10, 2, 11, 3, 8, 7, 0, 0x26, 12, 2, 14, 2, 15, 0, 13, 0x81 };
         for (int i = 0; i < commands.Length; i += 2) { W(0x8000, commands[i]); W(0xA000, commands[i + 1]); }
         Assert.Equal("1 2 3 31", Prg());
-        Assert.Equal(7, Module1.CartCpuRead(0x6000));
+        Assert.Equal(7, R(0x6000));
         Assert.Equal(38, Module1.CartPpuRead(0));
+        Assert.Equal(PPU.Mirroring.OneScreenLow, Mirroring);
         Module1.yp = false;
         Cycles(1);
         Assert.False(Module1.yp);
