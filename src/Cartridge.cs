@@ -6,9 +6,9 @@ namespace MAPPER
 {
     /// <summary>
     /// A mapper's state in a save block: +0 CHR units, +4 PRG units, +8 battery, +12 PRG page
-    /// table, +28 CHR page table, +60 the CPU cycle the mapper clock has caught up with, +64 the 8 KB CHR RAM (when CHR is RAM), +8256 the mapper's bytes
-    /// after its base (MMC5: registers, the first 8 KB of PRG RAM, ExRAM and nametables; the other
-    /// 56 KB of PRG RAM do not fit).
+    /// table, +28 CHR page table, +60 the CPU cycle the mapper clock has caught up with, +64 the
+    /// 8 KB CHR RAM (when CHR is RAM), +8256 the mapper's bytes after its base (MMC5: registers,
+    /// the first 8 KB of PRG RAM, ExRAM and nametables; the other 56 KB of PRG RAM do not fit).
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Size = 20592)]
     public unsafe struct SaveData { public fixed byte data[20592]; }
