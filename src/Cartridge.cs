@@ -195,6 +195,7 @@ unsafe partial class Module1
         m->battery = (byte)(file[6] >> 1 & 1);
         if (xu != null) { beo(xu, 1); }
         xu = m;
+        loadedRomPath = path;
         mapperClockCycle = ys;
         MapPrg(m, 16, 0, 0);
         MapPrg(m, 16, 1, -1);
