@@ -55,7 +55,7 @@ unsafe partial class Module1
 
     static void PpuEvent()
     {
-        bool on = byf();
+        bool on = byf() && (ps.line < 240 || ps.line == 261);
         if (ps.dot == 1)
         {
             if (ps.line == 241)
@@ -74,29 +74,29 @@ unsafe partial class Module1
         {
             if (ps.line < 240)
                 RenderLine();
+            int v = ps.v;
             if (on && ps.line < 240)
             {
                 // The vertical increment of dot 256.
-                int v = ps.v;
                 if ((v & 0x7000) != 0x7000)
                     v += 0x1000;
                 else
                 {
                     int y = v >> 5 & 31;
-                    v = (v & 0x0FFF & ~0x3E0) | (y == 29 ? 0 : y == 31 ? 0 : y + 1) << 5;
+                    v = (v & 0x0FFF & ~0x3E0) | (y == 29 || y == 31 ? 0 : y + 1) << 5;
                     if (y == 29)
                         v ^= 0x800;
                 }
-                ps.v = (ushort)v;
             }
-            if (on && (ps.line < 240 || ps.line == 261))
-                ps.v = (ushort)((ps.v & ~0x41F) | (ps.t & 0x41F));
+            if (on)
+                v = (v & ~0x41F) | (ps.t & 0x41F);
             if (on && ps.line == 261)
-                ps.v = (ushort)((ps.v & ~0x7BE0) | (ps.t & 0x7BE0));
+                v = (v & ~0x7BE0) | (ps.t & 0x7BE0);
+            ps.v = (ushort)v;
         }
         else if (ps.dot == 260)
         {
-            if (on && (ps.line < 240 || ps.line == 261))
+            if (on)
                 CartScanline();
         }
         else
