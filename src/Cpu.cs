@@ -69,8 +69,8 @@ unsafe partial class Module1
     }
 
     /// <summary>
-    /// Runs one instruction. The delay flags drop before it runs, so an interrupt raised before or
-    /// during the previous instruction is taken (by bjy) after this one.
+    /// Runs one instruction. The delay flags drop as it starts, so an interrupt raised during the
+    /// previous instruction (or the catch-up after it) is taken by bjy after this one.
     /// </summary>
     internal static void bjw()
     {
@@ -99,7 +99,7 @@ unsafe partial class Module1
             case 0xCA: bhp(); break;
             case 0xE8: bhq(); break;
             case 0xEA: bjl(); break;
-            // CLC SEC CLI SEI CLV CLD SED: bit 5 sets (but CLV has it too).
+            // CLC SEC CLI SEI CLV CLD SED: bit 5 sets the flag, except in CLV.
             case 0x18: case 0x38: case 0x58: case 0x78: case 0xB8: case 0xD8: case 0xF8:
                 bha();
                 *bfx(cpuFlags, SetClearFlag[code >> 6]) = (code & 32) != 0 && code != 0xB8;
@@ -166,8 +166,8 @@ unsafe partial class Module1
     }
 
     /// <summary>
-    /// The operand address by bits 2-4 of the code: (zp,X) or immediate, zp, immediate, abs, (zp),Y,
-    /// zp,X, abs,Y, abs,X; LDX and STX index by Y instead of X.
+    /// The operand address by bits 2-4 of the code: (zp,X) for odd codes else immediate, zp,
+    /// immediate, abs, (zp),Y, zp,X, abs,Y, abs,X; LDX and STX index by Y instead of X.
     /// </summary>
     internal static ushort OperandAddress(byte code)
     {
