@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Runtime.InteropServices;
 using Xunit;
 using static Module1;
@@ -75,13 +76,14 @@ public unsafe class CpuTests
         Load(0xA2, 0x20, 0xB5, 0xF0,   // LDX #$20; LDA $F0,X reads $10
              0xA2, 0x01, 0xA1, 0xFE,   // LDX #$01; LDA ($FE,X): pointer at $FF and $00
              0xA2, 0x00, 0x9A, 0x48,   // LDX #$00; TXS; PHA
-             0xA9, 0x00, 0x68);        // LDA #$00; PLA
+             0xA9, 0x00, 0x68, 0x08);  // LDA #$00; PLA; PHP
         cpuRam[0x10] = 0x77; cpuRam[0x110] = 0x55;
         cpuRam[0xFF] = 0x34; cpuRam[0x00] = 0x03; cpuRam[0x334] = 0x99;
         Step(2); Assert.Equal(0x77, yt);
         Step(2); Assert.Equal(0x99, yt);
         Step(3); Assert.Equal(0x99, cpuRam[0x100]); Assert.Equal(0xFF, yo);
         Step(2); Assert.Equal(0x99, yt); Assert.Equal(0, yo);
+        Step(); Assert.Equal(0xB0, cpuRam[0x100]);   // N, B and bit 5
     }
 
     [Fact]
@@ -90,12 +92,13 @@ public unsafe class CpuTests
         Load(0xA2, 0x20,         // LDX #$20: 2
              0xBD, 0xF0, 0x02,   // LDA $02F0,X crosses: 5
              0xBD, 0x00, 0x02,   // LDA $0200,X: 4
+             0xFE, 0x00, 0x03,   // INC $0300,X: 7
              0x18, 0xB0, 0x10,   // CLC: 2; BCS not taken: 2
              0x90, 0x00,         // BCC taken: 3
-             0x90, 0xF0);        // BCC taken to $01FF: 4
-        var cycles = new int[7];
-        for (int i = 0, before = 0; i < 7; i++, before = ys) { Step(); cycles[i] = ys - before; }
-        Assert.Equal(new[] { 2, 5, 4, 2, 2, 3, 4 }, cycles);
+             0x90, 0xED);        // BCC taken to $01FF: 4
+        var cycles = new int[8];
+        for (int i = 0, before = 0; i < 8; i++, before = ys) { Step(); cycles[i] = ys - before; }
+        Assert.Equal(new[] { 2, 5, 4, 7, 2, 2, 3, 4 }, cycles);
         Assert.Equal(0x1FF, ym);
     }
 
@@ -112,6 +115,60 @@ public unsafe class CpuTests
         yo = 0xFA; cpuRam[0x1FB] = 0xFF; cpuRam[0x1FC] = 0x34; cpuRam[0x1FD] = 0x12;
         Assert.Equal(0xEF, Step());
         Assert.Equal(0x1234, ym); Assert.Equal(0xFD, yo); Assert.Equal(18, ys);
+    }
+
+    /// <summary>
+    /// Powers on a mapper-0 cartridge: at $C000 X = 10..1 summed into $00, JSR stores $42 at $0300,
+    /// then a JMP loop; NMI at $C030 stores X in $04 and counts in $02; IRQ/BRK at $C040 counts in $03.
+    /// </summary>
+    static void Cartridge()
+    {
+        var b = new byte[16 + 16384 + 8192];
+        new byte[] { 0x4E, 0x45, 0x53, 0x1A, 1, 1 }.CopyTo(b, 0);
+        new byte[] { 0xA2, 0x0A, 0xA9, 0x00, 0x86, 0x01, 0x18, 0x65, 0x01, 0xCA, 0xD0, 0xF8, 0x85, 0x00,
+            0x20, 0x20, 0xC0, 0x4C, 0x11, 0xC0 }.CopyTo(b, 16);
+        new byte[] { 0xA9, 0x42, 0x8D, 0x00, 0x03, 0x60 }.CopyTo(b, 16 + 0x20);
+        new byte[] { 0x86, 0x04, 0xE6, 0x02, 0x40 }.CopyTo(b, 16 + 0x30);
+        new byte[] { 0xE6, 0x03, 0x40 }.CopyTo(b, 16 + 0x40);
+        new byte[] { 0x30, 0xC0, 0x00, 0xC0, 0x40, 0xC0 }.CopyTo(b, 16 + 0x3FFA);
+        string path = Path.GetTempFileName();
+        File.WriteAllBytes(path, b);
+        var name = Marshal.StringToHGlobalAnsi(path);
+        Assert.True(ben((sbyte*)name));
+        Marshal.FreeHGlobal(name);
+        File.Delete(path);
+        bjx();
+    }
+
+    [Fact]
+    public void ProgramRunsFromResetAndTakesOneNmiPerRaise()
+    {
+        Cartridge();
+        bgf();
+        bjy();
+        Assert.Equal(new byte[] { 55, 1, 1, 0, 10 }, new[] { cpuRam[0], cpuRam[1], cpuRam[2], cpuRam[3], cpuRam[4] });
+        Assert.Equal(0x42, cpuRam[0x300]);
+    }
+
+    [Fact]
+    public void BrkAndIrqPushStatusAndGoThroughFFFE()
+    {
+        Cartridge();
+        Load(0x00, 0xEA);   // BRK and its padding byte
+        Step();
+        Assert.Equal(0xC040, ym); Assert.Equal(7, ys); Assert.True(*bfx(cpuFlags, 2));
+        Assert.Equal(new byte[] { 0x30, 0x02, 0x02 }, new[] { cpuRam[0x1FB], cpuRam[0x1FC], cpuRam[0x1FD] });
+        Step(2);
+        Assert.Equal(0x202, ym); Assert.Equal(1, cpuRam[3]);
+        Cartridge();
+        bgh();
+        bjy();
+        Assert.Equal(0, cpuRam[3]);
+        *bfx(cpuFlags, 2) = false;
+        bjy();
+        Assert.True(cpuRam[3] > 1);
+        Assert.Equal(0x20, cpuRam[0x1FB] & 0x30);
+        bgi();
     }
 
     [Fact]
