@@ -52,6 +52,8 @@ unsafe partial class Module1
 
         if(deviceIndex > 1)
             return;
+        // SDL ignores joysticks while none of its windows has focus, and the embedded screen never has it.
+        SDL_SetHint("SDL_JOYSTICK_ALLOW_BACKGROUND_EVENTS", "1");
         joysticks[deviceIndex] = joystick;
         SetDevice(inputConfig + deviceIndex * 2 + 1, deviceIndex);
 
@@ -184,6 +186,8 @@ unsafe partial class Module1
         {
             inputForm = new ConnForm { Text = "Input", ClientSize = new System.Drawing.Size(290, 130), KeyPreview = true };
             inputForm.KeyDown += InputWindowKeyDown;
+            // Mono presses the focused button as Space comes up, even when KeyDown was handled.
+            inputForm.KeyUp += (s, e) => e.Handled = true;
             inputForm.FormClosed += (s, e) => bqu(assignInput);
             InputUI row;
             for(int p = 0; p < 2; p++)
@@ -208,7 +212,7 @@ unsafe partial class Module1
 
         Button button = new Button { Text = text, Left = left, Top = top, Width = 90 };
         button.Click += click;
-        // Arrow keys and Space go to the window's KeyDown, not to moving focus or pressing the button.
+        // Arrow keys and Tab go to the window's KeyDown instead of moving the focus.
         button.PreviewKeyDown += (s, e) => e.IsInputKey = true;
         inputForm.Controls.Add(button);
         return button;
