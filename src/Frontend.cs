@@ -47,6 +47,9 @@ unsafe partial class Module1
     internal static void Main()
     {
         std.cz folder;
+        // SDL's windows here never get the focus (keys come through WinForms): without this hint SDL
+        // would drop all joystick input.
+        SDL_SetHint("SDL_JOYSTICK_ALLOW_BACKGROUND_EVENTS", "1");
         SDL_Init(SDL_INIT_VIDEO | SDL_INIT_AUDIO | SDL_INIT_JOYSTICK);
         InitStringWithAllocator((std.ey*)&folder, null);
         bqn(&folder, CString("/saves"));
@@ -143,12 +146,16 @@ unsafe partial class Module1
         Environment.Exit(0);
     }
 
-    /// <summary>Runs one pass of the loop per 1/60 s until bpj().</summary>
+    /// <summary>Runs one pass of the loop per 1/60 s until bpj(); SDL's quit event (SIGTERM, SIGINT) sets it.</summary>
     internal static void RunEmulatorSingleThread()
     {
+        byte* ev = stackalloc byte[64];
         double nextFrame = SDL_GetTicks();
         while (!bpj())
         {
+            while (SDL_PollEvent(ev) != 0)
+                if (*(uint*)ev == 0x100)
+                    bpi();
             RunFrame();
             Application.DoEvents();
             nextFrame += 1000.0 / 60;

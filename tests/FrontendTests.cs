@@ -17,12 +17,14 @@ public unsafe class FrontendTests
     {
         if (renderer == null)
         {
+            SDL_SetHint("SDL_JOYSTICK_ALLOW_BACKGROUND_EVENTS", "1");
             SDL_Init(SDL_INIT_VIDEO);
             Form form = new Form();
             ConnView view = new ConnView();
             form.Controls.Add(view);
             form.Show();
-            renderer = NewScreen(view, "game")->renderer;
+            screens[0] = NewScreen(view, "game");
+            renderer = screens[0]->renderer;
             bov();
             bpz(renderer);
             bou(renderer);
@@ -81,22 +83,62 @@ public unsafe class FrontendTests
         Assert.Equal(0, bos()->frames);
     }
 
+    /// <summary>A 16 KB mapper-0 image: LDX #0; loop: INX; JMP loop. Reset at $8000.</summary>
+    static string TinyRom()
+    {
+        byte[] rom = new byte[16 + 16384];
+        new byte[] { 0x4E, 0x45, 0x53, 0x1A, 1 }.CopyTo(rom, 0);
+        new byte[] { 0xA2, 0x00, 0xE8, 0x4C, 0x02, 0x80 }.CopyTo(rom, 16);
+        new byte[] { 0x02, 0x80, 0x00, 0x80, 0x02, 0x80 }.CopyTo(rom, 16 + 0x3FFA);
+        string path = Path.Combine(Path.GetTempPath(), "front.nes");
+        File.WriteAllBytes(path, rom);
+        return path;
+    }
+
     [Fact]
     public void PauseStopsFramesAndDimsThePicture()
     {
         byte r, g, b;
-        SDL_Renderer* game = GameScreen();
-        agj = age = false;
+        GameScreen();
+        Assert.True(OpenRom(TinyRom()));
         PauseCommand();
-        Assert.True(bpk());
-        bqi(game, null, null);
+        int cycles = ys;
+        RunFrame();
+        Assert.Equal(cycles, ys);
         SDL_GetTextureColorMod(gameTexture, &r, &g, &b);
         Assert.Equal((32, 32, 128), (r, g, b));
         PauseCommand();
-        Assert.False(bpk());
-        bqi(game, null, null);
+        RunFrame();
+        Assert.NotEqual(cycles, ys);
         SDL_GetTextureColorMod(gameTexture, &r, &g, &b);
         Assert.Equal(255, r);
+    }
+
+    [Fact]
+    public void ResetRunsFromTheResetVector()
+    {
+        GameScreen();
+        Assert.True(OpenRom(TinyRom()));
+        bjy();
+        Assert.NotEqual(0x8000, ym);
+        ResetCommand();
+        Assert.Equal(0x8000, ym);
+    }
+
+    [Fact]
+    public void FailedLoadShowsTheErrorAndKeepsTheOldRom()
+    {
+        string bad = Path.Combine(Path.GetTempPath(), "front-bad.nes");
+        File.WriteAllText(bad, "not a ROM");
+        GameScreen();
+        Assert.True(OpenRom(TinyRom()));
+        Mapper* old = xu;
+        Assert.False(OpenRom(bad));
+        Assert.True(afz);
+        Assert.False(bpd());
+        Assert.True(bos()->frames > 0);
+        Assert.True(old == xu);
+        Assert.Equal(0x80, bgz(0xFFFD));
     }
 
     [Fact]
