@@ -90,6 +90,7 @@ unsafe partial class Module1
         form.KeyDown += (s, e) => KeyChanged(e.KeyCode, true);
         form.KeyUp += (s, e) => KeyChanged(e.KeyCode, false);
         view.PreviewKeyDown += (s, e) => e.IsInputKey = true;
+        view.MouseDown += (s, e) => FocusGameScreen();
         form.Show();
         view.Focus();
 
@@ -300,11 +301,15 @@ unsafe partial class Module1
         return acm;
     }
 
+    /// <summary>The keys reach the menu window while its game screen has the focus.</summary>
+    static void FocusGameScreen() => bug(toolBarContainer).ContentPanel.Controls[0].Focus();
+
     static void OpenCommand()
     {
         using (OpenFileDialog dialog = new OpenFileDialog { Filter = "NES ROMs|*.nes|All files|*.*" })
             if (dialog.ShowDialog() == DialogResult.OK)
                 OpenRom(dialog.FileName);
+        FocusGameScreen();
     }
 
     /// <summary>bpm; on failure the error is shown and the emulator stays as bpm left it.</summary>
@@ -370,5 +375,6 @@ unsafe partial class Module1
         };
         item.Tag = form;
         item.Checked = true;
+        FocusGameScreen();
     }
 }
