@@ -13,7 +13,7 @@ public unsafe class FrontendTests
     static SDL_Renderer* renderer;
 
     /// <summary>The game screen as Main makes it (a ConnView's ConnScreen), set up as bot does.</summary>
-    static SDL_Renderer* GameScreen()
+    internal static SDL_Renderer* GameScreen()
     {
         if (renderer == null)
         {

@@ -52,6 +52,7 @@ public unsafe class SaveStateTests
         string folder = Path.Combine(Path.GetTempPath(), "savetest");
         Directory.CreateDirectory(Path.Combine(folder, "saves"));
         Directory.SetCurrentDirectory(folder);
+        FrontendTests.GameScreen();
         Start();
         Machine(2);
         Module1.SaveStateCommand();
