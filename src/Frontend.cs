@@ -47,6 +47,9 @@ unsafe partial class Module1
     internal static void Main()
     {
         std.cz folder;
+        // SDL's windows here never get the focus (keys come through WinForms): without this hint SDL
+        // would drop all joystick input.
+        SDL_SetHint("SDL_JOYSTICK_ALLOW_BACKGROUND_EVENTS", "1");
         SDL_Init(SDL_INIT_VIDEO | SDL_INIT_AUDIO | SDL_INIT_JOYSTICK);
         InitStringWithAllocator((std.ey*)&folder, null);
         bqn(&folder, CString("/saves"));
@@ -87,6 +90,7 @@ unsafe partial class Module1
         form.KeyDown += (s, e) => KeyChanged(e.KeyCode, true);
         form.KeyUp += (s, e) => KeyChanged(e.KeyCode, false);
         view.PreviewKeyDown += (s, e) => e.IsInputKey = true;
+        view.MouseDown += (s, e) => FocusGameScreen();
         form.Show();
         view.Focus();
 
@@ -143,12 +147,16 @@ unsafe partial class Module1
         Environment.Exit(0);
     }
 
-    /// <summary>Runs one pass of the loop per 1/60 s until bpj().</summary>
+    /// <summary>Runs one pass of the loop per 1/60 s until bpj(); SDL's quit event (SIGTERM, SIGINT) sets it.</summary>
     internal static void RunEmulatorSingleThread()
     {
+        byte* ev = stackalloc byte[64];
         double nextFrame = SDL_GetTicks();
         while (!bpj())
         {
+            while (SDL_PollEvent(ev) != 0)
+                if (*(uint*)ev == 0x100)
+                    bpi();
             RunFrame();
             Application.DoEvents();
             nextFrame += 1000.0 / 60;
@@ -293,11 +301,15 @@ unsafe partial class Module1
         return acm;
     }
 
+    /// <summary>The keys reach the menu window while its game screen has the focus.</summary>
+    static void FocusGameScreen() => bug(toolBarContainer).ContentPanel.Controls[0].Focus();
+
     static void OpenCommand()
     {
         using (OpenFileDialog dialog = new OpenFileDialog { Filter = "NES ROMs|*.nes|All files|*.*" })
             if (dialog.ShowDialog() == DialogResult.OK)
                 OpenRom(dialog.FileName);
+        FocusGameScreen();
     }
 
     /// <summary>bpm; on failure the error is shown and the emulator stays as bpm left it.</summary>
@@ -363,5 +375,6 @@ unsafe partial class Module1
         };
         item.Tag = form;
         item.Checked = true;
+        FocusGameScreen();
     }
 }
