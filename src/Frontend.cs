@@ -27,16 +27,14 @@ unsafe partial class Module1
     internal static int emulatorFrameCount;
     internal static SDL_Texture* filteredTexture, gameTexture, nametableTexture, patterntableTexture;
 
-    [DllImport("libc")] static extern void* calloc(nuint count, nuint size);
-    [DllImport("SDL2")] static extern int SDL_RenderSetLogicalSize(SDL_Renderer* renderer, int w, int h);
 
     /// <summary>The game screen [0], the nametable viewer [1] and the pattern-table viewer [2] (bqa's window types).</summary>
     internal static ConnScreen*[] screens = new ConnScreen*[3];
-    static mm* menuForm = (mm*)calloc(1, (nuint)sizeof(mm));
-    static mi* toolBar = (mi*)calloc(1, (nuint)sizeof(mi));
-    static mj* toolBarContainer = (mj*)calloc(1, (nuint)sizeof(mj));
-    static DispMessage* bottomMessage = (DispMessage*)calloc(1, (nuint)sizeof(DispMessage));
-    static DispMessage* topMessage = (DispMessage*)calloc(1, (nuint)sizeof(DispMessage));
+    static mm* menuForm = (mm*)cbt((uint)sizeof(mm));
+    static mi* toolBar = (mi*)cbt((uint)sizeof(mi));
+    static mj* toolBarContainer = (mj*)cbt((uint)sizeof(mj));
+    static DispMessage* bottomMessage = (DispMessage*)cbt((uint)sizeof(DispMessage));
+    static DispMessage* topMessage = (DispMessage*)cbt((uint)sizeof(DispMessage));
     static IntPtr messageFont;
     /// <summary>The 2x smoothed frame for filteredTexture; all zero (black) until the first filtered frame.</summary>
     internal static uint[] filteredPixels = new uint[512 * 480];
@@ -56,7 +54,7 @@ unsafe partial class Module1
         bqn(&folder, CString("/config"));
         apk(&folder);
 
-        ConnForm form = new ConnForm { Text = "Conntendo", KeyPreview = true };
+        ConnForm form = new ConnForm { Text = "NES", KeyPreview = true };
         ToolStripContainer container = new ToolStripContainer { Dock = DockStyle.Fill };
         ToolStrip strip = new ToolStrip();
         ConnView view = new ConnView();
@@ -94,7 +92,7 @@ unsafe partial class Module1
         form.Show();
         view.Focus();
 
-        screens[0] = NewScreen(view, "Conntendo");
+        screens[0] = NewScreen(view, "NES");
         AdjustGameWindow();
         bot(screens[0]->renderer);
         RunEmulator();
@@ -106,7 +104,7 @@ unsafe partial class Module1
     /// <summary>An SDL window on the control's own window, its renderer (accelerated, else any) and its name.</summary>
     internal static ConnScreen* NewScreen(Control view, string name)
     {
-        ConnScreen* screen = (ConnScreen*)calloc(1, (nuint)sizeof(ConnScreen));
+        ConnScreen* screen = (ConnScreen*)cbt((uint)sizeof(ConnScreen));
         screen->window = SDL_CreateWindowFrom(view.Handle);
         screen->renderer = SDL_CreateRenderer(screen->window, -1, SDL_RENDERER_ACCELERATED);
         if (screen->renderer == null)

@@ -7,12 +7,10 @@ using System.Runtime.InteropServices;
 unsafe partial class Module1
 {
     internal const uint SDL_INIT_AUDIO = 0x10, SDL_INIT_VIDEO = 0x20, SDL_INIT_JOYSTICK = 0x200;
-    internal const uint SDL_RENDERER_SOFTWARE = 1, SDL_RENDERER_ACCELERATED = 2;
-    internal const int SDL_TEXTUREACCESS_STREAMING = 1;
+    internal const uint SDL_RENDERER_ACCELERATED = 2;
 
     [DllImport("SDL2")] internal static extern int SDL_Init(uint flags);
     [DllImport("SDL2")] internal static extern void SDL_Quit();
-    [DllImport("SDL2")] internal static extern IntPtr SDL_GetError();
     [DllImport("SDL2")] internal static extern int SDL_SetHint(string name, string value);
     [DllImport("SDL2")] internal static extern uint SDL_GetTicks();
     [DllImport("SDL2")] internal static extern void SDL_Delay(uint ms);
@@ -23,8 +21,8 @@ unsafe partial class Module1
     [DllImport("SDL2")] internal static extern void SDL_DestroyWindow(SDL_Window* window);
     [DllImport("SDL2")] internal static extern SDL_Renderer* SDL_CreateRenderer(SDL_Window* window, int index, uint flags);
     [DllImport("SDL2")] internal static extern void SDL_DestroyRenderer(SDL_Renderer* renderer);
-    [DllImport("SDL2")] internal static extern int SDL_SetRenderDrawColor(SDL_Renderer* renderer, byte r, byte g, byte b, byte a);
     [DllImport("SDL2")] internal static extern int SDL_RenderClear(SDL_Renderer* renderer);
+    [DllImport("SDL2")] internal static extern int SDL_RenderSetLogicalSize(SDL_Renderer* renderer, int w, int h);
     [DllImport("SDL2")] internal static extern void SDL_RenderPresent(SDL_Renderer* renderer);
     [DllImport("SDL2")] internal static extern int SDL_RenderCopy(SDL_Renderer* renderer, SDL_Texture* texture, SDL_Rect* srcrect, SDL_Rect* dstrect);
 
@@ -50,11 +48,9 @@ unsafe partial class Module1
     [DllImport("SDL2")] internal static extern void SDL_PauseAudioDevice(uint dev, int pauseOn);
     [DllImport("SDL2")] internal static extern int SDL_QueueAudio(uint dev, void* data, uint len);
     [DllImport("SDL2")] internal static extern uint SDL_GetQueuedAudioSize(uint dev);
-    [DllImport("SDL2")] internal static extern void SDL_CloseAudioDevice(uint dev);
 
     [DllImport("SDL2_ttf")] internal static extern int TTF_Init();
     [DllImport("SDL2_ttf")] internal static extern IntPtr TTF_OpenFont(string file, int ptsize);
     /// <summary>The colour is SDL_Color by value: 0xAABBGGRR.</summary>
-    [DllImport("SDL2_ttf")] internal static extern SDL_Surface* TTF_RenderText_Solid(IntPtr font, sbyte* text, uint color);
     [DllImport("SDL2_ttf")] internal static extern SDL_Surface* TTF_RenderText_Blended(IntPtr font, sbyte* text, uint color);
 }
