@@ -45,9 +45,6 @@ unsafe partial class Module1
     internal static void Main()
     {
         std.cz folder;
-        // SDL's windows here never get the focus (keys come through WinForms): without this hint SDL
-        // would drop all joystick input.
-        SDL_SetHint("SDL_JOYSTICK_ALLOW_BACKGROUND_EVENTS", "1");
         SDL_Init(SDL_INIT_VIDEO | SDL_INIT_AUDIO | SDL_INIT_JOYSTICK);
         InitStringWithAllocator((std.ey*)&folder, null);
         bqn(&folder, CString("/saves"));
