@@ -6,8 +6,7 @@ using System;
 unsafe partial class Module1
 {
     /// <summary>
-    /// The APU and its Blip_Buffer, the audio device (0: silent) and the last frame's samples. Until
-    /// bcl has set the APU up, writes and snapshots are skipped, $4015 reads 0 and frames give no samples.
+    /// The APU and its Blip_Buffer, the audio device (0: silent) and the last frame's samples.
     /// </summary>
     internal static Nes_Apu* apu;
     internal static Blip_Buffer* apuBuffer;
@@ -22,8 +21,6 @@ unsafe partial class Module1
     /// </summary>
     internal static void bch(int cycles)
     {
-        if (apu == null)
-            return;
         NesApuEndFrame(apu, cycles);
         apuSampleCount = BlipReadSamples(apuBuffer, apuSamples, BlipSize);
         if (audioDevice == 0)
@@ -40,16 +37,15 @@ unsafe partial class Module1
 
     internal static byte bci(int cycles, ushort address, byte val)
     {
-        if (apu != null)
-            NesApuWrite(apu, cycles, address, val);
+        NesApuWrite(apu, cycles, address, val);
         return val;
     }
 
-    internal static byte bcj(int cycles) => apu == null ? (byte)0 : NesApuRead(apu, cycles);
+    internal static byte bcj(int cycles) => NesApuRead(apu, cycles);
 
     /// <summary>
     /// Sets up the APU with a 44100 Hz buffer for the 1789773 Hz clock and opens a mono S16 device;
-    /// where none opens, the dummy driver takes the samples, and failing that the program is silent.
+    /// where none opens, the program is silent.
     /// </summary>
     internal static void bcl()
     {
@@ -66,26 +62,17 @@ unsafe partial class Module1
         desired[6] = 1;
         *(ushort*)(desired + 8) = 1024;
         audioDevice = SDL_OpenAudioDevice(null, 0, desired, obtained, 0);
-        if (audioDevice == 0)
-        {
-            SDL_AudioQuit();
-            SDL_AudioInit("dummy");
-            audioDevice = SDL_OpenAudioDevice(null, 0, desired, obtained, 0);
-        }
         SDL_PauseAudioDevice(audioDevice, 0);
     }
 
     internal static void bcn()
     {
-        if (apu != null)
-            NesApuReset(apu);
+        NesApuReset(apu);
     }
 
     /// <summary>The APU part of a save state; the oscillators go through avz/avy/avx/avw.</summary>
     internal static void ApuSave(apu_snapshot_t* s)
     {
-        if (apu == null)
-            return;
         for (int i = 0; i < 0x14; i++)
             s->w40xx[i] = ApuOsc(apu, i >> 2)->regs[i & 3];
         s->w4015 = apu->w4015;
@@ -104,8 +91,6 @@ unsafe partial class Module1
 
     internal static void ApuLoad(apu_snapshot_t* s)
     {
-        if (apu == null)
-            return;
         for (int i = 0; i < 0x14; i++)
             ApuOsc(apu, i >> 2)->regs[i & 3] = s->w40xx[i];
         apu->w4015 = s->w4015;

@@ -42,8 +42,6 @@ unsafe partial class Module1
     [DllImport("SDL2")] internal static extern int SDL_JoystickNumButtons(SDL_Joystick* joystick);
     [DllImport("SDL2")] internal static extern int SDL_JoystickNumAxes(SDL_Joystick* joystick);
 
-    [DllImport("SDL2")] internal static extern int SDL_AudioInit(string driverName);
-    [DllImport("SDL2")] internal static extern void SDL_AudioQuit();
     [DllImport("SDL2")] internal static extern uint SDL_OpenAudioDevice(string device, int iscapture, byte* desired, byte* obtained, int allowedChanges);
     [DllImport("SDL2")] internal static extern void SDL_PauseAudioDevice(uint dev, int pauseOn);
     [DllImport("SDL2")] internal static extern int SDL_QueueAudio(uint dev, void* data, uint len);

@@ -5,16 +5,29 @@ using Xunit;
 
 public unsafe class ApuTests
 {
+    /// <summary>Sets the APU up once as the program does (SDL's audio, then bcl), for every test that runs it.</summary>
+    internal static void SetUp()
+    {
+        if (Module1.apu != null)
+            return;
+        Module1.SDL_Init(Module1.SDL_INIT_AUDIO);
+        Module1.bcl();
+    }
+
     /// <summary>Resets the APU, writes (address, value) pairs at time 0, runs frames through bch
     /// and returns the samples of all frames but the first.</summary>
     static short[] Play(int frames, params int[] writes)
     {
-        if (Module1.apu == null)
-            Module1.bcl();
+        SetUp();
         Module1.bcn();
         Module1.yp = false;
         for (int i = 0; i < writes.Length; i += 2)
             Module1.bci(0, (ushort)writes[i], (byte)writes[i + 1]);
+        return Frames(frames);
+    }
+
+    static short[] Frames(int frames)
+    {
         var samples = new List<short>();
         for (int f = 0; f < frames; f++)
         {
@@ -90,16 +103,27 @@ public unsafe class ApuTests
         Assert.Equal(0x80, Module1.apu->square2.regs[2]);
     }
 
+    /// <summary>A reset APU loaded with the snapshot plays on as the saved one did.</summary>
     [Fact]
     public void SnapshotLoadsWhatWasSaved()
     {
-        Play(3, 0x4015, 0x0F, 0x4000, 0x5F, 0x4003, 0x08, 0x4008, 0x81, 0x400B, 0x08, 0x400E, 0x84, 0x400F, 0x08);
-        apu_snapshot_t saved = default, again = default;
+        Play(3, 0x4015, 0x0F, 0x4000, 0xBF, 0x4002, 0xFD, 0x4003, 0x08, 0x4008, 0x81, 0x400A, 0xC8, 0x400B, 0x08,
+            0x400C, 0x3F, 0x400E, 0x84, 0x400F, 0x08);
+        apu_snapshot_t saved = default;
         Module1.ApuSave(&saved);
+        short[] played = Frames(3);
         Module1.bcn();
         Module1.ApuLoad(&saved);
-        Module1.ApuSave(&again);
-        for (int i = 0; i < sizeof(apu_snapshot_t); i++)
-            Assert.Equal(((byte*)&saved)[i], ((byte*)&again)[i]);
+        short[] restored = Frames(3);
+        Assert.True(played.Max() > 1000);
+        Assert.Equal(played.Length, restored.Length);
+        double same = 0, a = 0, b = 0;
+        for (int i = 0; i < played.Length; i++)
+        {
+            same += played[i] * restored[i];
+            a += played[i] * played[i];
+            b += restored[i] * restored[i];
+        }
+        Assert.True(same / Math.Sqrt(a * b) > 0.95);
     }
 }

@@ -123,6 +123,7 @@ public unsafe class CpuTests
     /// </summary>
     static void Cartridge()
     {
+        ApuTests.SetUp();
         var b = new byte[16 + 16384 + 8192];
         new byte[] { 0x4E, 0x45, 0x53, 0x1A, 1, 1 }.CopyTo(b, 0);
         new byte[] { 0xA2, 0x0A, 0xA9, 0x00, 0x86, 0x01, 0x18, 0x65, 0x01, 0xCA, 0xD0, 0xF8, 0x85, 0x00,
@@ -174,6 +175,7 @@ public unsafe class CpuTests
     [Fact]
     public void FrameRunsItsCycles()
     {
+        ApuTests.SetUp();
         Load(0x4C, 0x00, 0x02);   // JMP $0200
         bjy();
         Assert.Equal(29781, ys);

@@ -28,6 +28,7 @@ public unsafe class FrontendTests
             bov();
             bpz(renderer);
             bou(renderer);
+            ApuTests.SetUp();
             bpb();
             bos()->renderer = renderer;
             ble(renderer);

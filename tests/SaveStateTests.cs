@@ -15,6 +15,7 @@ public unsafe class SaveStateTests
 
     static void Start()
     {
+        ApuTests.SetUp();
         var b = new byte[16 + 16384];
         Encoding.ASCII.GetBytes("NES\x1A").CopyTo(b, 0);
         b[4] = 1;
