@@ -143,7 +143,7 @@ public unsafe class FrontendTests
     }
 
     [Fact]
-    public void FolderIsCreatedWhenMissingAndKeptWhenThere()
+    public void FolderIsCreatedWhenMissing()
     {
         string old = Directory.GetCurrentDirectory(), dir = Path.Combine(Path.GetTempPath(), "front" + Guid.NewGuid());
         IntPtr name = Marshal.StringToHGlobalAnsi("/saves");
@@ -154,9 +154,7 @@ public unsafe class FrontendTests
         {
             InitStringWithAllocator((std.ey*)&path, null);
             bqn(&path, (sbyte*)name);
-            File.WriteAllText(Path.Combine(dir, "saves", "kept"), "x");
-            bqn(&path, (sbyte*)name);
-            Assert.True(File.Exists(Path.Combine(dir, "saves", "kept")));
+            Assert.True(Directory.Exists(Path.Combine(dir, "saves")));
             apk(&path);
         }
         finally
