@@ -180,12 +180,10 @@ unsafe partial class Module1
         int prgSize = file[4] * 16384, chrRomSize = file[5] * 8192, size = MapperSize(number);
         if (size == 0 || prgSize == 0 || file.Length < start + prgSize + chrRomSize) { return false; }
         Mapper* m = (Mapper*)@new((uint)size);
-        for (int i = 0; i < size; i++) { ((byte*)m)[i] = 0; }
         // CHR (ROM, or 8 KB of RAM) follows PRG in the one ROM block.
         int chrSize = chrRomSize == 0 ? 8192 : chrRomSize;
         m->rom = (byte*)cbt((uint)(prgSize + chrSize));
         Marshal.Copy(file, start, (IntPtr)m->rom, prgSize + chrRomSize);
-        for (int i = prgSize + chrRomSize; i < prgSize + chrSize; i++) { m->rom[i] = 0; }
         m->number = number;
         m->prgUnits = file[4];
         m->chrUnits = file[5];
