@@ -48,7 +48,6 @@ unsafe partial class Module1
         SDL_Init(SDL_INIT_VIDEO | SDL_INIT_AUDIO | SDL_INIT_JOYSTICK);
         InitStringWithAllocator((std.ey*)&folder, null);
         bqn(&folder, CString("/saves"));
-        bqn(&folder, CString("/config"));
         apk(&folder);
 
         ConnForm form = new ConnForm { Text = "NES", KeyPreview = true };
