@@ -576,7 +576,7 @@ internal partial class Module1
         internal static unsafe byte Mapper2Write(Mapper2* mapper, ushort address, byte val)
         {
             if (address >= 32768) {
-                *((byte*)mapper + 84) = (byte)(val & 7);
+                *((byte*)mapper + 84) = (byte)(val & 15);
                 Mapper2Apply(mapper);
             }
             byte result = val;

@@ -57,6 +57,7 @@ public unsafe class CartridgeTests
     }
 
     [Theory]
+    [InlineData(2, 16, 0, 9, "18 19 30 31", 0, PPU.Mirroring.Horizontal)]
     [InlineData(3, 2, 4, 2, "0 1 2 3", 16, PPU.Mirroring.Horizontal)]
     [InlineData(7, 8, 0, 0x12, "8 9 10 11", 0, PPU.Mirroring.OneScreenHigh)]
     [InlineData(11, 8, 16, 0x52, "8 9 10 11", 40, PPU.Mirroring.Horizontal)]
