@@ -489,21 +489,21 @@ internal static void bth(InputUI *e, int nOff, int nTop) {
 }
 
 /// <summary>
-/// Destroys the window stored in the first slot and the renderer stored in the second, zeroing
-/// each. A zero slot is skipped, so repeated calls are harmless.
+/// Destroys the renderer stored in the second slot and then the window stored in the first,
+/// zeroing each. A zero slot is skipped, so repeated calls are harmless.
 /// </summary>
 internal static void btl(ConnScreen *e) {
     
-    if(*(SDL_Window**)e != null)
-    {
-        SDL_DestroyWindow(*(SDL_Window**)e);
-        *(SDL_Window**)e = null;
-    }
-
     if(*(SDL_Renderer**)((byte*)e + 8) != null)
     {
         SDL_DestroyRenderer(*(SDL_Renderer**)((byte*)e + 8));
         *(SDL_Renderer**)((byte*)e + 8) = null;
+    }
+
+    if(*(SDL_Window**)e != null)
+    {
+        SDL_DestroyWindow(*(SDL_Window**)e);
+        *(SDL_Window**)e = null;
     }
 
 }
