@@ -161,10 +161,14 @@ internal static partial class Module1
                     {
                         e->irq_enabled = (byte)((val & 128) != 0 ? 1 : 0);
                         // Enabling while an interrupt is already pending raises it at once instead
-                        // of waiting for the next match.
+                        // of waiting for the next match; disabling lowers it and keeps it pending.
                         if (e->irq_enabled != 0 && e->irq_pending != 0)
                         {
                             bgh();
+                        }
+                        else
+                        {
+                            bgi();
                         }
                         break;
                     }

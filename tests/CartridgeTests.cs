@@ -131,6 +131,10 @@ public unsafe class CartridgeTests
         Module1.yp = false;
         for (int i = 0; i < 3; i++) Module1.CartScanline();
         Assert.True(Module1.yp);
+        W(0x5204, 0);
+        Assert.False(Module1.yp);
+        W(0x5204, 0x80);
+        Assert.True(Module1.yp);
         Assert.Equal(0xC0, R(0x5204));
         Assert.False(Module1.yp);
     }
