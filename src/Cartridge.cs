@@ -336,7 +336,7 @@ unsafe partial class Module1
     static void RamboClock(Mapper64* m)
     {
         aun(m);
-        if (m->IRQ_pending != 0) { bgh(); }
+        if (m->IRQ_pending != 0) { RaiseIrq(); }
     }
 
     /// <summary>CPU read of $4020-$FFFF.</summary>
@@ -475,7 +475,7 @@ unsafe partial class Module1
                 break;
             case 0xE000:
                 fields[97] = 0;
-                bgi();
+                ClearIrq();
                 break;
             case 0xE001:
                 fields[97] = 1;
@@ -537,7 +537,7 @@ unsafe partial class Module1
                     } else {
                         fields[106] = fields[105];
                     }
-                    bgi();
+                    ClearIrq();
                 }
                 break;
             default:

@@ -5,8 +5,8 @@ using System;
 /// </summary>
 unsafe partial class Module1
 {
-    /// <summary>NMI line and its one-instruction delay (bgf/bgg), IRQ line and its delay (bgh/bgi).</summary>
-    internal static bool yf, yk, yp, yn;
+    /// <summary>NMI line and its one-instruction delay (RaiseNmi/ClearNmi), IRQ line and its delay (RaiseIrq/ClearIrq).</summary>
+    internal static bool nmiLine, nmiDelay, irqLine, irqDelay;
     /// <summary>X, Y, S and A.</summary>
     internal static byte yg, yh, yo, yt;
     /// <summary>Program counter.</summary>
@@ -62,7 +62,7 @@ unsafe partial class Module1
         *bfx(cpuFlags, 2) = true;
         if (type == CPU.InteruptType.NMI)
         {
-            bgg();
+            ClearNmi();
         }
         ym = bgs(type == CPU.InteruptType.NMI ? (ushort)65530 : (ushort)65534);
     }
@@ -73,7 +73,7 @@ unsafe partial class Module1
     /// </summary>
     internal static void bjw()
     {
-        yk = yn = false;
+        nmiDelay = irqDelay = false;
         byte code = bgp(bhv());
         switch (code)
         {
@@ -252,7 +252,7 @@ unsafe partial class Module1
         yo = 253;
         bfy(cpuFlags, 4);
         ym = (ushort)(bgq(65532) | bgq(65533) << 8);
-        yf = yk = yp = yn = false;
+        nmiLine = nmiDelay = irqLine = irqDelay = false;
         ys = yq = 0;
         yr = 0.0;
         yj = 1.0;
@@ -292,7 +292,7 @@ unsafe partial class Module1
         p[2051] = yo;
         *(ushort*)(p + 2052) = ym;
         *(CPU.ProcessorFlag*)(p + 2054) = *cpuFlags;
-        bgb(d, ys, yq, yr, yf, yp, yk, yn);
+        bgb(d, ys, yq, yr, nmiLine, irqLine, nmiDelay, irqDelay);
     }
 
     internal static void CpuLoad(CPU.SaveData* d)
@@ -308,9 +308,9 @@ unsafe partial class Module1
         ys = *(int*)(p + 2060);
         yq = *(int*)(p + 2064);
         yr = *(double*)(p + 2072);
-        yf = p[2080] != 0;
-        yp = p[2081] != 0;
-        yk = p[2082] != 0;
-        yn = p[2083] != 0;
+        nmiLine = p[2080] != 0;
+        irqLine = p[2081] != 0;
+        nmiDelay = p[2082] != 0;
+        irqDelay = p[2083] != 0;
     }
 }

@@ -164,11 +164,11 @@ internal static partial class Module1
                         // of waiting for the next match; disabling lowers it and keeps it pending.
                         if (e->irq_enabled != 0 && e->irq_pending != 0)
                         {
-                            bgh();
+                            RaiseIrq();
                         }
                         else
                         {
-                            bgi();
+                            ClearIrq();
                         }
                         break;
                     }
@@ -394,7 +394,7 @@ internal static partial class Module1
 
     /// <summary>
     /// Per-scanline step. The first call after ppu_in_frame clears resets the counter and the
-    /// pending flag and calls bgi. Later calls count up and flag a match.
+    /// pending flag and calls ClearIrq. Later calls count up and flag a match.
     /// </summary>
     internal static unsafe void aug(Mapper5* e)
     {
@@ -403,7 +403,7 @@ internal static partial class Module1
             e->ppu_in_frame = 1;
             e->irq_pending = 0;
             e->scanline_counter = 0;
-            bgi();
+            ClearIrq();
         }
         else
         {
@@ -415,7 +415,7 @@ internal static partial class Module1
                 e->irq_pending = 1;
                 if (e->irq_enabled != 0)
                 {
-                    bgh();
+                    RaiseIrq();
                 }
             }
         }
@@ -661,7 +661,7 @@ internal static partial class Module1
                     if (withBlock->IRQ_pending != 0)
                     {
                         withBlock->IRQ_pending = 0;
-                        bgi();
+                        ClearIrq();
                     }
                 }
                 else
@@ -693,7 +693,7 @@ internal static partial class Module1
 
         if (e->IRQ_enabled != 0 && e->IRQ_cnt <= 0)
         {
-            // Only the pending flag is set here; aun never calls bgh.
+            // Only the pending flag is set here; aun never calls RaiseIrq.
             e->IRQ_pending = 1;
         }
     }
@@ -797,7 +797,7 @@ internal static partial class Module1
         }
         else if (e->reg_num == 13)
         {
-            bgi();
+            ClearIrq();
             e->IRQ_counter_enabled = (byte)(e->reg_value & 1);
             e->IRQ_enabled = (byte)((e->reg_value & 128) != 0 ? 1 : 0);
         }
@@ -826,7 +826,7 @@ internal static partial class Module1
             {
                 if (e->IRQ_counter <= 0)
                 {
-                    bgh();
+                    RaiseIrq();
                     e->IRQ_counter = 0xFFFF;
                 }
             }

@@ -258,23 +258,23 @@ internal partial class Module1
 
     internal static int bge() => yq;
 
-    internal static void bgf()
+    internal static void RaiseNmi()
     {
-        yf = true;
-        yk = true;
+        nmiLine = true;
+        nmiDelay = true;
     }
 
-    internal static void bgg() =>
-        yf = false;
+    internal static void ClearNmi() =>
+        nmiLine = false;
 
-    internal static void bgh()
+    internal static void RaiseIrq()
     {
-        yp = true;
-        yn = true;
+        irqLine = true;
+        irqDelay = true;
     }
 
-    internal static void bgi() =>
-        yp = false;
+    internal static void ClearIrq() =>
+        irqLine = false;
 
     /// <summary>
     /// Steps left before the 29781-step budget is used up; the result is 29781 when yr is 0 and
@@ -739,8 +739,8 @@ internal partial class Module1
 
     /// <summary>
     /// Adds one budget of 29781 to yr and then loops until bha calls inside the loop push yr back
-    /// down to zero or below. Any overrun carries into the next call. An NMI is raised only when yf
-    /// is set and yk is clear, and an IRQ only when yp is set and yn is clear.
+    /// down to zero or below. Any overrun carries into the next call. An NMI is raised only when nmiLine
+    /// is set and nmiDelay is clear, and an IRQ only when irqLine is set and irqDelay is clear.
     /// </summary>
     internal static void bjy()
     {
@@ -752,11 +752,11 @@ internal partial class Module1
             bzc();
             bjw();
             beg();
-            if (yf && !yk)
+            if (nmiLine && !nmiDelay)
             {
                 bjv(CPU.InteruptType.NMI);
             }
-            if (yp && !yn)
+            if (irqLine && !irqDelay)
             {
                 bjv(CPU.InteruptType.IRQ);
             }

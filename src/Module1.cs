@@ -634,10 +634,10 @@ internal partial class Module1
             short* irqCounter = (short*)((byte*)mapper + 110);
             *irqCounter = (short)(*irqCounter + 1);
             // The counter reloads from the latch at offset 104 when it overflows 8 bits, and each
-            // reload fires the IRQ through bgh.
+            // reload fires the IRQ through RaiseIrq.
             if (*irqCounter == 256) {
                 *irqCounter = *((byte*)mapper + 104);
-                bgh();
+                RaiseIrq();
             }
         }
         internal static unsafe void Mapper25ClockCpu(Mapper25* mapper)
@@ -738,7 +738,7 @@ internal partial class Module1
                 fields[95] = (byte)(fields[95] - 1);
             }
             if (fields[97] != 0 && fields[95] == 0) {
-                bgh();
+                RaiseIrq();
             }
         }
         internal static unsafe byte Mapper4ReadPrgRam(Mapper4* mapper, ushort address)
@@ -842,7 +842,7 @@ internal partial class Module1
             if (address == 0x5204) {
                 result = (byte)(mapper->irq_pending << 7 | mapper->ppu_in_frame << 6);
                 mapper->irq_pending = 0;
-                bgi();
+                ClearIrq();
             } else if (address == 0x5205 || address == 0x5206) {
                 result = (byte)(mapper->multiplicand * mapper->multiplier >> (address - 0x5205) * 8);
             } else if (address >= 0x5C00) {

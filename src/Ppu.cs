@@ -62,12 +62,12 @@ unsafe partial class Module1
             {
                 ps.status |= 0x80;
                 if ((ps.ctrl & 0x80) != 0)
-                    bgf();
+                    RaiseNmi();
             }
             else if (ps.line == 261)
             {
                 ps.status = 0;
-                bgg();
+                ClearNmi();
             }
         }
         else if (ps.dot == 257)
@@ -315,7 +315,7 @@ unsafe partial class Module1
         {
             case 0:
                 if ((ps.ctrl & 0x80) == 0 && (val & 0x80) != 0 && (ps.status & 0x80) != 0)
-                    bgf();
+                    RaiseNmi();
                 ps.ctrl = val;
                 ps.t = (ushort)((ps.t & ~0xC00) | (val & 3) << 10);
                 break;

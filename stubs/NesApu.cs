@@ -302,7 +302,7 @@ unsafe partial class Module1
         else if ((d->regs[0] & 0x80) != 0)
         {
             d->irq_flag = 1;
-            bgh();
+            RaiseIrq();
         }
     }
 
@@ -405,7 +405,7 @@ unsafe partial class Module1
         if (step == 3 && (apu->w4017 & 0xC0) == 0)
         {
             apu->irq_flag = 1;
-            bgh();
+            RaiseIrq();
         }
         apu->frame_step = (step + 1) % (five ? 5 : 4);
     }
@@ -427,7 +427,7 @@ unsafe partial class Module1
             return;
         *flag = 0;
         if (apu->irq_flag == 0 && apu->dmc.irq_flag == 0)
-            bgi();
+            ClearIrq();
     }
 
     internal static void NesApuWrite(Nes_Apu* apu, int time, int addr, int data)

@@ -20,7 +20,7 @@ public unsafe class ApuTests
     {
         SetUp();
         Module1.bcn();
-        Module1.yp = false;
+        Module1.irqLine = false;
         for (int i = 0; i < writes.Length; i += 2)
             Module1.bci(0, (ushort)writes[i], (byte)writes[i + 1]);
         return Frames(frames);
@@ -66,16 +66,16 @@ public unsafe class ApuTests
     public void StatusReportsLengthsAndClearsFrameIrq()
     {
         Play(2, 0x4015, 0x0F, 0x4003, 0x08, 0x400F, 0x08);
-        Assert.True(Module1.yp);
+        Assert.True(Module1.irqLine);
         Assert.Equal(0x49, Module1.bcj(0));
         Assert.Equal(0x09, Module1.bcj(0));
-        Assert.False(Module1.yp);
+        Assert.False(Module1.irqLine);
         Module1.bci(0, 0x4015, 0x01);
         Assert.Equal(0x01, Module1.bcj(0));
         Play(2, 0x4017, 0x40); // IRQ inhibited
         Assert.Equal(0, Module1.bcj(0));
         Play(2, 0x4017, 0x80); // 5 steps: no IRQ
-        Assert.False(Module1.yp);
+        Assert.False(Module1.irqLine);
     }
 
     [Theory]

@@ -106,13 +106,13 @@ public unsafe class CartridgeTests
         Assert.Equal(77, R(0x6123));
         Assert.Equal(PPU.Mirroring.Horizontal, Mirroring);
         W(0xC000, 2); W(0xC001, 0); W(0xE001, 0);
-        Module1.yp = false;
+        Module1.irqLine = false;
         Module1.CartScanline(); Module1.CartScanline();
-        Assert.False(Module1.yp);
+        Assert.False(Module1.irqLine);
         Module1.CartScanline();
-        Assert.True(Module1.yp);
+        Assert.True(Module1.irqLine);
         W(0xE000, 0);
-        Assert.False(Module1.yp);
+        Assert.False(Module1.irqLine);
     }
 
     [Fact]
@@ -128,15 +128,15 @@ public unsafe class CartridgeTests
         W(0x5205, 0xC3); W(0x5206, 0x5A);
         Assert.Equal(0x448E, R(0x5205) | R(0x5206) << 8);
         W(0x5203, 2); W(0x5204, 0x80);
-        Module1.yp = false;
+        Module1.irqLine = false;
         for (int i = 0; i < 3; i++) Module1.CartScanline();
-        Assert.True(Module1.yp);
+        Assert.True(Module1.irqLine);
         W(0x5204, 0);
-        Assert.False(Module1.yp);
+        Assert.False(Module1.irqLine);
         W(0x5204, 0x80);
-        Assert.True(Module1.yp);
+        Assert.True(Module1.irqLine);
         Assert.Equal(0xC0, R(0x5204));
-        Assert.False(Module1.yp);
+        Assert.False(Module1.irqLine);
     }
 
     [Theory]
@@ -169,13 +169,13 @@ public unsafe class CartridgeTests
         W(0x9000, 3);
         Assert.Equal(PPU.Mirroring.OneScreenHigh, Mirroring);
         W(0xF000, 0xD); W(0xF008, 0xF); W(0xF004, 6);
-        Module1.yp = false;
+        Module1.irqLine = false;
         Cycles(2);
-        Assert.False(Module1.yp);
+        Assert.False(Module1.irqLine);
         Cycles(1);
-        Assert.True(Module1.yp);
+        Assert.True(Module1.irqLine);
         W(0xF00C, 0);
-        Assert.False(Module1.yp);
+        Assert.False(Module1.irqLine);
     }
 
     [Fact]
@@ -189,18 +189,18 @@ public unsafe class CartridgeTests
         W(0xA000, 0);
         Assert.Equal(PPU.Mirroring.Vertical, Mirroring);
         W(0xC000, 1); W(0xC001, 0); W(0xE001, 0);
-        Module1.yp = false;
+        Module1.irqLine = false;
         Module1.CartScanline();
-        Assert.False(Module1.yp);
+        Assert.False(Module1.irqLine);
         Module1.CartScanline();
-        Assert.True(Module1.yp);
+        Assert.True(Module1.irqLine);
         W(0xE000, 0);
-        Assert.False(Module1.yp);
+        Assert.False(Module1.irqLine);
         W(0xC001, 1); W(0xE001, 0);
         Cycles(4);
-        Assert.False(Module1.yp);
+        Assert.False(Module1.irqLine);
         Cycles(4);
-        Assert.True(Module1.yp);
+        Assert.True(Module1.irqLine);
     }
 
     [Fact]
@@ -213,11 +213,11 @@ public unsafe class CartridgeTests
         Assert.Equal(7, R(0x6000));
         Assert.Equal(38, Module1.CartPpuRead(0));
         Assert.Equal(PPU.Mirroring.OneScreenLow, Mirroring);
-        Module1.yp = false;
+        Module1.irqLine = false;
         Cycles(1);
-        Assert.False(Module1.yp);
+        Assert.False(Module1.irqLine);
         Cycles(1);
-        Assert.True(Module1.yp);
+        Assert.True(Module1.irqLine);
     }
 
     [Fact]

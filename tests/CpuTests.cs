@@ -18,7 +18,7 @@ public unsafe class CpuTests
         ys = 0;
         yr = 0;
         yj = 1;
-        yf = yk = yp = yn = false;
+        nmiLine = nmiDelay = irqLine = irqDelay = false;
     }
 
     /// <summary>Runs n instructions and returns the status byte.</summary>
@@ -145,7 +145,7 @@ public unsafe class CpuTests
     public void ProgramRunsFromResetAndTakesOneNmiPerRaise()
     {
         Cartridge();
-        bgf();
+        RaiseNmi();
         bjy();
         Assert.Equal(new byte[] { 55, 1, 1, 0, 10 }, new[] { cpuRam[0], cpuRam[1], cpuRam[2], cpuRam[3], cpuRam[4] });
         Assert.Equal(0x42, cpuRam[0x300]);
@@ -162,14 +162,14 @@ public unsafe class CpuTests
         Step(2);
         Assert.Equal(0x202, ym); Assert.Equal(1, cpuRam[3]);
         Cartridge();
-        bgh();
+        RaiseIrq();
         bjy();
         Assert.Equal(0, cpuRam[3]);
         *bfx(cpuFlags, 2) = false;
         bjy();
         Assert.True(cpuRam[3] > 1);
         Assert.Equal(0x20, cpuRam[0x1FB] & 0x30);
-        bgi();
+        ClearIrq();
     }
 
     [Fact]
@@ -186,7 +186,7 @@ public unsafe class CpuTests
     public void SaveAndLoadRestoreTheCpu()
     {
         Load(0xE8);
-        yt = 1; yo = 0x80; ys = 1234; yr = -2; yp = true;
+        yt = 1; yo = 0x80; ys = 1234; yr = -2; irqLine = true;
         var d = (CPU.SaveData*)Marshal.AllocHGlobal(sizeof(CPU.SaveData));
         cpuRam[0x7FF] = 9;
         CpuSave(d);
@@ -194,6 +194,6 @@ public unsafe class CpuTests
         CpuLoad(d);
         Marshal.FreeHGlobal((IntPtr)d);
         Assert.Equal(0x200, ym); Assert.Equal(9, cpuRam[0x7FF]); Assert.Equal(0xE8, cpuRam[0x200]);
-        Assert.True(yt == 1 && yo == 0x80 && ys == 1234 && yr == -2 && yp && !yf);
+        Assert.True(yt == 1 && yo == 0x80 && ys == 1234 && yr == -2 && irqLine && !nmiLine);
     }
 }

@@ -113,15 +113,15 @@ public unsafe class PpuTests : IDisposable
     {
         Reset();
         Cycles(242 * 341 / 3);
-        Assert.False(Module1.yf);
+        Assert.False(Module1.nmiLine);
         W(0, 0x80);
-        Assert.True(Module1.yf);
+        Assert.True(Module1.nmiLine);
         int nmis = 0;
         for (int i = 0; i < 3 * 29781; i++)
         {
-            Module1.yf = false;
+            Module1.nmiLine = false;
             Cycles(1);
-            if (Module1.yf)
+            if (Module1.nmiLine)
                 nmis++;
         }
         Assert.Equal(3, nmis);
