@@ -198,7 +198,7 @@ unsafe partial class Module1
         MapPrg(m, 16, 0, 0);
         MapPrg(m, 16, 1, -1);
         MapChr(m, 8, 0, 0);
-        bxp((file[6] & 8) != 0 ? PPU.Mirroring.FourScreen : (file[6] & 1) != 0 ? PPU.Mirroring.Vertical : PPU.Mirroring.Horizontal);
+        SetMirroring((file[6] & 8) != 0 ? PPU.Mirroring.FourScreen : (file[6] & 1) != 0 ? PPU.Mirroring.Vertical : PPU.Mirroring.Horizontal);
         byte* fields = (byte*)m;
         byte horizontal = (byte)(~file[6] & 1);
         switch (number) {

@@ -608,7 +608,7 @@ internal static partial class Module1
         // Set mirroring
         PPU.Mirroring mirror;
         mirror = e->mirror_horiz != 0 ? PPU.Mirroring.Horizontal : PPU.Mirroring.Vertical;
-        bxp(mirror);
+        SetMirroring(mirror);
     }
 
     internal static unsafe byte aul(Mapper64* e, ushort address, byte val)
@@ -637,7 +637,7 @@ internal static partial class Module1
                 if (evenaddress)
                 {
                     withBlock->mirror_horiz = (byte)(val & 1);
-                    bxp(withBlock->mirror_horiz != 0 ? PPU.Mirroring.Horizontal : PPU.Mirroring.Vertical);
+                    SetMirroring(withBlock->mirror_horiz != 0 ? PPU.Mirroring.Horizontal : PPU.Mirroring.Vertical);
                 }
             }
             else if (address >= 0xC000 & address <= 0xDFFF)
@@ -747,25 +747,25 @@ internal static partial class Module1
         {
             case 0:
                 {
-                    bxp(PPU.Mirroring.Vertical);
+                    SetMirroring(PPU.Mirroring.Vertical);
                     break;
                 }
 
             case 1:
                 {
-                    bxp(PPU.Mirroring.Horizontal);
+                    SetMirroring(PPU.Mirroring.Horizontal);
                     break;
                 }
 
             case 2:
                 {
-                    bxp(PPU.Mirroring.SingleScreenA);
+                    SetMirroring(PPU.Mirroring.SingleScreenA);
                     break;
                 }
 
             case 3:
                 {
-                    bxp(PPU.Mirroring.SingleScreenB);
+                    SetMirroring(PPU.Mirroring.SingleScreenB);
                     break;
                 }
         }
@@ -841,7 +841,7 @@ internal static partial class Module1
         // Bits 0-2 pick the 32 KB PRG bank, and bit 4 picks the single-screen page. CHR stays at
         // bank 0.
         mirror = (e->bank_num & 0x10) != 0 ? PPU.Mirroring.SingleScreenB : PPU.Mirroring.SingleScreenA;
-        bxp(mirror);
+        SetMirroring(mirror);
     }
 
     internal static unsafe byte avh(Mapper7* e, ushort address, byte val)
@@ -865,7 +865,7 @@ internal static partial class Module1
         MapChr((Mapper*)e, 4, 1, e->CHR_bank_1);
         PPU.Mirroring mirror;
         mirror = e->mirror_hori != 0 ? PPU.Mirroring.Horizontal : PPU.Mirroring.Vertical;
-        bxp(mirror);
+        SetMirroring(mirror);
     }
 
     internal static unsafe byte avl(Mapper9* e, ushort address, byte val)

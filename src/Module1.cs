@@ -521,16 +521,16 @@ internal partial class Module1
             // high, vertical, horizontal.
             switch (fields[84] & 3) {
                 case 0:
-                    bxp(PPU.Mirroring.OneScreenLow);
+                    SetMirroring(PPU.Mirroring.OneScreenLow);
                     break;
                 case 1:
-                    bxp(PPU.Mirroring.OneScreenHigh);
+                    SetMirroring(PPU.Mirroring.OneScreenHigh);
                     break;
                 case 2:
-                    bxp(PPU.Mirroring.Vertical);
+                    SetMirroring(PPU.Mirroring.Vertical);
                     break;
                 case 3:
-                    bxp(PPU.Mirroring.Horizontal);
+                    SetMirroring(PPU.Mirroring.Horizontal);
                     break;
             }
         }
@@ -548,7 +548,7 @@ internal partial class Module1
             } else {
                 mirroring = PPU.Mirroring.Vertical;
             }
-            bxp(mirroring);
+            SetMirroring(mirroring);
         }
         internal static unsafe void Mapper11Apply(Mapper11* mapper)
         {
@@ -604,16 +604,16 @@ internal partial class Module1
             MapPrg((Mapper*)mapper, 8, 3, -1);
             switch (fields[87]) {
                 case 0:
-                    bxp(PPU.Mirroring.Vertical);
+                    SetMirroring(PPU.Mirroring.Vertical);
                     break;
                 case 1:
-                    bxp(PPU.Mirroring.Horizontal);
+                    SetMirroring(PPU.Mirroring.Horizontal);
                     break;
                 case 2:
-                    bxp(PPU.Mirroring.OneScreenLow);
+                    SetMirroring(PPU.Mirroring.OneScreenLow);
                     break;
                 case 3:
-                    bxp(PPU.Mirroring.OneScreenHigh);
+                    SetMirroring(PPU.Mirroring.OneScreenHigh);
                     break;
             }
         }
@@ -724,7 +724,7 @@ internal partial class Module1
             } else {
                 mirroring = PPU.Mirroring.Vertical;
             }
-            bxp(mirroring);
+            SetMirroring(mirroring);
         }
         internal static unsafe void Mapper4Scanline(Mapper4* mapper)
         {

@@ -272,7 +272,7 @@ unsafe partial class Module1
     /// <summary>The first visible line.</summary>
     internal static int bxj() => 0;
     internal static bool byf() => (ps.mask & 0x18) != 0;
-    internal static void bxp(PPU.Mirroring mirroring) => ps.mirroring = (byte)mirroring;
+    internal static void SetMirroring(PPU.Mirroring mirroring) => ps.mirroring = (byte)mirroring;
 
     /// <summary>The 64 colours as ARGB.</summary>
     internal static void bwy()

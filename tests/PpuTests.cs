@@ -13,7 +13,7 @@ public unsafe class PpuTests : IDisposable
     {
         File.WriteAllBytes(Marshal.PtrToStringAnsi(rom), new byte[] { 0x4E, 0x45, 0x53, 0x1A, 1 }.Concat(new byte[16 + 16379]).ToArray());
         Assert.True(Module1.ben((sbyte*)rom));
-        Module1.bxp(m);
+        Module1.SetMirroring(m);
         Module1.bzd();
     }
 
@@ -100,7 +100,7 @@ public unsafe class PpuTests : IDisposable
         for (int n = 0; n < 5; n++)
         {
             if (n == 4)
-                Module1.bxp(PPU.Mirroring.OneScreenLow);
+                Module1.SetMirroring(PPU.Mirroring.OneScreenLow);
             Address(0x21E0 + n % 4 * 0x400);
             R(7);
             seen += R(7).ToString("X2");
