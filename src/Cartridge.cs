@@ -142,8 +142,8 @@ public unsafe struct Mapper5
 /// </summary>
 unsafe partial class Module1
 {
-    internal static Mapper* xu;
-    /// <summary>ys at beg's last call.</summary>
+    internal static Mapper* loadedMapper;
+    /// <summary>ys at MapperCatchUp's last call.</summary>
     static int mapperClockCycle;
 
     /// <summary>The struct size for a mapper number, 0 when it is not supported.</summary>
@@ -169,7 +169,7 @@ unsafe partial class Module1
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool ben(sbyte* romPath)
+    internal static bool LoadRom(sbyte* romPath)
     {
         string path = new string(romPath);
         if (!File.Exists(path)) { return false; }
@@ -191,8 +191,8 @@ unsafe partial class Module1
         m->chrSize = (uint)chrSize;
         m->chrIsRam = (byte)(chrRomSize == 0 ? 1 : 0);
         m->battery = (byte)(file[6] >> 1 & 1);
-        if (xu != null) { beo(xu, 1); }
-        xu = m;
+        if (loadedMapper != null) { DestroyMapper(loadedMapper, 1); }
+        loadedMapper = m;
         loadedRomPath = path;
         mapperClockCycle = ys;
         MapPrg(m, 16, 0, 0);
@@ -238,25 +238,25 @@ unsafe partial class Module1
             case 3: Mapper3Apply((Mapper3*)m); break;
             case 4: Mapper4Apply((Mapper4*)m); break;
             case 5: Mapper5Apply((Mapper5*)m); break;
-            case 7: avg((Mapper7*)m); break;
-            case 9: avk((Mapper9*)m); break;
+            case 7: Mapper7Apply((Mapper7*)m); break;
+            case 9: Mapper9Apply((Mapper9*)m); break;
             case 10: Mapper10Apply((Mapper10*)m); break;
             case 11: Mapper11Apply((Mapper11*)m); break;
             case 25: Mapper25Apply((Mapper25*)m); break;
-            case 66: aur((Mapper66*)m); break;
-            case 69: aux((Mapper69*)m); break;
+            case 66: Mapper66Apply((Mapper66*)m); break;
+            case 69: Mapper69Apply((Mapper69*)m); break;
         }
     }
 
-    internal static void apc(Mapper* m) => cbv(m->rom);
+    internal static void FreeMapperRom(Mapper* m) => cbv(m->rom);
 
-    internal static MAPPER.SaveData* aou(MAPPER.SaveData* d)
+    internal static MAPPER.SaveData* InitMapperSaveData(MAPPER.SaveData* d)
     {
         *d = default;
         return d;
     }
 
-    internal static MAPPER.SaveData* aou(MAPPER.SaveData* d, int a, int b, [MarshalAs(UnmanagedType.U1)] bool flag, uint* prgMap, uint* chrMap)
+    internal static MAPPER.SaveData* InitMapperSaveData(MAPPER.SaveData* d, int a, int b, [MarshalAs(UnmanagedType.U1)] bool flag, uint* prgMap, uint* chrMap)
     {
         byte* data = d->data;
         *(int*)data = a;
@@ -268,7 +268,7 @@ unsafe partial class Module1
     }
 
     /// <summary>Takes the save block by reference: Mono passes no struct of 10000 bytes or more by value.</summary>
-    internal static void api(Mapper* m, in MAPPER.SaveData data)
+    internal static void LoadSaveData(Mapper* m, in MAPPER.SaveData data)
     {
         fixed (byte* saved = data.data)
         {
@@ -296,53 +296,53 @@ unsafe partial class Module1
 
     internal static void CartSave(MAPPER.SaveData* d)
     {
-        GetSaveData(xu, d);
+        GetSaveData(loadedMapper, d);
         *(int*)(d->data + 60) = mapperClockCycle;
-        if (xu->chrIsRam != 0) { Buffer.MemoryCopy(xu->rom + xu->prgSize, d->data + 64, 8192, 8192); }
-        CopyMapperState(xu, d->data + 8256, true);
+        if (loadedMapper->chrIsRam != 0) { Buffer.MemoryCopy(loadedMapper->rom + loadedMapper->prgSize, d->data + 64, 8192, 8192); }
+        CopyMapperState(loadedMapper, d->data + 8256, true);
     }
 
     /// <summary>Restores a save block of the loaded cartridge.</summary>
     internal static void CartLoad(MAPPER.SaveData* d)
     {
-        if (xu->chrIsRam != 0) { Buffer.MemoryCopy(d->data + 64, xu->rom + xu->prgSize, 8192, 8192); }
-        CopyMapperState(xu, d->data + 8256, false);
+        if (loadedMapper->chrIsRam != 0) { Buffer.MemoryCopy(d->data + 64, loadedMapper->rom + loadedMapper->prgSize, 8192, 8192); }
+        CopyMapperState(loadedMapper, d->data + 8256, false);
         mapperClockCycle = *(int*)(d->data + 60);
-        // The Apply methods set the mirroring; api then puts back the exact page tables.
-        CartApply(xu);
-        if (xu->number == 64) { aup((Mapper64*)xu, *d); } else { api(xu, *d); }
+        // The Apply methods set the mirroring; LoadSaveData then puts back the exact page tables.
+        CartApply(loadedMapper);
+        if (loadedMapper->number == 64) { Mapper64Load((Mapper64*)loadedMapper, *d); } else { LoadSaveData(loadedMapper, *d); }
     }
 
     /// <summary>Clocks the mapper once per CPU cycle run since the last call.</summary>
-    internal static void beg()
+    internal static void MapperCatchUp()
     {
-        Mapper* m = xu;
+        Mapper* m = loadedMapper;
         int cycles = unchecked(ys - mapperClockCycle);
         mapperClockCycle = ys;
         for (int i = 0; i < cycles; i++)
         {
             switch (m->number) {
                 case 25: Mapper25ClockCpu((Mapper25*)m); break;
-                case 69: avc((Mapper69*)m); break;
+                case 69: Mapper69ClockCpu((Mapper69*)m); break;
                 case 64:
                     if (((Mapper64*)m)->IRQ_mode != 0 && (++((Mapper64*)m)->IRQ_prescaler & 3) == 0) { RamboClock((Mapper64*)m); }
                     break;
                 default: DefaultCpuClock(m); break;
             }
         }
-        if (m->number == 5) { auf((Mapper5*)m); }
+        if (m->number == 5) { Mapper5UpdateInFrame((Mapper5*)m); }
     }
 
     static void RamboClock(Mapper64* m)
     {
-        aun(m);
+        Mapper64ClockIrq(m);
         if (m->IRQ_pending != 0) { RaiseIrq(); }
     }
 
     /// <summary>CPU read of $4020-$FFFF.</summary>
     internal static byte CartCpuRead(ushort address)
     {
-        Mapper* m = xu;
+        Mapper* m = loadedMapper;
         if (address >= 0x8000) { return m->rom[m->prgMap[address >> 13 & 3] + (address & 0x1FFF)]; }
         if (address >= 0x6000) {
             Mapper69* fme7 = (Mapper69*)m;
@@ -357,8 +357,8 @@ unsafe partial class Module1
     /// <summary>CPU write of $4020-$FFFF.</summary>
     internal static byte CartCpuWrite(ushort address, byte val)
     {
-        Mapper* m = xu;
-        if (m->number == 5) { return aty((Mapper5*)m, address, val); }
+        Mapper* m = loadedMapper;
+        if (m->number == 5) { return Mapper5CpuWrite((Mapper5*)m, address, val); }
         if (address < 0x8000) {
             return address >= 0x6000 && m->number == 4 ? Mapper4WritePrgRam((Mapper4*)m, address, val) : DefaultCpuWrite(m, address, val);
         }
@@ -367,13 +367,13 @@ unsafe partial class Module1
             case 2: return Mapper2Write((Mapper2*)m, address, val);
             case 3: return Mapper3Write((Mapper3*)m, address, val);
             case 4: return Mapper4Write((Mapper4*)m, address, val);
-            case 7: return avh((Mapper7*)m, address, val);
-            case 9: return avl((Mapper9*)m, address, val);
+            case 7: return Mapper7Write((Mapper7*)m, address, val);
+            case 9: return Mapper9Write((Mapper9*)m, address, val);
             case 10: return Mapper10Write((Mapper10*)m, address, val);
             case 11: return Mapper11Write((Mapper11*)m, address, val);
             case 25: return Mapper25Write((Mapper25*)m, address, val);
-            case 64: return aul((Mapper64*)m, address, val);
-            case 66: return aus((Mapper66*)m, address, val);
+            case 64: return Mapper64Write((Mapper64*)m, address, val);
+            case 66: return Mapper66Write((Mapper66*)m, address, val);
             case 69: return Mapper69Write((Mapper69*)m, address, val);
         }
         return DefaultCpuWrite(m, address, val);
@@ -385,7 +385,7 @@ unsafe partial class Module1
     /// </summary>
     internal static byte CartPpuRead(ushort address)
     {
-        Mapper* m = xu;
+        Mapper* m = loadedMapper;
         byte val = m->rom[m->prgSize + m->chrMap[address >> 10 & 7] + (address & 0x3FF)];
         int tile = address & 0xFF8;
         if ((m->number == 9 || m->number == 10) && (tile == 0xFD8 || tile == 0xFE8) && (address >= 0x1000 || m->number == 10 || (address & 7) == 0)) {
@@ -395,7 +395,7 @@ unsafe partial class Module1
             byte latch = (byte)(tile == 0xFD8 ? 0xFD : 0xFE);
             fields[(mmc4 ? 91 : 89) + half] = latch;
             fields[(mmc4 ? 85 : 91) + half] = fields[(mmc4 ? 87 : 85) + half * 2 + latch - 0xFD];
-            if (mmc4) { Mapper10Apply((Mapper10*)m); } else { avk((Mapper9*)m); }
+            if (mmc4) { Mapper10Apply((Mapper10*)m); } else { Mapper9Apply((Mapper9*)m); }
         }
         return val;
     }
@@ -403,17 +403,17 @@ unsafe partial class Module1
     /// <summary>PPU write of pattern memory $0000-$1FFF: only CHR RAM takes it.</summary>
     internal static void CartPpuWrite(ushort address, byte val)
     {
-        Mapper* m = xu;
+        Mapper* m = loadedMapper;
         if (m->chrIsRam != 0) { m->rom[m->prgSize + m->chrMap[address >> 10 & 7] + (address & 0x3FF)] = val; }
     }
 
     /// <summary>The PPU's scanline signal, once per rendered line.</summary>
     internal static void CartScanline()
     {
-        Mapper* m = xu;
+        Mapper* m = loadedMapper;
         switch (m->number) {
             case 4: Mapper4Scanline((Mapper4*)m); break;
-            case 5: aug((Mapper5*)m); break;
+            case 5: Mapper5Scanline((Mapper5*)m); break;
             case 64:
                 if (((Mapper64*)m)->IRQ_mode == 0) { RamboClock((Mapper64*)m); }
                 break;
@@ -554,8 +554,8 @@ unsafe partial class Module1
             mapper->reg_num = val & 15;
         } else if (address <= 0xBFFF) {
             mapper->reg_value = val;
-            auy(mapper);
-            aux(mapper);
+            Mapper69SetRegister(mapper);
+            Mapper69Apply(mapper);
         }
         return val;
     }

@@ -5,7 +5,7 @@ using System.IO.Compression;
 
 internal static partial class Module1
 {
-    internal static unsafe byte aty(Mapper5* e, ushort address, byte val)
+    internal static unsafe byte Mapper5CpuWrite(Mapper5* e, ushort address, byte val)
     {
         byte result;
         if (address >= 0x6000 & address <= 0x7FFF)
@@ -128,7 +128,7 @@ internal static partial class Module1
                 case 0x5130:
                     {
                         // Bits 0-1 move to bits 6-7, above the 6-bit extended attribute bank used
-                        // in aud.
+                        // in Mapper5ReadNametable.
                         e->upper_CHR_bits = (byte)((val & 3) << 6);
                         break;
                     }
@@ -210,7 +210,7 @@ internal static partial class Module1
     /// <summary>
     /// Maps a pageSize-KB bank into slot by writing 1 KB offsets into page_ptr.
     /// </summary>
-    internal static unsafe void aua(Mapper5* e, int pageSize, int slot, int bank)
+    internal static unsafe void Mapper5MapChr(Mapper5* e, int pageSize, int slot, int bank)
     {
         int i;
         if (bank < 0)
@@ -237,7 +237,7 @@ internal static partial class Module1
     /// Nametable read. In exram mode 1, a tile fetch also switches the pattern bank for that tile,
     /// and an attribute fetch returns the colour stored with the last tile.
     /// </summary>
-    internal static unsafe byte aud(Mapper5* e, ushort address)
+    internal static unsafe byte Mapper5ReadNametable(Mapper5* e, ushort address)
     {
         byte returnValue = default(byte);
         if (e->exram_mode == 1)
@@ -253,10 +253,10 @@ internal static partial class Module1
                 attr6Bits = (byte)(address >> 5 & 31);
                 e->extended_attr = e->internal_exram[exramAddress + attr6Bits * 32];
                 // The low 6 bits of the exram byte and the two bits from 0x5130 form the bank that
-                // aua maps into both 4 KB slots.
+                // Mapper5MapChr maps into both 4 KB slots.
                 e->extended_attr_return = (byte)((e->extended_attr & 63) | e->upper_CHR_bits);
-                aua(e, 4, 0, e->extended_attr_return);
-                aua(e, 4, 1, e->extended_attr_return);
+                Mapper5MapChr(e, 4, 0, e->extended_attr_return);
+                Mapper5MapChr(e, 4, 1, e->extended_attr_return);
             }
             else
             {
@@ -336,7 +336,7 @@ internal static partial class Module1
     /// Nametable write. Returns the stored value, or 0 when nothing is stored. Fill mode (3) drops
     /// the write, and exram takes it only in modes 0 and 1.
     /// </summary>
-    internal static unsafe byte aue(Mapper5* e, ushort address, byte val)
+    internal static unsafe byte Mapper5WriteNametable(Mapper5* e, ushort address, byte val)
     {
         byte returnValue = default(byte);
         byte selectPageBits;
@@ -380,9 +380,9 @@ internal static partial class Module1
 
     /// <summary>
     /// Clears ppu_in_frame when byf() is false or bxb() lies outside 0 through bxj() + 239, so the
-    /// next aug call starts a new frame.
+    /// next Mapper5Scanline call starts a new frame.
     /// </summary>
-    internal static unsafe void auf(Mapper5* e)
+    internal static unsafe void Mapper5UpdateInFrame(Mapper5* e)
     {
         bool inPostRender;
         inPostRender = bxb() >= 0 && bxb() <= bxj() + 239;
@@ -396,7 +396,7 @@ internal static partial class Module1
     /// Per-scanline step. The first call after ppu_in_frame clears resets the counter and the
     /// pending flag and calls ClearIrq. Later calls count up and flag a match.
     /// </summary>
-    internal static unsafe void aug(Mapper5* e)
+    internal static unsafe void Mapper5Scanline(Mapper5* e)
     {
         if (e->ppu_in_frame == 0)
         {
@@ -426,7 +426,7 @@ internal static partial class Module1
     /// mirroring. Bit 0x80 swaps the CHR slot halves, and bit 0x40 swaps the order of PRG slots for
     /// commands 6, 7 and F.
     /// </summary>
-    internal static unsafe void auk(Mapper64* e)
+    internal static unsafe void Mapper64Apply(Mapper64* e)
     {
         bool use8K;
         int cmdPart;
@@ -611,7 +611,7 @@ internal static partial class Module1
         SetMirroring(mirror);
     }
 
-    internal static unsafe byte aul(Mapper64* e, ushort address, byte val)
+    internal static unsafe byte Mapper64Write(Mapper64* e, ushort address, byte val)
     {
         {
             var withBlock = e;
@@ -628,7 +628,7 @@ internal static partial class Module1
                 {
                     // Only the data write remaps banks, so bank_control must be written first.
                     withBlock->bank_data = val;
-                    auk(e);
+                    Mapper64Apply(e);
                 }
             }
             else if (address >= 0xA000 & address <= 0xBFFF)
@@ -649,7 +649,7 @@ internal static partial class Module1
                 else
                 {
                     withBlock->IRQ_mode = (byte)(val & 1);
-                    // The counter takes IRQ_latch on the next aun call.
+                    // The counter takes IRQ_latch on the next Mapper64ClockIrq call.
                     withBlock->IRQ_reload = 1;
                 }
             }
@@ -679,7 +679,7 @@ internal static partial class Module1
     /// count goes down. Example: latch 3 after a reload gives 3, 2, 1, 0, flagging pending on the
     /// fourth clock. A latch of 0 flags pending on every clock while enabled.
     /// </summary>
-    internal static unsafe void aun(Mapper64* e)
+    internal static unsafe void Mapper64ClockIrq(Mapper64* e)
     {
         if (e->IRQ_cnt <= 0 || e->IRQ_reload != 0)
         {
@@ -693,26 +693,26 @@ internal static partial class Module1
 
         if (e->IRQ_enabled != 0 && e->IRQ_cnt <= 0)
         {
-            // Only the pending flag is set here; aun never calls RaiseIrq.
+            // Only the pending flag is set here; Mapper64ClockIrq never calls RaiseIrq.
             e->IRQ_pending = 1;
         }
     }
 
-    internal static unsafe void aup(Mapper64* e, in MAPPER.SaveData loadedData)
+    internal static unsafe void Mapper64Load(Mapper64* e, in MAPPER.SaveData loadedData)
     {
-        api((Mapper*)e, loadedData);
-        // api restores the saved fields, then auk re-derives mapping and mirroring from the
+        LoadSaveData((Mapper*)e, loadedData);
+        // LoadSaveData restores the saved fields, then Mapper64Apply re-derives mapping and mirroring from the
         // restored bank_control and bank_data.
-        auk(e);
+        Mapper64Apply(e);
     }
 
-    internal static unsafe void aur(Mapper66* e)
+    internal static unsafe void Mapper66Apply(Mapper66* e)
     {
         MapPrg((Mapper*)e, 32, 0, e->bank_num >> 4);
         MapChr((Mapper*)e, 8, 0, e->bank_num & 3);
     }
 
-    internal static unsafe byte aus(Mapper66* e, ushort address, byte val)
+    internal static unsafe byte Mapper66Write(Mapper66* e, ushort address, byte val)
     {
         {
             var withBlock = e;
@@ -721,7 +721,7 @@ internal static partial class Module1
                 // Bits 4-5 pick the 32 KB PRG bank and bits 0-1 the 8 KB CHR bank. Example: 0x21
                 // gives PRG 2, CHR 1.
                 withBlock->bank_num = (byte)(val & 0x33);
-                aur(e);
+                Mapper66Apply(e);
             }
         }
 
@@ -732,7 +732,7 @@ internal static partial class Module1
     /// PRG_banks[0] is not mapped here. 8 KB slots 0-2 take PRG_banks[1-3], and 1 KB CHR slots 0-7
     /// take CHR_banks.
     /// </summary>
-    internal static unsafe void aux(Mapper69* e)
+    internal static unsafe void Mapper69Apply(Mapper69* e)
     {
         MapPrg((Mapper*)e, 8, 0, e->PRG_banks[1]);
         MapPrg((Mapper*)e, 8, 1, e->PRG_banks[2]);
@@ -772,10 +772,10 @@ internal static partial class Module1
     }
 
     /// <summary>
-    /// Stores the value for register reg_num only. auy does not call aux, so mapping changes need a
-    /// separate aux call.
+    /// Stores the value for register reg_num only. Mapper69SetRegister does not call Mapper69Apply, so mapping changes need a
+    /// separate Mapper69Apply call.
     /// </summary>
-    internal static unsafe void auy(Mapper69* e)
+    internal static unsafe void Mapper69SetRegister(Mapper69* e)
     {
         if (e->reg_num >= 0 & e->reg_num <= 7)
         {
@@ -817,7 +817,7 @@ internal static partial class Module1
     /// Counting needs IRQ_enabled (bit 7 of register 13); firing also needs IRQ_counter_enabled
     /// (bit 0). After firing, the counter restarts at 0xFFFF.
     /// </summary>
-    internal static unsafe void avc(Mapper69* e)
+    internal static unsafe void Mapper69ClockCpu(Mapper69* e)
     {
         if (e->IRQ_enabled != 0)
         {
@@ -833,7 +833,7 @@ internal static partial class Module1
         }
     }
 
-    internal static unsafe void avg(Mapper7* e)
+    internal static unsafe void Mapper7Apply(Mapper7* e)
     {
         MapPrg((Mapper*)e, 32, 0, e->bank_num & 7);
         MapChr((Mapper*)e, 8, 0, 0);
@@ -844,21 +844,21 @@ internal static partial class Module1
         SetMirroring(mirror);
     }
 
-    internal static unsafe byte avh(Mapper7* e, ushort address, byte val)
+    internal static unsafe byte Mapper7Write(Mapper7* e, ushort address, byte val)
     {
         {
             var withBlock = e;
             if (address >= 0x8000)
             {
                 withBlock->bank_num = val;
-                avg(e);
+                Mapper7Apply(e);
             }
         }
 
         return val;
     }
 
-    internal static unsafe void avk(Mapper9* e)
+    internal static unsafe void Mapper9Apply(Mapper9* e)
     {
         MapPrg((Mapper*)e, 8, 0, e->PRG_reg_0);
         MapChr((Mapper*)e, 4, 0, e->CHR_bank_0);
@@ -868,13 +868,13 @@ internal static partial class Module1
         SetMirroring(mirror);
     }
 
-    internal static unsafe byte avl(Mapper9* e, ushort address, byte val)
+    internal static unsafe byte Mapper9Write(Mapper9* e, ushort address, byte val)
     {
         // MMC2
         bool isFE;
         int writeOffset;
         // Maps 0xA000-0xF000 to cases 0-5. Lower addresses give a negative value that matches no
-        // case, yet avk still runs.
+        // case, yet Mapper9Apply still runs.
         writeOffset = address >> 12;
         writeOffset = writeOffset - 0xA;
 
@@ -933,7 +933,7 @@ internal static partial class Module1
                 }
         }
 
-        avk(e);
+        Mapper9Apply(e);
         return val;
     }
 

@@ -75,15 +75,15 @@ internal partial class Module1
         return result;
     }
 
-    internal static unsafe Mapper* beb() => xu;
+    internal static unsafe Mapper* GetLoadedMapper() => loadedMapper;
 
     /// <summary>
-    /// Bit 0 of flags decides whether the memory is also freed after apc runs. The pointer is
+    /// Bit 0 of flags decides whether the memory is also freed after FreeMapperRom runs. The pointer is
     /// returned either way.
     /// </summary>
-    internal static unsafe void* beo(Mapper* mapper, uint flags)
+    internal static unsafe void* DestroyMapper(Mapper* mapper, uint flags)
     {
-        apc(mapper);
+        FreeMapperRom(mapper);
         if ((flags & 1U) != 0U)
         {
             delete((void*)mapper, 84U);
@@ -751,7 +751,7 @@ internal partial class Module1
             bzc();
             bzc();
             bjw();
-            beg();
+            MapperCatchUp();
             if (nmiLine && !nmiDelay)
             {
                 bjv(CPU.InteruptType.NMI);
@@ -1123,7 +1123,7 @@ internal partial class Module1
 
     internal static unsafe CPU.SaveData* bga(CPU.SaveData* data)
     {
-        aou((MAPPER.SaveData*)((byte*)data + 2084));
+        InitMapperSaveData((MAPPER.SaveData*)((byte*)data + 2084));
         bfw((PPU.SaveData*)((byte*)data + 22676));
         return data;
     }

@@ -39,7 +39,7 @@ internal static bool bpm(sbyte* romPath) {
     
     bool loaded;
     
-    loaded = ben(romPath);
+    loaded = LoadRom(romPath);
     if(loaded != false)
         bpg();
     else {

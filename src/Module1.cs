@@ -181,7 +181,7 @@ internal partial class Module1
         internal static unsafe MAPPER.SaveData* GetSaveData(Mapper* mapper, MAPPER.SaveData* result)
         {
             byte* fields = (byte*)mapper;
-            aou(result, *(int*)(fields + 64), *(int*)(fields + 60), fields[81] != 0, (uint*)(fields + 4), (uint*)(fields + 20));
+            InitMapperSaveData(result, *(int*)(fields + 64), *(int*)(fields + 60), fields[81] != 0, (uint*)(fields + 4), (uint*)(fields + 20));
             MAPPER.SaveData* saveData = result;
             return saveData;
         }
@@ -808,30 +808,30 @@ internal partial class Module1
             if (fields[124] != 0)
             switch (fields[85]) {
                 case 0:
-                    aua(mapper, 8, 0, upperChrBanks[3]);
+                    Mapper5MapChr(mapper, 8, 0, upperChrBanks[3]);
                     break;
                 case 1:
-                    aua(mapper, 4, 0, upperChrBanks[3]);
-                    aua(mapper, 4, 1, upperChrBanks[3]);
+                    Mapper5MapChr(mapper, 4, 0, upperChrBanks[3]);
+                    Mapper5MapChr(mapper, 4, 1, upperChrBanks[3]);
                     break;
                 case 2:
-                    aua(mapper, 2, 0, upperChrBanks[1]);
-                    aua(mapper, 2, 1, upperChrBanks[3]);
-                    aua(mapper, 2, 2, upperChrBanks[1]);
-                    aua(mapper, 2, 3, upperChrBanks[3]);
+                    Mapper5MapChr(mapper, 2, 0, upperChrBanks[1]);
+                    Mapper5MapChr(mapper, 2, 1, upperChrBanks[3]);
+                    Mapper5MapChr(mapper, 2, 2, upperChrBanks[1]);
+                    Mapper5MapChr(mapper, 2, 3, upperChrBanks[3]);
                     break;
                 case 3:
                     for (int slot = 0; slot < 8; slot++)
                     {
-                        aua(mapper, 1, slot, upperChrBanks[slot % 4]);
+                        Mapper5MapChr(mapper, 1, slot, upperChrBanks[slot % 4]);
                     }
                     break;
             }
             // This override runs after both passes, so when the byte at 68762 equals 1 it replaces
             // every CHR slot with the 4 KB bank at 68765.
             if (fields[68762] == 1) {
-                aua(mapper, 4, 0, fields[68765]);
-                aua(mapper, 4, 1, fields[68765]);
+                Mapper5MapChr(mapper, 4, 0, fields[68765]);
+                Mapper5MapChr(mapper, 4, 1, fields[68765]);
             }
         }
         internal static unsafe byte Mapper5Read(Mapper5* mapper, ushort address)

@@ -215,7 +215,7 @@ unsafe partial class Module1
     }
 
     /// <summary>A pattern byte for the viewers, read without setting the MMC2/MMC4 latches as CartPpuRead does.</summary>
-    static byte PatternPeek(int address) => xu->rom[xu->prgSize + xu->chrMap[address >> 10 & 7] + (address & 0x3FF)];
+    static byte PatternPeek(int address) => loadedMapper->rom[loadedMapper->prgSize + loadedMapper->chrMap[address >> 10 & 7] + (address & 0x3FF)];
 
     /// <summary>$3F10/$14/$18/$1C are $3F00/$04/$08/$0C.</summary>
     static int PaletteIndex(int address) => (address & 0x13) == 0x10 ? address & 0x0F : address & 0x1F;
@@ -241,8 +241,8 @@ unsafe partial class Module1
             return CartPpuRead((ushort)address);
         if (address >= 0x3F00)
             return ps.palette[PaletteIndex(address)];
-        if (xu != null && xu->number == 5)
-            return aud((Mapper5*)xu, (ushort)(address & 0x2FFF));
+        if (loadedMapper != null && loadedMapper->number == 5)
+            return Mapper5ReadNametable((Mapper5*)loadedMapper, (ushort)(address & 0x2FFF));
         return ps.vram[NametableIndex(address)];
     }
 
@@ -253,8 +253,8 @@ unsafe partial class Module1
             CartPpuWrite((ushort)address, val);
         else if (address >= 0x3F00)
             ps.palette[PaletteIndex(address)] = (byte)(val & 0x3F);
-        else if (xu != null && xu->number == 5)
-            aue((Mapper5*)xu, (ushort)(address & 0x2FFF), val);
+        else if (loadedMapper != null && loadedMapper->number == 5)
+            Mapper5WriteNametable((Mapper5*)loadedMapper, (ushort)(address & 0x2FFF), val);
         else
             ps.vram[NametableIndex(address)] = val;
     }

@@ -13,7 +13,7 @@ unsafe partial class Module1
     internal const int RewindInterval = 4, RewindSize = 150;
     static CPU.SaveData* rewindHistory;
     static int rewindSlice;
-    /// <summary>The path of the loaded ROM (ben), which names its save file.</summary>
+    /// <summary>The path of the loaded ROM (LoadRom), which names its save file.</summary>
     internal static string loadedRomPath;
 
     /// <summary>CPU, mapper, PPU and APU into one block.</summary>

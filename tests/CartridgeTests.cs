@@ -3,7 +3,7 @@ using System.Linq;
 using System.Text;
 using Xunit;
 
-/// <summary>Mappers through ben and the bus: every 8 KB PRG bank and 1 KB CHR bank begins with its number.</summary>
+/// <summary>Mappers through LoadRom and the bus: every 8 KB PRG bank and 1 KB CHR bank begins with its number.</summary>
 public unsafe class CartridgeTests
 {
     static string Rom(int mapper, int prg16, int chr8, int flags6 = 0)
@@ -20,7 +20,7 @@ public unsafe class CartridgeTests
 
     static bool Load(string path)
     {
-        fixed (byte* p = Encoding.UTF8.GetBytes(path + "\0")) return Module1.ben((sbyte*)p);
+        fixed (byte* p = Encoding.UTF8.GetBytes(path + "\0")) return Module1.LoadRom((sbyte*)p);
     }
 
     static void Load(int mapper, int prg16, int chr8, int flags6 = 0) => Assert.True(Load(Rom(mapper, prg16, chr8, flags6)));
@@ -29,7 +29,7 @@ public unsafe class CartridgeTests
     static string Prg() => string.Join(" ", Enumerable.Range(0, 4).Select(i => R(0x8000 + i * 0x2000)));
     static PPU.Mirroring Mirroring => (PPU.Mirroring)Module1.ps.mirroring;
     static string Chr() => string.Join(" ", Enumerable.Range(0, 8).Select(i => Module1.CartPpuRead((ushort)(i * 0x400))));
-    static void Cycles(int n) { Module1.ys += n; Module1.beg(); }
+    static void Cycles(int n) { Module1.ys += n; Module1.MapperCatchUp(); }
 
     [Fact]
     public void NromMirrors16KbAndKeepsChrRomReadOnly()

@@ -135,7 +135,7 @@ public unsafe class CpuTests
         string path = Path.GetTempFileName();
         File.WriteAllBytes(path, b);
         var name = Marshal.StringToHGlobalAnsi(path);
-        Assert.True(ben((sbyte*)name));
+        Assert.True(LoadRom((sbyte*)name));
         Marshal.FreeHGlobal(name);
         File.Delete(path);
         bjx();

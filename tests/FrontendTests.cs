@@ -133,12 +133,12 @@ public unsafe class FrontendTests
         File.WriteAllText(bad, "not a ROM");
         GameScreen();
         Assert.True(OpenRom(TinyRom()));
-        Mapper* old = xu;
+        Mapper* old = loadedMapper;
         Assert.False(OpenRom(bad));
         Assert.True(afz);
         Assert.False(bpd());
         Assert.True(bos()->frames > 0);
-        Assert.True(old == xu);
+        Assert.True(old == loadedMapper);
         Assert.Equal(0x80, bgz(0xFFFD));
     }
 

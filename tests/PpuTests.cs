@@ -12,7 +12,7 @@ public unsafe class PpuTests : IDisposable
     static void Reset(PPU.Mirroring m = PPU.Mirroring.Vertical)
     {
         File.WriteAllBytes(Marshal.PtrToStringAnsi(rom), new byte[] { 0x4E, 0x45, 0x53, 0x1A, 1 }.Concat(new byte[16 + 16379]).ToArray());
-        Assert.True(Module1.ben((sbyte*)rom));
+        Assert.True(Module1.LoadRom((sbyte*)rom));
         Module1.SetMirroring(m);
         Module1.bzd();
     }
