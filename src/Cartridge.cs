@@ -143,7 +143,7 @@ public unsafe struct Mapper5
 unsafe partial class Module1
 {
     internal static Mapper* loadedMapper;
-    /// <summary>ys at MapperCatchUp's last call.</summary>
+    /// <summary>cycleCount at MapperCatchUp's last call.</summary>
     static int mapperClockCycle;
 
     /// <summary>The struct size for a mapper number, 0 when it is not supported.</summary>
@@ -194,7 +194,7 @@ unsafe partial class Module1
         if (loadedMapper != null) { DestroyMapper(loadedMapper, 1); }
         loadedMapper = m;
         loadedRomPath = path;
-        mapperClockCycle = ys;
+        mapperClockCycle = cycleCount;
         MapPrg(m, 16, 0, 0);
         MapPrg(m, 16, 1, -1);
         MapChr(m, 8, 0, 0);
@@ -317,8 +317,8 @@ unsafe partial class Module1
     internal static void MapperCatchUp()
     {
         Mapper* m = loadedMapper;
-        int cycles = unchecked(ys - mapperClockCycle);
-        mapperClockCycle = ys;
+        int cycles = unchecked(cycleCount - mapperClockCycle);
+        mapperClockCycle = cycleCount;
         for (int i = 0; i < cycles; i++)
         {
             switch (m->number) {

@@ -12,11 +12,11 @@ unsafe partial class Module1
     /// <summary>Program counter.</summary>
     internal static ushort ym;
     /// <summary>The cycle count at the last bus write, so bgv's parity test means "odd CPU cycle".</summary>
-    internal static int yq;
+    internal static int lastWriteCycle;
     /// <summary>Budget left in the frame, and the speed divisor (1.0 = normal speed).</summary>
-    internal static double yr, yj;
+    internal static double frameCyclesLeft, speedFactor;
     /// <summary>CPU cycles since power-on.</summary>
-    internal static int ys;
+    internal static int cycleCount;
     /// <summary>The 2 KB of work RAM, mirrored up to $1FFF.</summary>
     internal static byte* cpuRam = (byte*)cbt(2048);
     /// <summary>C, Z, I, D, V, N (bfx indexes 0..5).</summary>
@@ -41,7 +41,7 @@ unsafe partial class Module1
     /// BRK (its opcode already fetched, the padding byte skipped), IRQ or NMI: 7 cycles. The status is
     /// pushed with B only for BRK; an IRQ waits while I is set; an NMI lowers its line when taken.
     /// </summary>
-    internal static void bjv(CPU.InteruptType type)
+    internal static void Interrupt(CPU.InteruptType type)
     {
         if (type == CPU.InteruptType.IRQ && *bfx(cpuFlags, 2))
         {
@@ -69,9 +69,9 @@ unsafe partial class Module1
 
     /// <summary>
     /// Runs one instruction. The delay flags drop as it starts, so an interrupt raised during the
-    /// previous instruction (or the catch-up after it) is taken by bjy after this one.
+    /// previous instruction (or the catch-up after it) is taken by EmulateFrame after this one.
     /// </summary>
-    internal static void bjw()
+    internal static void ExecuteInstruction()
     {
         nmiDelay = irqDelay = false;
         byte code = bgp(bhv());
@@ -159,7 +159,7 @@ unsafe partial class Module1
                 }
                 break;
             default:
-                bju(code);
+                SkipOperands(code);
                 break;
         }
     }
@@ -242,7 +242,7 @@ unsafe partial class Module1
     }
 
     /// <summary>Power-on and reset: RAM and registers cleared, S = $FD, I set, PC from $FFFC.</summary>
-    internal static void bjx()
+    internal static void CpuReset()
     {
         for (int i = 0; i < 2048; i++)
         {
@@ -253,14 +253,14 @@ unsafe partial class Module1
         bfy(cpuFlags, 4);
         ym = (ushort)(bgq(65532) | bgq(65533) << 8);
         nmiLine = nmiDelay = irqLine = irqDelay = false;
-        ys = yq = 0;
-        yr = 0.0;
-        yj = 1.0;
+        cycleCount = lastWriteCycle = 0;
+        frameCyclesLeft = 0.0;
+        speedFactor = 1.0;
     }
 
     internal static byte bgy(ushort addr, byte val)
     {
-        yq = ys;
+        lastWriteCycle = cycleCount;
         switch (bgn(addr))
         {
             case CPU.CPU_MEMMAP.CPU_MEMMAP_RAM: return cpuRam[addr & 2047] = val;
@@ -292,7 +292,7 @@ unsafe partial class Module1
         p[2051] = yo;
         *(ushort*)(p + 2052) = ym;
         *(CPU.ProcessorFlag*)(p + 2054) = *cpuFlags;
-        bgb(d, ys, yq, yr, nmiLine, irqLine, nmiDelay, irqDelay);
+        bgb(d, cycleCount, lastWriteCycle, frameCyclesLeft, nmiLine, irqLine, nmiDelay, irqDelay);
     }
 
     internal static void CpuLoad(CPU.SaveData* d)
@@ -305,9 +305,9 @@ unsafe partial class Module1
         yo = p[2051];
         ym = *(ushort*)(p + 2052);
         *cpuFlags = *(CPU.ProcessorFlag*)(p + 2054);
-        ys = *(int*)(p + 2060);
-        yq = *(int*)(p + 2064);
-        yr = *(double*)(p + 2072);
+        cycleCount = *(int*)(p + 2060);
+        lastWriteCycle = *(int*)(p + 2064);
+        frameCyclesLeft = *(double*)(p + 2072);
         nmiLine = p[2080] != 0;
         irqLine = p[2081] != 0;
         nmiDelay = p[2082] != 0;

@@ -168,7 +168,7 @@ unsafe partial class Module1
     {
         InputFrame();
         if (bpd() && !bpk())
-            bjy();
+            EmulateFrame();
         bpv();
         for (int i = 0; i < 3; i++)
             if (screens[i] != null)

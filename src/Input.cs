@@ -168,13 +168,13 @@ unsafe partial class Module1
 
     }
 
-    /// <summary>Once per pass of the emulator loop: joysticks, recording, and fast forward (entry 9) through yj.</summary>
+    /// <summary>Once per pass of the emulator loop: joysticks, recording, and fast forward (entry 9) through speedFactor.</summary>
     internal static void InputFrame() {
 
         SDL_JoystickUpdate();
         if(assignInput->mode == 2)
             RecordJoystick();
-        yj = (InputHeld(0, 9) || InputHeld(1, 9)) ? 2.0 : 1.0;
+        speedFactor = (InputHeld(0, 9) || InputHeld(1, 9)) ? 2.0 : 1.0;
 
     }
 

@@ -379,14 +379,14 @@ internal static partial class Module1
     }
 
     /// <summary>
-    /// Clears ppu_in_frame when byf() is false or bxb() lies outside 0 through bxj() + 239, so the
+    /// Clears ppu_in_frame when RenderingEnabled() is false or CurrentScanline() lies outside 0 through FirstVisibleLine() + 239, so the
     /// next Mapper5Scanline call starts a new frame.
     /// </summary>
     internal static unsafe void Mapper5UpdateInFrame(Mapper5* e)
     {
         bool inPostRender;
-        inPostRender = bxb() >= 0 && bxb() <= bxj() + 239;
-        if (!byf() | !inPostRender)
+        inPostRender = CurrentScanline() >= 0 && CurrentScanline() <= FirstVisibleLine() + 239;
+        if (!RenderingEnabled() | !inPostRender)
         {
             e->ppu_in_frame = 0;
         }

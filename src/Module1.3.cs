@@ -256,7 +256,7 @@ internal partial class Module1
         *(bool*)((byte*)data + 2083) = nIrqCycled;
     }
 
-    internal static int bge() => yq;
+    internal static int bge() => lastWriteCycle;
 
     internal static void RaiseNmi()
     {
@@ -277,10 +277,10 @@ internal partial class Module1
         irqLine = false;
 
     /// <summary>
-    /// Steps left before the 29781-step budget is used up; the result is 29781 when yr is 0 and
-    /// grows as yr becomes negative.
+    /// Steps left before the 29781-step budget is used up; the result is 29781 when frameCyclesLeft is 0 and
+    /// grows as frameCyclesLeft becomes negative.
     /// </summary>
-    internal static int bgj() => (int)(29781.0 - yr);
+    internal static int CycleInFrame() => (int)(29781.0 - frameCyclesLeft);
 
     /// <summary>
     /// Maps an address to a region: up to 8191 is RAM, 8192 to 16383 is PPU, 16384 to 16415 is
@@ -352,12 +352,12 @@ internal partial class Module1
 
     /// <summary>
     /// A 256-byte copy from the given page to 8212. Each bgp read and bgo write also calls bha, so
-    /// the loop costs 512 steps on top of one fixed step and one more when yq is odd.
+    /// the loop costs 512 steps on top of one fixed step and one more when lastWriteCycle is odd.
     /// </summary>
     internal static void bgv(ushort bank)
     {
         bha();
-        if ((yq & 1) != 0)
+        if ((lastWriteCycle & 1) != 0)
         {
             bha();
         }
@@ -383,11 +383,11 @@ internal partial class Module1
         }
         else if (address == 16407)
         {
-            result = bci(bgj(), address, val);
+            result = bci(CycleInFrame(), address, val);
         }
         else
         {
-            result = bci(bgj(), address, val);
+            result = bci(CycleInFrame(), address, val);
         }
         return result;
     }
@@ -405,7 +405,7 @@ internal partial class Module1
         }
         else if (address == 16405)
         {
-            result = bcj(bgj());
+            result = bcj(CycleInFrame());
         }
         else
         {
@@ -416,9 +416,9 @@ internal partial class Module1
 
     internal static void bha()
     {
-        ys++;
-        // Each step counts once in ys and takes 1/yj away from yr. yj must not be zero.
-        yr -= 1.0 / yj;
+        cycleCount++;
+        // Each step counts once in cycleCount and takes 1/speedFactor away from frameCyclesLeft. speedFactor must not be zero.
+        frameCyclesLeft -= 1.0 / speedFactor;
     }
 
     /// <summary>
@@ -649,7 +649,7 @@ internal partial class Module1
         bgo(addr, yh);
 
     internal static void bjf() =>
-        bjv(CPU.InteruptType.BRK);
+        Interrupt(CPU.InteruptType.BRK);
 
     internal static void bjg() =>
         ym = bgs(bhw());
@@ -706,7 +706,7 @@ internal partial class Module1
     /// more step is added when bit 4 is set and yg is nonzero. Nibble 10 leaves ym alone. Every
     /// case ends with one step.
     /// </summary>
-    internal static void bju(byte code)
+    internal static void SkipOperands(byte code)
     {
         switch (code & 15)
         {
@@ -738,30 +738,30 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// Adds one budget of 29781 to yr and then loops until bha calls inside the loop push yr back
+    /// Adds one budget of 29781 to frameCyclesLeft and then loops until bha calls inside the loop push frameCyclesLeft back
     /// down to zero or below. Any overrun carries into the next call. An NMI is raised only when nmiLine
     /// is set and nmiDelay is clear, and an IRQ only when irqLine is set and irqDelay is clear.
     /// </summary>
-    internal static void bjy()
+    internal static void EmulateFrame()
     {
-        yr += 29781.0;
-        while (yr > 0.0)
+        frameCyclesLeft += 29781.0;
+        while (frameCyclesLeft > 0.0)
         {
-            bzc();
-            bzc();
-            bzc();
-            bjw();
+            PpuCatchUp();
+            PpuCatchUp();
+            PpuCatchUp();
+            ExecuteInstruction();
             MapperCatchUp();
             if (nmiLine && !nmiDelay)
             {
-                bjv(CPU.InteruptType.NMI);
+                Interrupt(CPU.InteruptType.NMI);
             }
             if (irqLine && !irqDelay)
             {
-                bjv(CPU.InteruptType.IRQ);
+                Interrupt(CPU.InteruptType.IRQ);
             }
         }
-        bch(bgj());
+        bch(CycleInFrame());
     }
 
     internal static unsafe sbyte bkb(int* _Meta) => (sbyte)(*_Meta);
@@ -1138,7 +1138,7 @@ internal partial class Module1
         bpz(renderer);
         bou(renderer);
         bro();
-        bwy();
+        InitPalette();
         bcl();
         bpb();
         *(SDL_Renderer**)((byte*)bos() + 48) = renderer;

@@ -95,8 +95,8 @@ internal static void bpr() {
 /// </summary>
 internal static void bps() {
     
-    bjx();
-    bzd();
+    CpuReset();
+    PpuReset();
     bcn();
     
     bpx();
@@ -526,7 +526,7 @@ internal static void RunNESThread() {
             
             if(!bpk())
             {
-                bjy();
+                EmulateFrame();
             }
             
         }

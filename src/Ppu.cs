@@ -11,7 +11,7 @@ namespace PPU
     {
         public byte ctrl, mask, status, oamAddr, buffer, x, w, mirroring, odd, bus;
         public ushort v, t;
-        /// <summary>The line, the dot, and the CPU cycle (ys) the PPU has caught up to.</summary>
+        /// <summary>The line, the dot, and the CPU cycle (cycleCount) the PPU has caught up to.</summary>
         public int line, dot, cycle;
         public fixed byte oam[256];
         public fixed byte palette[32];
@@ -37,13 +37,13 @@ unsafe partial class Module1
         0xFFFEFF, 0xC0DFFF, 0xD3D2FF, 0xE8C8FF, 0xFBC2FF, 0xFEC4EA, 0xFECCC5, 0xF7D8A5, 0xE4E594, 0xCFEF96, 0xBDF4AB, 0xB3F3CC, 0xB5EBF2, 0xB8B8B8, 0, 0 };
 
     /// <summary>Runs the dots of the CPU cycles since the last call, stopping at each dot where something happens.</summary>
-    internal static void bzc()
+    internal static void PpuCatchUp()
     {
-        int left = unchecked(ys - ps.cycle) * 3;
-        ps.cycle = ys;
+        int left = unchecked(cycleCount - ps.cycle) * 3;
+        ps.cycle = cycleCount;
         while (left > 0)
         {
-            int end = ps.line == 261 && ps.odd != 0 && byf() ? 340 : 341;
+            int end = ps.line == 261 && ps.odd != 0 && RenderingEnabled() ? 340 : 341;
             int next = ps.dot < 1 ? 1 : ps.dot < 257 ? 257 : ps.dot < 260 ? 260 : end;
             int step = Math.Min(next - ps.dot, left);
             ps.dot += step;
@@ -55,7 +55,7 @@ unsafe partial class Module1
 
     static void PpuEvent()
     {
-        bool on = byf() && (ps.line < 240 || ps.line == 261);
+        bool on = RenderingEnabled() && (ps.line < 240 || ps.line == 261);
         if (ps.dot == 1)
         {
             if (ps.line == 241)
@@ -260,22 +260,22 @@ unsafe partial class Module1
     }
 
     /// <summary>Power-on state; the mirroring the cartridge set stays.</summary>
-    internal static void bzd()
+    internal static void PpuReset()
     {
         byte mirroring = ps.mirroring;
         ps = default;
         ps.mirroring = mirroring;
-        ps.cycle = ys;
+        ps.cycle = cycleCount;
     }
 
-    internal static int bxb() => ps.line;
+    internal static int CurrentScanline() => ps.line;
     /// <summary>The first visible line.</summary>
-    internal static int bxj() => 0;
-    internal static bool byf() => (ps.mask & 0x18) != 0;
+    internal static int FirstVisibleLine() => 0;
+    internal static bool RenderingEnabled() => (ps.mask & 0x18) != 0;
     internal static void SetMirroring(PPU.Mirroring mirroring) => ps.mirroring = (byte)mirroring;
 
     /// <summary>The 64 colours as ARGB.</summary>
-    internal static void bwy()
+    internal static void InitPalette()
     {
         for (int i = 0; i < 64; i++)
             colours[i] = 0xFF000000 | (uint)nesRgb[i];
@@ -284,7 +284,7 @@ unsafe partial class Module1
     /// <summary>CPU read of $2000-$3FFF.</summary>
     internal static byte PpuRegisterRead(ushort address)
     {
-        bzc();
+        PpuCatchUp();
         switch (address & 7)
         {
             case 2:
@@ -309,7 +309,7 @@ unsafe partial class Module1
     /// <summary>CPU write of $2000-$3FFF.</summary>
     internal static byte PpuRegisterWrite(ushort address, byte val)
     {
-        bzc();
+        PpuCatchUp();
         ps.bus = val;
         switch (address & 7)
         {

@@ -29,7 +29,7 @@ public unsafe class CartridgeTests
     static string Prg() => string.Join(" ", Enumerable.Range(0, 4).Select(i => R(0x8000 + i * 0x2000)));
     static PPU.Mirroring Mirroring => (PPU.Mirroring)Module1.ps.mirroring;
     static string Chr() => string.Join(" ", Enumerable.Range(0, 8).Select(i => Module1.CartPpuRead((ushort)(i * 0x400))));
-    static void Cycles(int n) { Module1.ys += n; Module1.MapperCatchUp(); }
+    static void Cycles(int n) { Module1.cycleCount += n; Module1.MapperCatchUp(); }
 
     [Fact]
     public void NromMirrors16KbAndKeepsChrRomReadOnly()

@@ -15,16 +15,16 @@ public unsafe class CpuTests
         yo = 0xFD;
         bfy(cpuFlags, 0);
         ym = 0x200;
-        ys = 0;
-        yr = 0;
-        yj = 1;
+        cycleCount = 0;
+        frameCyclesLeft = 0;
+        speedFactor = 1;
         nmiLine = nmiDelay = irqLine = irqDelay = false;
     }
 
     /// <summary>Runs n instructions and returns the status byte.</summary>
     static byte Step(int n = 1)
     {
-        for (int i = 0; i < n; i++) bjw();
+        for (int i = 0; i < n; i++) ExecuteInstruction();
         return bfz(cpuFlags);
     }
 
@@ -97,7 +97,7 @@ public unsafe class CpuTests
              0x90, 0x00,         // BCC taken: 3
              0x90, 0xED);        // BCC taken to $01FF: 4
         var cycles = new int[8];
-        for (int i = 0, before = 0; i < 8; i++, before = ys) { Step(); cycles[i] = ys - before; }
+        for (int i = 0, before = 0; i < 8; i++, before = cycleCount) { Step(); cycles[i] = cycleCount - before; }
         Assert.Equal(new[] { 2, 5, 4, 7, 2, 2, 3, 4 }, cycles);
         Assert.Equal(0x1FF, ym);
     }
@@ -111,10 +111,10 @@ public unsafe class CpuTests
         Assert.Equal(0x210, ym); Assert.Equal(0xFB, yo);
         Assert.Equal(0x02, cpuRam[0x1FD]); Assert.Equal(0x02, cpuRam[0x1FC]);
         Step();
-        Assert.Equal(0x203, ym); Assert.Equal(12, ys);
+        Assert.Equal(0x203, ym); Assert.Equal(12, cycleCount);
         yo = 0xFA; cpuRam[0x1FB] = 0xFF; cpuRam[0x1FC] = 0x34; cpuRam[0x1FD] = 0x12;
         Assert.Equal(0xEF, Step());
-        Assert.Equal(0x1234, ym); Assert.Equal(0xFD, yo); Assert.Equal(18, ys);
+        Assert.Equal(0x1234, ym); Assert.Equal(0xFD, yo); Assert.Equal(18, cycleCount);
     }
 
     /// <summary>
@@ -138,7 +138,7 @@ public unsafe class CpuTests
         Assert.True(LoadRom((sbyte*)name));
         Marshal.FreeHGlobal(name);
         File.Delete(path);
-        bjx();
+        CpuReset();
     }
 
     [Fact]
@@ -146,7 +146,7 @@ public unsafe class CpuTests
     {
         Cartridge();
         RaiseNmi();
-        bjy();
+        EmulateFrame();
         Assert.Equal(new byte[] { 55, 1, 1, 0, 10 }, new[] { cpuRam[0], cpuRam[1], cpuRam[2], cpuRam[3], cpuRam[4] });
         Assert.Equal(0x42, cpuRam[0x300]);
     }
@@ -157,16 +157,16 @@ public unsafe class CpuTests
         Cartridge();
         Load(0x00, 0xEA);   // BRK and its padding byte
         Step();
-        Assert.Equal(0xC040, ym); Assert.Equal(7, ys); Assert.True(*bfx(cpuFlags, 2));
+        Assert.Equal(0xC040, ym); Assert.Equal(7, cycleCount); Assert.True(*bfx(cpuFlags, 2));
         Assert.Equal(new byte[] { 0x30, 0x02, 0x02 }, new[] { cpuRam[0x1FB], cpuRam[0x1FC], cpuRam[0x1FD] });
         Step(2);
         Assert.Equal(0x202, ym); Assert.Equal(1, cpuRam[3]);
         Cartridge();
         RaiseIrq();
-        bjy();
+        EmulateFrame();
         Assert.Equal(0, cpuRam[3]);
         *bfx(cpuFlags, 2) = false;
-        bjy();
+        EmulateFrame();
         Assert.True(cpuRam[3] > 1);
         Assert.Equal(0x20, cpuRam[0x1FB] & 0x30);
         ClearIrq();
@@ -177,16 +177,16 @@ public unsafe class CpuTests
     {
         ApuTests.SetUp();
         Load(0x4C, 0x00, 0x02);   // JMP $0200
-        bjy();
-        Assert.Equal(29781, ys);
-        Assert.Equal(0.0, yr);
+        EmulateFrame();
+        Assert.Equal(29781, cycleCount);
+        Assert.Equal(0.0, frameCyclesLeft);
     }
 
     [Fact]
     public void SaveAndLoadRestoreTheCpu()
     {
         Load(0xE8);
-        yt = 1; yo = 0x80; ys = 1234; yr = -2; irqLine = true;
+        yt = 1; yo = 0x80; cycleCount = 1234; frameCyclesLeft = -2; irqLine = true;
         var d = (CPU.SaveData*)Marshal.AllocHGlobal(sizeof(CPU.SaveData));
         cpuRam[0x7FF] = 9;
         CpuSave(d);
@@ -194,6 +194,6 @@ public unsafe class CpuTests
         CpuLoad(d);
         Marshal.FreeHGlobal((IntPtr)d);
         Assert.Equal(0x200, ym); Assert.Equal(9, cpuRam[0x7FF]); Assert.Equal(0xE8, cpuRam[0x200]);
-        Assert.True(yt == 1 && yo == 0x80 && ys == 1234 && yr == -2 && irqLine && !nmiLine);
+        Assert.True(yt == 1 && yo == 0x80 && cycleCount == 1234 && frameCyclesLeft == -2 && irqLine && !nmiLine);
     }
 }

@@ -103,14 +103,14 @@ public unsafe class FrontendTests
         GameScreen();
         Assert.True(OpenRom(TinyRom()));
         PauseCommand();
-        int cycles = ys;
+        int cycles = cycleCount;
         RunFrame();
-        Assert.Equal(cycles, ys);
+        Assert.Equal(cycles, cycleCount);
         SDL_GetTextureColorMod(gameTexture, &r, &g, &b);
         Assert.Equal((32, 32, 128), (r, g, b));
         PauseCommand();
         RunFrame();
-        Assert.NotEqual(cycles, ys);
+        Assert.NotEqual(cycles, cycleCount);
         SDL_GetTextureColorMod(gameTexture, &r, &g, &b);
         Assert.Equal(255, r);
     }
@@ -120,7 +120,7 @@ public unsafe class FrontendTests
     {
         GameScreen();
         Assert.True(OpenRom(TinyRom()));
-        bjy();
+        EmulateFrame();
         Assert.NotEqual(0x8000, ym);
         ResetCommand();
         Assert.Equal(0x8000, ym);

@@ -67,12 +67,12 @@ public unsafe class InputTests : IDisposable
         Module1.KeyChanged(Keys.Divide, true);
         Module1.InputFrame();
         Assert.True(Module1.RewindHeld());
-        Assert.Equal(2.0, Module1.yj);
+        Assert.Equal(2.0, Module1.speedFactor);
         Module1.KeyChanged(Keys.PageDown, false);
         Module1.KeyChanged(Keys.Divide, false);
         Module1.InputFrame();
         Assert.False(Module1.RewindHeld());
-        Assert.Equal(1.0, Module1.yj);
+        Assert.Equal(1.0, Module1.speedFactor);
     }
 
     [Fact]

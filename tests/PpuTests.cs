@@ -14,13 +14,13 @@ public unsafe class PpuTests : IDisposable
         File.WriteAllBytes(Marshal.PtrToStringAnsi(rom), new byte[] { 0x4E, 0x45, 0x53, 0x1A, 1 }.Concat(new byte[16 + 16379]).ToArray());
         Assert.True(Module1.LoadRom((sbyte*)rom));
         Module1.SetMirroring(m);
-        Module1.bzd();
+        Module1.PpuReset();
     }
 
     /// <summary>Leaves the PPU at power-on (NMI and rendering off) for the tests that run frames.</summary>
-    public void Dispose() => Module1.bzd();
+    public void Dispose() => Module1.PpuReset();
 
-    static void Cycles(int n) { Module1.ys += n; Module1.bzc(); }
+    static void Cycles(int n) { Module1.cycleCount += n; Module1.PpuCatchUp(); }
     static void W(int r, int v) => Module1.PpuRegisterWrite((ushort)(0x2000 + r), (byte)v);
     static byte R(int r) => Module1.PpuRegisterRead((ushort)(0x2008 + r));
     static void Address(int a) { W(6, a >> 8); W(6, a); }
@@ -138,7 +138,7 @@ public unsafe class PpuTests : IDisposable
     public void FramePixelsAndSprite0Hit(int attr, int x, string expected, bool hit)
     {
         Reset();
-        Module1.bwy();
+        Module1.InitPalette();
         for (int table = 0; table < 0x2000; table += 0x1000)
         {
             Address(table + 0x10);

@@ -28,7 +28,7 @@ public unsafe class SaveStateTests
 
     static byte[] Machine(int frames)
     {
-        for (int i = 0; i < frames; i++) Module1.bjy();
+        for (int i = 0; i < frames; i++) Module1.EmulateFrame();
         var bytes = new byte[2048 + 256 * 240 * 4];
         System.Runtime.InteropServices.Marshal.Copy((System.IntPtr)Module1.cpuRam, bytes, 0, 2048);
         System.Runtime.InteropServices.Marshal.Copy((System.IntPtr)Module1.frameBuffer, bytes, 2048, 256 * 240 * 4);
@@ -75,7 +75,7 @@ public unsafe class SaveStateTests
         var recorded = new System.Collections.Generic.List<byte>();
         for (int i = 0; i < (Module1.RewindSize + 20) * Module1.RewindInterval; i++)
         {
-            Module1.bjy();
+            Module1.EmulateFrame();
             int before = Module1.currentRewindFrame;
             Module1.bpv();
             if (Module1.currentRewindFrame != before) recorded.Add(Module1.cpuRam[0x10]);
