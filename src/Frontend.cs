@@ -22,13 +22,13 @@ namespace Conntendo
 /// </summary>
 unsafe partial class Module1
 {
-    internal static bool acm, acw, afz, agd, age, agi, agj, bAllowNonIntegerScaling, bEnableFiltering;
+    internal static bool showFps, acw, romLoadFailed, romLoaded, rewindPaused, quitRequested, userPaused, bAllowNonIntegerScaling, bEnableFiltering;
     internal static volatile bool runEmulator;
     internal static int emulatorFrameCount;
     internal static SDL_Texture* filteredTexture, gameTexture, nametableTexture, patterntableTexture;
 
 
-    /// <summary>The game screen [0], the nametable viewer [1] and the pattern-table viewer [2] (bqa's window types).</summary>
+    /// <summary>The game screen [0], the nametable viewer [1] and the pattern-table viewer [2] (CreateViewerTexture's window types).</summary>
     internal static ConnScreen*[] screens = new ConnScreen*[3];
     static mm* menuForm = (mm*)cbt((uint)sizeof(mm));
     static mi* toolBar = (mi*)cbt((uint)sizeof(mi));
@@ -47,7 +47,7 @@ unsafe partial class Module1
         std.cz folder;
         SDL_Init(SDL_INIT_VIDEO | SDL_INIT_AUDIO | SDL_INIT_JOYSTICK);
         InitStringWithAllocator((std.ey*)&folder, null);
-        bqn(&folder, CString("/saves"));
+        EnsureFolder(&folder, CString("/saves"));
         apk(&folder);
 
         ConnForm form = new ConnForm { Text = "NES", KeyPreview = true };
@@ -59,16 +59,16 @@ unsafe partial class Module1
         buc(bue(toolBar), strip);
         ToolStripMenuItem pause = new ToolStripMenuItem("Pause", null, (s, e) => PauseCommand());
         ToolStripMenuItem nes = new ToolStripMenuItem("NES", null,
-            new ToolStripMenuItem("Reset", null, (s, e) => ResetCommand()), pause, new ToolStripMenuItem("Exit", null, (s, e) => bpi()));
-        nes.DropDownOpening += (s, e) => pause.Checked = bpl();
+            new ToolStripMenuItem("Reset", null, (s, e) => ResetCommand()), pause, new ToolStripMenuItem("Exit", null, (s, e) => RequestQuit()));
+        nes.DropDownOpening += (s, e) => pause.Checked = IsUserPaused();
         strip.Items.AddRange(new ToolStripItem[] {
             new ToolStripMenuItem("OPEN", null, (s, e) => OpenCommand()),
             nes,
             new ToolStripMenuItem("OPTIONS", null,
                 new ToolStripMenuItem("Nametable viewer", null, (s, e) => ToggleViewer((ToolStripMenuItem)s, 1)),
                 new ToolStripMenuItem("Pattern-table viewer", null, (s, e) => ToggleViewer((ToolStripMenuItem)s, 2)),
-                new ToolStripMenuItem("Screen filter", null, (s, e) => ((ToolStripMenuItem)s).Checked = bpp()),
-                new ToolStripMenuItem("Allow non-integer scaling", null, (s, e) => { ((ToolStripMenuItem)s).Checked = bqc(); AdjustGameWindow(); }),
+                new ToolStripMenuItem("Screen filter", null, (s, e) => ((ToolStripMenuItem)s).Checked = ToggleFiltering()),
+                new ToolStripMenuItem("Allow non-integer scaling", null, (s, e) => { ((ToolStripMenuItem)s).Checked = ToggleNonIntegerScaling(); AdjustGameWindow(); }),
                 new ToolStripMenuItem("Display FPS", null, (s, e) => ((ToolStripMenuItem)s).Checked = ToggleFps())),
             new ToolStripMenuItem("INPUT", null, (s, e) => ShowInputWindow()),
             new ToolStripMenuItem("SAVE", null, (s, e) => SaveStateCommand()),
@@ -114,12 +114,12 @@ unsafe partial class Module1
 
     /// <summary>
     /// The largest whole scale of 256x240 that fits the size (at least 1), or any scale keeping the
-    /// aspect when bqd().
+    /// aspect when IsNonIntegerScalingAllowed().
     /// </summary>
     internal static double GameScale(int width, int height)
     {
         double scale = Math.Min(width / 256.0, height / 240.0);
-        return bqd() ? scale : Math.Max(1, Math.Floor(scale));
+        return IsNonIntegerScalingAllowed() ? scale : Math.Max(1, Math.Floor(scale));
     }
 
     /// <summary>Centres the game screen below the toolbar at GameScale of the space there.</summary>
@@ -141,16 +141,16 @@ unsafe partial class Module1
         Environment.Exit(0);
     }
 
-    /// <summary>Runs one pass of the loop per 1/60 s until bpj(); SDL's quit event (SIGTERM, SIGINT) sets it.</summary>
+    /// <summary>Runs one pass of the loop per 1/60 s until IsQuitRequested(); SDL's quit event (SIGTERM, SIGINT) sets it.</summary>
     internal static void RunEmulatorSingleThread()
     {
         byte* ev = stackalloc byte[64];
         double nextFrame = SDL_GetTicks();
-        while (!bpj())
+        while (!IsQuitRequested())
         {
             while (SDL_PollEvent(ev) != 0)
                 if (*(uint*)ev == 0x100)
-                    bpi();
+                    RequestQuit();
             RunFrame();
             Application.DoEvents();
             nextFrame += 1000.0 / 60;
@@ -167,14 +167,14 @@ unsafe partial class Module1
     internal static void RunFrame()
     {
         InputFrame();
-        if (bpd() && !bpk())
+        if (IsRomLoaded() && !IsPaused())
             EmulateFrame();
-        bpv();
+        FrameDone();
         for (int i = 0; i < 3; i++)
             if (screens[i] != null)
                 SDL_RenderClear(screens[i]->renderer);
-        bqi(screens[0]->renderer, ViewerRenderer(1), ViewerRenderer(2));
-        if (acm)
+        DrawTextures(screens[0]->renderer, ViewerRenderer(1), ViewerRenderer(2));
+        if (showFps)
             UpdateFps();
         bpa(bos());
         bpa(blf());
@@ -281,18 +281,18 @@ unsafe partial class Module1
         float now = blu();
         if (now - fpsTime < 1)
             return;
-        ShowMessage(blf(), string.Format("{0:0} FPS", (bpq(1) - fpsFrames) / (now - fpsTime)), 120);
+        ShowMessage(blf(), string.Format("{0:0} FPS", (FrameIntervals(1) - fpsFrames) / (now - fpsTime)), 120);
         fpsTime = now;
-        fpsFrames = bpq(1);
+        fpsFrames = FrameIntervals(1);
     }
 
     internal static bool ToggleFps()
     {
         fpsTime = blu();
-        fpsFrames = bpq(1);
+        fpsFrames = FrameIntervals(1);
         if (!blt())
             blf()->frames = 0;
-        return acm;
+        return showFps;
     }
 
     /// <summary>The keys reach the menu window while its game screen has the focus.</summary>
@@ -306,11 +306,11 @@ unsafe partial class Module1
         FocusGameScreen();
     }
 
-    /// <summary>bpm; on failure the error is shown and the emulator stays as bpm left it.</summary>
+    /// <summary>LoadRomAndPowerOn; on failure the error is shown and the emulator stays as LoadRomAndPowerOn left it.</summary>
     internal static bool OpenRom(string path)
     {
         sbyte* romPath = CString(path);
-        bool loaded = bpm(romPath);
+        bool loaded = LoadRomAndPowerOn(romPath);
         Marshal.FreeHGlobal((IntPtr)romPath);
         if (!loaded)
             ShowMessage(bos(), "Could not load " + Path.GetFileName(path), 180);
@@ -319,19 +319,19 @@ unsafe partial class Module1
 
     internal static void ResetCommand()
     {
-        bps();
+        ResetSystem();
         ShowMessage(bos(), "RESET", 120);
     }
 
     internal static void PauseCommand()
     {
-        agj = !agj;
-        if (agj)
+        userPaused = !userPaused;
+        if (userPaused)
             ShowMessage(bos(), "PAUSED", 120);
     }
 
     /// <summary>
-    /// Opens the viewer of bqa's windowType in its own window, or closes it; closing the window
+    /// Opens the viewer of CreateViewerTexture's windowType in its own window, or closes it; closing the window
     /// drops its texture (so the PPU stops filling it) and its ConnScreen.
     /// </summary>
     static void ToggleViewer(ToolStripMenuItem item, int windowType)
@@ -347,7 +347,7 @@ unsafe partial class Module1
         form.Controls.Add(view);
         form.Show();
         screens[windowType] = NewScreen(view, item.Text);
-        bqa(screens[windowType]->renderer, windowType);
+        CreateViewerTexture(screens[windowType]->renderer, windowType);
         view.Resize += (s, e) => SDL_SetWindowSize(screens[windowType]->window, view.Width, view.Height);
         form.FormClosing += (s, e) =>
         {

@@ -859,7 +859,7 @@ internal partial class Module1
         acw = false;
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool blt() => acm = !acm;
+    internal static bool blt() => showFps = !showFps;
 
     internal static float blu()
     {
@@ -1135,7 +1135,7 @@ internal partial class Module1
     internal static unsafe void bot(SDL_Renderer* renderer)
     {
         bov();
-        bpz(renderer);
+        CreateGameTextures(renderer);
         bou(renderer);
         bro();
         InitPalette();
@@ -1172,35 +1172,35 @@ internal partial class Module1
         return result;
     }
 
-    internal static void bpc([MarshalAs(UnmanagedType.U1)] bool set) =>
-        agd = set;
+    internal static void SetRomLoaded([MarshalAs(UnmanagedType.U1)] bool set) =>
+        romLoaded = set;
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool bpd()
+    internal static bool IsRomLoaded()
     {
-        bool result = agd;
+        bool result = romLoaded;
         return result;
     }
 
-    internal static void bpf([MarshalAs(UnmanagedType.U1)] bool toPause) =>
-        age = toPause;
+    internal static void SetRewindPause([MarshalAs(UnmanagedType.U1)] bool toPause) =>
+        rewindPaused = toPause;
 
-    internal static void bpg()
+    internal static void PowerOn()
     {
-        afz = false;
-        agj = false;
-        age = false;
-        bpc(set: true);
-        bps();
+        romLoadFailed = false;
+        userPaused = false;
+        rewindPaused = false;
+        SetRomLoaded(set: true);
+        ResetSystem();
     }
 
-    internal static void bpi() =>
-        agi = true;
+    internal static void RequestQuit() =>
+        quitRequested = true;
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool bpj()
+    internal static bool IsQuitRequested()
     {
-        bool result = agi;
+        bool result = quitRequested;
         return result;
     }
 }

@@ -11,13 +11,13 @@ unsafe partial class Module1
 {
 
 /// <summary>
-/// True when either agj or age is set.
+/// True when either userPaused or rewindPaused is set.
 /// </summary>
 [return: MarshalAs(UnmanagedType.U1)]
-internal static bool bpk() {
+internal static bool IsPaused() {
     
     bool result = false;
-    if((agj != false) || (age != false))
+    if(userPaused || rewindPaused)
         result = true;
     
     return result;
@@ -25,27 +25,27 @@ internal static bool bpk() {
 }
 
 [return: MarshalAs(UnmanagedType.U1)]
-internal static bool bpl() {
+internal static bool IsUserPaused() {
     
-    return (bool)agj;
+    return userPaused;
     
 }
 
 /// <summary>
-/// On a failed load, afz is set and bpc(false) is called. On success, bpg runs instead.
+/// On a failed load, romLoadFailed is set and SetRomLoaded(false) is called. On success, PowerOn runs instead.
 /// </summary>
 [return: MarshalAs(UnmanagedType.U1)]
-internal static bool bpm(sbyte* romPath) {
+internal static bool LoadRomAndPowerOn(sbyte* romPath) {
     
     bool loaded;
     
     loaded = LoadRom(romPath);
     if(loaded != false)
-        bpg();
+        PowerOn();
     else {
         
-        afz = true;
-        bpc(false);
+        romLoadFailed = true;
+        SetRomLoaded(false);
         
     }
     
@@ -57,7 +57,7 @@ internal static bool bpm(sbyte* romPath) {
 /// Toggles filtering and returns the new state.
 /// </summary>
 [return: MarshalAs(UnmanagedType.U1)]
-internal static bool bpp() {
+internal static bool ToggleFiltering() {
     
     bool enabled = false;
     if(!bEnableFiltering)
@@ -72,7 +72,7 @@ internal static bool bpp() {
 /// Integer division of the frame counter, for example 125 frames with slice 60 gives 2. A slice of
 /// zero throws DivideByZeroException.
 /// </summary>
-internal static int bpq(int slice) {
+internal static int FrameIntervals(int slice) {
     
     int result;
     
@@ -82,7 +82,7 @@ internal static int bpq(int slice) {
     
 }
 
-internal static void bpr() {
+internal static void CountFrame() {
     
     emulatorFrameCount++;
     
@@ -91,27 +91,27 @@ internal static void bpr() {
 }
 
 /// <summary>
-/// The reset steps run in this order, and bpx clears the rewind state last.
+/// The reset steps run in this order, and ResetRewind clears the rewind state last.
 /// </summary>
-internal static void bps() {
+internal static void ResetSystem() {
     
     CpuReset();
     PpuReset();
     bcn();
     
-    bpx();
+    ResetRewind();
     
     return;
     
 }
 
-internal static void bpv() {
+internal static void FrameDone() {
     
-    bpr();
+    CountFrame();
     
-    if(bpd()) {
+    if(IsRomLoaded()) {
         
-        bpy();
+        UpdateRewind();
         
     }
     
@@ -122,11 +122,11 @@ internal static void bpv() {
 /// <summary>
 /// Clears both rewind flags and empties the rewind history, so no earlier frame remains reachable.
 /// </summary>
-internal static void bpx() {
+internal static void ResetRewind() {
     
     bReachedEndOfRewind = false;
     bCurrentlyRewinding = false;
-    bpf(false);
+    SetRewindPause(false);
     currentRewindFrame = 0;
     validRewindFrameCount = 0;
     
@@ -137,7 +137,7 @@ internal static void bpx() {
 /// <summary>
 /// The filtered texture is twice the game size in each dimension: 512x480 against 256x240.
 /// </summary>
-internal static void bpz(SDL_Renderer *renderer) {
+internal static void CreateGameTextures(SDL_Renderer *renderer) {
     
     filteredTexture = SDL_CreateTexture(renderer, 372645892, 1, 512, 480);
     gameTexture = SDL_CreateTexture(renderer, 372645892, 1, 256, 240);
@@ -146,7 +146,7 @@ internal static void bpz(SDL_Renderer *renderer) {
     
 }
 
-internal static void bqa(SDL_Renderer *renderer, int windowType) {
+internal static void CreateViewerTexture(SDL_Renderer *renderer, int windowType) {
     
     switch(windowType) {
         
@@ -175,7 +175,7 @@ internal static void bqa(SDL_Renderer *renderer, int windowType) {
 /// Toggles non-integer scaling and returns the new state.
 /// </summary>
 [return: MarshalAs(UnmanagedType.U1)]
-internal static bool bqc() {
+internal static bool ToggleNonIntegerScaling() {
     
     bool allowed = false;
     if(!bAllowNonIntegerScaling)
@@ -187,7 +187,7 @@ internal static bool bqc() {
 }
 
 [return: MarshalAs(UnmanagedType.U1)]
-internal static bool bqd() {
+internal static bool IsNonIntegerScalingAllowed() {
     
     return (bool)bAllowNonIntegerScaling;
     
@@ -197,7 +197,7 @@ internal static bool bqd() {
 /// Pitch is bytes per row at 4 bytes per pixel: 512 * 4 = 2048 for the nametable texture and 256 *
 /// 4 = 1024 for the pattern table.
 /// </summary>
-internal static void bqh(uint *pixels, [MarshalAs(UnmanagedType.U1)] bool isNametable) {
+internal static void UpdateViewerTexture(uint *pixels, [MarshalAs(UnmanagedType.U1)] bool isNametable) {
     
     if(isNametable != false)
         SDL_UpdateTexture(nametableTexture, null, pixels, 2048);
@@ -209,17 +209,17 @@ internal static void bqh(uint *pixels, [MarshalAs(UnmanagedType.U1)] bool isName
 }
 
 /// <summary>
-/// Tints the game texture before copying it. bpl() dims it, for example to 32,32,128, which darkens
+/// Tints the game texture before copying it. IsUserPaused() dims it, for example to 32,32,128, which darkens
 /// the image and tilts it toward blue; otherwise it is left near full brightness.
 /// </summary>
-internal static void bqi(SDL_Renderer *renderer, SDL_Renderer *ntRenderer, SDL_Renderer *ptRenderer) {
+internal static void DrawTextures(SDL_Renderer *renderer, SDL_Renderer *ntRenderer, SDL_Renderer *ptRenderer) {
     
     SDL_Texture *texture;
     int texDim;
     
     texture = bEnableFiltering ? filteredTexture : gameTexture;
     texDim = 255;
-    if(bpl())
+    if(IsUserPaused())
         texDim = 32;
     SDL_SetTextureColorMod(texture, (byte)texDim, (byte)texDim, (byte)(4 * texDim));
     SDL_RenderCopy(renderer, texture, null, null);
@@ -254,7 +254,7 @@ internal static int CreateDirectory(sbyte *lpPathName, _SECURITY_ATTRIBUTES *lpS
 /// Builds the current working directory followed directly by folderName into a 256-byte buffer. No
 /// separator is inserted, so folderName must supply its own leading separator.
 /// </summary>
-internal static void bqm(std.cz *theFolderPath, sbyte *folderName) {
+internal static void BuildFolderPath(std.cz *theFolderPath, sbyte *folderName) {
   
     sbyte ch;
     sbyte *buffer;
@@ -286,11 +286,11 @@ internal static void bqm(std.cz *theFolderPath, sbyte *folderName) {
     
 }
 
-internal static void bqn(std.cz *theFolderPath, sbyte *folderName) {
+internal static void EnsureFolder(std.cz *theFolderPath, sbyte *folderName) {
     
     uint attributes;
     
-    bqm(theFolderPath, folderName);
+    BuildFolderPath(theFolderPath, folderName);
     attributes = GetFileAttributesA(blz(theFolderPath));
     // GetFileAttributesA returns uint.MaxValue (INVALID_FILE_ATTRIBUTES) when the path cannot be
     // found, so only a missing folder is created.
@@ -515,23 +515,23 @@ internal static void bto(ConnScreen *e) {
 }
 
 /// <summary>
-/// Runs until runEmulator is cleared. It steps only when bpd() holds and neither pause flag from
-/// bpk is set, but the frame counter still advances on every pass through bpv.
+/// Runs until runEmulator is cleared. It steps only when IsRomLoaded() holds and neither pause flag from
+/// IsPaused is set, but the frame counter still advances on every pass through FrameDone.
 /// </summary>
 internal static void RunNESThread() {
     
     while(runEmulator) {
         
-        if(bpd()) {
+        if(IsRomLoaded()) {
             
-            if(!bpk())
+            if(!IsPaused())
             {
                 EmulateFrame();
             }
             
         }
         
-        bpv();
+        FrameDone();
         
     }
     

@@ -189,7 +189,7 @@ unsafe partial class Module1
                     DrawTile(viewerBuffer + ((n >> 1) * 240 + ty * 8) * 512 + (n & 1) * 256 + tx * 8, 512, (ps.ctrl & 0x10) << 8 | PpuRead(nt | i) << 4, (attr >> ((ty & 2) << 1 | (tx & 2)) & 3) << 2);
                 }
             }
-            bqh(viewerBuffer, true);
+            UpdateViewerTexture(viewerBuffer, true);
         }
         if (patterntableTexture != null)
         {
@@ -197,7 +197,7 @@ unsafe partial class Module1
                 viewerBuffer[i] = colours[0x0F];
             for (int i = 0; i < 512; i++)
                 DrawTile(viewerBuffer + (64 + (i >> 4 & 15) * 8) * 256 + (i >> 8) * 128 + (i & 15) * 8, 256, i << 4, 0);
-            bqh(viewerBuffer, false);
+            UpdateViewerTexture(viewerBuffer, false);
         }
     }
 

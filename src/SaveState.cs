@@ -37,9 +37,9 @@ unsafe partial class Module1
     /// <summary>
     /// Once per frame while a ROM runs. While the rewind input is held, each call restores the
     /// previous entry; at the oldest one the rewind pause holds the picture until the input is
-    /// released. Otherwise a state is recorded whenever bpq moves to the next interval.
+    /// released. Otherwise a state is recorded whenever FrameIntervals moves to the next interval.
     /// </summary>
-    internal static void bpy()
+    internal static void UpdateRewind()
     {
         if (rewindHistory == null) {
             rewindHistory = (CPU.SaveData*)cbt((uint)(sizeof(CPU.SaveData) * RewindSize));
@@ -53,14 +53,14 @@ unsafe partial class Module1
             }
             if (validRewindFrameCount == 0) {
                 bReachedEndOfRewind = true;
-                bpf(true);
+                SetRewindPause(true);
             }
         } else if (bCurrentlyRewinding) {
             bCurrentlyRewinding = false;
             bReachedEndOfRewind = false;
-            bpf(false);
-        } else if (!bpk() && bpq(RewindInterval) != rewindSlice) {
-            rewindSlice = bpq(RewindInterval);
+            SetRewindPause(false);
+        } else if (!IsPaused() && FrameIntervals(RewindInterval) != rewindSlice) {
+            rewindSlice = FrameIntervals(RewindInterval);
             GrabState(rewindHistory + currentRewindFrame);
             currentRewindFrame = (currentRewindFrame + 1) % RewindSize;
             if (validRewindFrameCount < RewindSize) {
@@ -76,7 +76,7 @@ unsafe partial class Module1
     /// <summary>The SAVE command.</summary>
     internal static void SaveStateCommand()
     {
-        if (!bpd()) {
+        if (!IsRomLoaded()) {
             return;
         }
         byte[] bytes = new byte[sizeof(CPU.SaveData)];
@@ -90,7 +90,7 @@ unsafe partial class Module1
     /// <summary>The LOAD command: with no save file of the right size nothing changes.</summary>
     internal static void LoadStateCommand()
     {
-        if (!bpd()) {
+        if (!IsRomLoaded()) {
             return;
         }
         string path = SaveStatePath();

@@ -26,7 +26,7 @@ public unsafe class FrontendTests
             screens[0] = NewScreen(view, "game");
             renderer = screens[0]->renderer;
             bov();
-            bpz(renderer);
+            CreateGameTextures(renderer);
             bou(renderer);
             ApuTests.SetUp();
             bpb();
@@ -42,10 +42,10 @@ public unsafe class FrontendTests
         bAllowNonIntegerScaling = false;
         Assert.Equal(2.0, GameScale(640, 600));
         Assert.Equal(1.0, GameScale(200, 100));
-        Assert.True(bqc());
+        Assert.True(ToggleNonIntegerScaling());
         Assert.Equal(2.5, GameScale(640, 600));
         Assert.Equal(2.5, GameScale(700, 600));
-        Assert.False(bqc());
+        Assert.False(ToggleNonIntegerScaling());
         Assert.Equal(2.0, GameScale(640, 600));
     }
 
@@ -60,10 +60,10 @@ public unsafe class FrontendTests
         {
             PresentFrame(pixels);
             Assert.Equal(0u, filteredPixels[0]);
-            Assert.True(bpp());
+            Assert.True(ToggleFiltering());
             PresentFrame(pixels);
         }
-        Assert.False(bpp());
+        Assert.False(ToggleFiltering());
         Assert.Equal(0xFFFFFFFFu, filteredPixels[0]);
         Assert.Equal(0x7F7F7F7Fu, filteredPixels[1]);
         Assert.Equal(0x7F7F7F7Fu, filteredPixels[512]);
@@ -135,8 +135,8 @@ public unsafe class FrontendTests
         Assert.True(OpenRom(TinyRom()));
         Mapper* old = loadedMapper;
         Assert.False(OpenRom(bad));
-        Assert.True(afz);
-        Assert.False(bpd());
+        Assert.True(romLoadFailed);
+        Assert.False(IsRomLoaded());
         Assert.True(bos()->frames > 0);
         Assert.True(old == loadedMapper);
         Assert.Equal(0x80, bgz(0xFFFD));
@@ -153,7 +153,7 @@ public unsafe class FrontendTests
         try
         {
             InitStringWithAllocator((std.ey*)&path, null);
-            bqn(&path, (sbyte*)name);
+            EnsureFolder(&path, (sbyte*)name);
             Assert.True(Directory.Exists(Path.Combine(dir, "saves")));
             apk(&path);
         }

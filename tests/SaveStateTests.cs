@@ -23,7 +23,7 @@ public unsafe class SaveStateTests
         b[16 + 0x3FFD] = 0x80;
         string path = Path.Combine(Path.GetTempPath(), "counter.nes");
         File.WriteAllBytes(path, b);
-        fixed (byte* p = Encoding.UTF8.GetBytes(path + "\0")) Assert.True(Module1.bpm((sbyte*)p));
+        fixed (byte* p = Encoding.UTF8.GetBytes(path + "\0")) Assert.True(Module1.LoadRomAndPowerOn((sbyte*)p));
     }
 
     static byte[] Machine(int frames)
@@ -77,7 +77,7 @@ public unsafe class SaveStateTests
         {
             Module1.EmulateFrame();
             int before = Module1.currentRewindFrame;
-            Module1.bpv();
+            Module1.FrameDone();
             if (Module1.currentRewindFrame != before) recorded.Add(Module1.cpuRam[0x10]);
         }
         Assert.Equal(Module1.RewindSize, Module1.validRewindFrameCount);
@@ -85,12 +85,12 @@ public unsafe class SaveStateTests
         for (int i = 0; i < Module1.RewindSize; i++)
         {
             Assert.False(Module1.bReachedEndOfRewind);
-            Module1.bpv();
+            Module1.FrameDone();
         }
-        Assert.True(Module1.bReachedEndOfRewind && Module1.bpk());
+        Assert.True(Module1.bReachedEndOfRewind && Module1.IsPaused());
         Assert.Equal(recorded[recorded.Count - Module1.RewindSize], Module1.cpuRam[0x10]);
         Module1.KeyChanged(Keys.PageDown, false);
-        Module1.bpv();
-        Assert.False(Module1.bpk());
+        Module1.FrameDone();
+        Assert.False(Module1.IsPaused());
     }
 }
