@@ -8,9 +8,9 @@ unsafe partial class Module1
     /// <summary>NMI line and its one-instruction delay (RaiseNmi/ClearNmi), IRQ line and its delay (RaiseIrq/ClearIrq).</summary>
     internal static bool nmiLine, nmiDelay, irqLine, irqDelay;
     /// <summary>X, Y, S and A.</summary>
-    internal static byte yg, yh, yo, yt;
+    internal static byte indexX, indexY, stackPointer, accumulator;
     /// <summary>Program counter.</summary>
-    internal static ushort ym;
+    internal static ushort programCounter;
     /// <summary>The cycle count at the last bus write, so bgv's parity test means "odd CPU cycle".</summary>
     internal static int lastWriteCycle;
     /// <summary>Budget left in the frame, and the speed divisor (1.0 = normal speed).</summary>
@@ -50,21 +50,21 @@ unsafe partial class Module1
         bha();
         if (type == CPU.InteruptType.BRK)
         {
-            ym++;
+            programCounter++;
         }
         else
         {
             bha();
         }
-        bgt((byte)(ym >> 8));
-        bgt((byte)ym);
+        bgt((byte)(programCounter >> 8));
+        bgt((byte)programCounter);
         bgt((byte)(bfz(cpuFlags) | (type == CPU.InteruptType.BRK ? 16 : 0)));
         *bfx(cpuFlags, 2) = true;
         if (type == CPU.InteruptType.NMI)
         {
             ClearNmi();
         }
-        ym = bgs(type == CPU.InteruptType.NMI ? (ushort)65530 : (ushort)65534);
+        programCounter = bgs(type == CPU.InteruptType.NMI ? (ushort)65530 : (ushort)65534);
     }
 
     /// <summary>
@@ -108,31 +108,31 @@ unsafe partial class Module1
                 Branch(*bfx(cpuFlags, BranchFlag[code >> 6]) == ((code & 32) != 0));
                 break;
             case 0x01: case 0x05: case 0x09: case 0x0D: case 0x11: case 0x15: case 0x19: case 0x1D:
-                yt |= bgp(OperandAddress(code)); bhb(yt); break;
+                accumulator |= bgp(OperandAddress(code)); bhb(accumulator); break;
             case 0x21: case 0x25: case 0x29: case 0x2D: case 0x31: case 0x35: case 0x39: case 0x3D:
-                yt &= bgp(OperandAddress(code)); bhb(yt); break;
+                accumulator &= bgp(OperandAddress(code)); bhb(accumulator); break;
             case 0x41: case 0x45: case 0x49: case 0x4D: case 0x51: case 0x55: case 0x59: case 0x5D:
-                yt ^= bgp(OperandAddress(code)); bhb(yt); break;
+                accumulator ^= bgp(OperandAddress(code)); bhb(accumulator); break;
             case 0x61: case 0x65: case 0x69: case 0x6D: case 0x71: case 0x75: case 0x79: case 0x7D:
                 AddWithCarry(bgp(OperandAddress(code))); break;
             case 0xE1: case 0xE5: case 0xE9: case 0xED: case 0xF1: case 0xF5: case 0xF9: case 0xFD:
                 AddWithCarry((byte)~bgp(OperandAddress(code))); break;
             case 0xA1: case 0xA5: case 0xA9: case 0xAD: case 0xB1: case 0xB5: case 0xB9: case 0xBD:
-                yt = bgp(OperandAddress(code)); bhb(yt); break;
+                accumulator = bgp(OperandAddress(code)); bhb(accumulator); break;
             case 0xA2: case 0xA6: case 0xAE: case 0xB6: case 0xBE:
-                yg = bgp(OperandAddress(code)); bhb(yg); break;
+                indexX = bgp(OperandAddress(code)); bhb(indexX); break;
             case 0xA0: case 0xA4: case 0xAC: case 0xB4: case 0xBC:
-                yh = bgp(OperandAddress(code)); bhb(yh); break;
+                indexY = bgp(OperandAddress(code)); bhb(indexY); break;
             case 0xC1: case 0xC5: case 0xC9: case 0xCD: case 0xD1: case 0xD5: case 0xD9: case 0xDD:
-                Compare(yt, bgp(OperandAddress(code))); break;
+                Compare(accumulator, bgp(OperandAddress(code))); break;
             case 0xE0: case 0xE4: case 0xEC:
-                Compare(yg, bgp(OperandAddress(code))); break;
+                Compare(indexX, bgp(OperandAddress(code))); break;
             case 0xC0: case 0xC4: case 0xCC:
-                Compare(yh, bgp(OperandAddress(code))); break;
+                Compare(indexY, bgp(OperandAddress(code))); break;
             case 0x24: case 0x2C:
                 {
                     byte value = bgp(OperandAddress(code));
-                    *bfx(cpuFlags, 1) = (yt & value) == 0;
+                    *bfx(cpuFlags, 1) = (accumulator & value) == 0;
                     *bfx(cpuFlags, 4) = (value & 64) != 0;
                     *bfx(cpuFlags, 5) = value >= 128;
                 }
@@ -145,7 +145,7 @@ unsafe partial class Module1
             case 0x84: case 0x8C: case 0x94: biu(OperandAddress(code)); break;
             case 0x0A: case 0x2A: case 0x4A: case 0x6A:
                 bha();
-                yt = ShiftOrStep(code, yt);
+                accumulator = ShiftOrStep(code, accumulator);
                 break;
             case 0x06: case 0x0E: case 0x16: case 0x1E: case 0x26: case 0x2E: case 0x36: case 0x3E:
             case 0x46: case 0x4E: case 0x56: case 0x5E: case 0x66: case 0x6E: case 0x76: case 0x7E:
@@ -186,11 +186,11 @@ unsafe partial class Module1
     /// <summary>ADC in binary; SBC is ADC of the operand's complement.</summary>
     internal static void AddWithCarry(byte value)
     {
-        int sum = yt + value + (*bfx(cpuFlags, 0) ? 1 : 0);
+        int sum = accumulator + value + (*bfx(cpuFlags, 0) ? 1 : 0);
         *bfx(cpuFlags, 0) = sum > 255;
-        *bfx(cpuFlags, 4) = ((yt ^ sum) & (value ^ sum) & 128) != 0;
-        yt = (byte)sum;
-        bhb(yt);
+        *bfx(cpuFlags, 4) = ((accumulator ^ sum) & (value ^ sum) & 128) != 0;
+        accumulator = (byte)sum;
+        bhb(accumulator);
     }
 
     internal static void Compare(byte register, byte value)
@@ -232,12 +232,12 @@ unsafe partial class Module1
         if (taken)
         {
             bha();
-            ushort target = (ushort)(ym + offset);
-            if (((target ^ ym) & 65280) != 0)
+            ushort target = (ushort)(programCounter + offset);
+            if (((target ^ programCounter) & 65280) != 0)
             {
                 bha();
             }
-            ym = target;
+            programCounter = target;
         }
     }
 
@@ -248,10 +248,10 @@ unsafe partial class Module1
         {
             cpuRam[i] = 0;
         }
-        yt = yg = yh = 0;
-        yo = 253;
+        accumulator = indexX = indexY = 0;
+        stackPointer = 253;
         bfy(cpuFlags, 4);
-        ym = (ushort)(bgq(65532) | bgq(65533) << 8);
+        programCounter = (ushort)(bgq(65532) | bgq(65533) << 8);
         nmiLine = nmiDelay = irqLine = irqDelay = false;
         cycleCount = lastWriteCycle = 0;
         frameCyclesLeft = 0.0;
@@ -286,11 +286,11 @@ unsafe partial class Module1
     {
         byte* p = (byte*)d;
         Buffer.MemoryCopy(cpuRam, p, 2048, 2048);
-        p[2048] = yt;
-        p[2049] = yg;
-        p[2050] = yh;
-        p[2051] = yo;
-        *(ushort*)(p + 2052) = ym;
+        p[2048] = accumulator;
+        p[2049] = indexX;
+        p[2050] = indexY;
+        p[2051] = stackPointer;
+        *(ushort*)(p + 2052) = programCounter;
         *(CPU.ProcessorFlag*)(p + 2054) = *cpuFlags;
         bgb(d, cycleCount, lastWriteCycle, frameCyclesLeft, nmiLine, irqLine, nmiDelay, irqDelay);
     }
@@ -299,11 +299,11 @@ unsafe partial class Module1
     {
         byte* p = (byte*)d;
         Buffer.MemoryCopy(p, cpuRam, 2048, 2048);
-        yt = p[2048];
-        yg = p[2049];
-        yh = p[2050];
-        yo = p[2051];
-        ym = *(ushort*)(p + 2052);
+        accumulator = p[2048];
+        indexX = p[2049];
+        indexY = p[2050];
+        stackPointer = p[2051];
+        programCounter = *(ushort*)(p + 2052);
         *cpuFlags = *(CPU.ProcessorFlag*)(p + 2054);
         cycleCount = *(int*)(p + 2060);
         lastWriteCycle = *(int*)(p + 2064);

@@ -333,20 +333,20 @@ internal partial class Module1
     {
         byte result;
         byte written;
-        // The stack lives in page 0x0100. Values are stored first and yo is decremented
-        // afterwards; the byte wrap-around of yo keeps it inside that page.
-        ushort addr = (ushort)(yo + 256U);
+        // The stack lives in page 0x0100. Values are stored first and stackPointer is decremented
+        // afterwards; the byte wrap-around of stackPointer keeps it inside that page.
+        ushort addr = (ushort)(stackPointer + 256U);
         written = bgo(addr, val);
-        yo = (byte)(yo - 1U);
+        stackPointer = (byte)(stackPointer - 1U);
         result = written;
         return result;
     }
 
     internal static byte bgu()
     {
-        // Pop works in the opposite order to push: yo is incremented first, then the byte is read.
-        yo = (byte)(yo + 1U);
-        byte result = bgp((ushort)(yo + 256));
+        // Pop works in the opposite order to push: stackPointer is incremented first, then the byte is read.
+        stackPointer = (byte)(stackPointer + 1U);
+        byte result = bgp((ushort)(stackPointer + 256));
         return result;
     }
 
@@ -431,102 +431,102 @@ internal partial class Module1
     internal static void bhf()
     {
         bha();
-        yg = yo;
-        bhb(yg);
+        indexX = stackPointer;
+        bhb(indexX);
     }
 
     internal static void bhg()
     {
         bha();
-        yo = yg;
+        stackPointer = indexX;
     }
 
     internal static void bhh()
     {
         bha();
         bha();
-        yt = bgu();
-        bhb(yt);
+        accumulator = bgu();
+        bhb(accumulator);
     }
 
     internal static void bhi()
     {
         bha();
-        bgt(yt);
+        bgt(accumulator);
     }
 
     internal static void bhl()
     {
         bha();
-        yg = yt;
-        bhb(yg);
+        indexX = accumulator;
+        bhb(indexX);
     }
 
     internal static void bhm()
     {
         bha();
-        yt = yg;
-        bhb(yt);
+        accumulator = indexX;
+        bhb(accumulator);
     }
 
     internal static void bhp()
     {
-        yg = (byte)(yg - 1U);
-        bhb(yg);
+        indexX = (byte)(indexX - 1U);
+        bhb(indexX);
         bha();
     }
 
     internal static void bhq()
     {
-        yg = (byte)(yg + 1U);
-        bhb(yg);
+        indexX = (byte)(indexX + 1U);
+        bhb(indexX);
         bha();
     }
 
     internal static void bhr()
     {
-        yh = yt;
-        bhb(yh);
+        indexY = accumulator;
+        bhb(indexY);
         bha();
     }
 
     internal static void bhs()
     {
-        yt = yh;
-        bhb(yt);
+        accumulator = indexY;
+        bhb(accumulator);
         bha();
     }
 
     internal static void bht()
     {
-        yh = (byte)(yh - 1U);
-        bhb(yh);
+        indexY = (byte)(indexY - 1U);
+        bhb(indexY);
         bha();
     }
 
     internal static void bhu()
     {
-        yh = (byte)(yh + 1U);
-        bhb(yh);
+        indexY = (byte)(indexY + 1U);
+        bhb(indexY);
         bha();
     }
 
     internal static ushort bhv()
     {
         ushort result;
-        ushort previous = ym;
-        ym = (ushort)(ym + 1U);
+        ushort previous = programCounter;
+        programCounter = (ushort)(programCounter + 1U);
         result = previous;
         return result;
     }
 
     /// <summary>
-    /// Returns the old ym and moves past a two-byte operand.
+    /// Returns the old programCounter and moves past a two-byte operand.
     /// </summary>
     internal static ushort bhw()
     {
-        ym = (ushort)(ym + 2U);
-        ushort result = (ushort)(ym - 2U);
+        programCounter = (ushort)(programCounter + 2U);
+        ushort result = (ushort)(programCounter - 2U);
         return result;
     }
 
@@ -541,14 +541,14 @@ internal partial class Module1
         bha();
         // The sum is taken modulo 256, so the effective address never leaves the first page: 0xF0
         // + 0x20 gives 0x10.
-        ushort result = (ushort)((bhx() + yg) % 256);
+        ushort result = (ushort)((bhx() + indexX) % 256);
         return result;
     }
 
     internal static ushort bhz()
     {
         bha();
-        ushort result = (ushort)((bhx() + yh) % 256);
+        ushort result = (ushort)((bhx() + indexY) % 256);
         return result;
     }
 
@@ -561,29 +561,29 @@ internal partial class Module1
     internal static ushort bib()
     {
         bha();
-        ushort result = (ushort)(bia() + yg);
+        ushort result = (ushort)(bia() + indexX);
         return result;
     }
 
     internal static ushort bic()
     {
         ushort baseAddress = bia();
-        if (bhc(baseAddress, yg))
+        if (bhc(baseAddress, indexX))
         {
             bha();
         }
-        ushort result = (ushort)(baseAddress + yg);
+        ushort result = (ushort)(baseAddress + indexX);
         return result;
     }
 
     internal static ushort bid()
     {
         ushort baseAddress = bia();
-        if (bhc(baseAddress, yh))
+        if (bhc(baseAddress, indexY))
         {
             bha();
         }
-        ushort result = (ushort)(baseAddress + yh);
+        ushort result = (ushort)(baseAddress + indexY);
         return result;
     }
 
@@ -601,18 +601,18 @@ internal partial class Module1
     {
         ushort result;
         ushort address = bhx();
-        // The pointer lives in the first 256 bytes and wraps like bie; yh is added only after the
+        // The pointer lives in the first 256 bytes and wraps like bie; indexY is added only after the
         // 16-bit value is formed, so this sum may cross a page.
-        result = (ushort)(bgr(address, (ushort)((address + 1) % 256)) + yh);
+        result = (ushort)(bgr(address, (ushort)((address + 1) % 256)) + indexY);
         return result;
     }
 
     internal static ushort big()
     {
         ushort address = bif();
-        // The page-cross test runs on the base address before yh was added, which is recovered by
-        // taking yh off the result.
-        if (bhc((ushort)(address - yh), yh))
+        // The page-cross test runs on the base address before indexY was added, which is recovered by
+        // taking indexY off the result.
+        if (bhc((ushort)(address - indexY), indexY))
         {
             bha();
         }
@@ -621,7 +621,7 @@ internal partial class Module1
     }
 
     internal static void bis(ushort addr) =>
-        bgo(addr, yt);
+        bgo(addr, accumulator);
 
     internal static void bis(CPU.AddressMode mode)
     {
@@ -632,10 +632,10 @@ internal partial class Module1
                 bis(bif());
                 break;
             case CPU.AddressMode.AbsXW:
-                bis((ushort)(bia() + yg));
+                bis((ushort)(bia() + indexX));
                 break;
             case CPU.AddressMode.AbsYW:
-                bis((ushort)(bia() + yh));
+                bis((ushort)(bia() + indexY));
                 break;
             default:
                 break;
@@ -643,16 +643,16 @@ internal partial class Module1
     }
 
     internal static void bit(ushort addr) =>
-        bgo(addr, yg);
+        bgo(addr, indexX);
 
     internal static void biu(ushort addr) =>
-        bgo(addr, yh);
+        bgo(addr, indexY);
 
     internal static void bjf() =>
         Interrupt(CPU.InteruptType.BRK);
 
     internal static void bjg() =>
-        ym = bgs(bhw());
+        programCounter = bgs(bhw());
 
     internal static void bjh()
     {
@@ -660,41 +660,41 @@ internal partial class Module1
         // The pointer's high byte is read from the same page: only the low byte is incremented, so
         // a pointer at 0x12FF takes its high byte from 0x1200, not 0x1300.
         ushort pointerHigh = (ushort)((pointer & 65280U) | ((pointer + 1U) & 255U));
-        ym = bgr(pointer, pointerHigh);
+        programCounter = bgr(pointer, pointerHigh);
     }
 
     internal static void bji()
     {
-        // The call operand's two bytes have not been fetched yet, so ym + 1 points at its last
+        // The call operand's two bytes have not been fetched yet, so programCounter + 1 points at its last
         // byte; the high byte is pushed first so the low byte sits lower on the stack.
-        ushort returnAddress = (ushort)(ym + 1U);
+        ushort returnAddress = (ushort)(programCounter + 1U);
         bgt((byte)((returnAddress >> 8) & 255));
         bgt((byte)(returnAddress & 255));
-        ym = bgs(bhw());
+        programCounter = bgs(bhw());
         bha();
     }
 
     internal static void bjj()
     {
-        ushort address = ym;
-        ym = (ushort)(ym + 1U);
+        ushort address = programCounter;
+        programCounter = (ushort)(programCounter + 1U);
         byte ignored = bgp(address);
         // The return address popped here has 1 added, to match bji, which pushes the address of
         // the call operand's last byte rather than the next instruction.
-        ym = (ushort)((bgu() | ((ushort)bgu() << 8)) + 1);
+        programCounter = (ushort)((bgu() | ((ushort)bgu() << 8)) + 1);
         bha();
         bha();
     }
 
     internal static void bjk()
     {
-        ushort address = ym;
-        ym = (ushort)(ym + 1U);
+        ushort address = programCounter;
+        programCounter = (ushort)(programCounter + 1U);
         byte ignored = bgq(address);
         bhj();
         // Unlike bjj, no 1 is added: the popped address is resumed as is. The status byte is
         // pulled (bhj) before the two address bytes, which is the reverse of the push order.
-        ym = (ushort)(bgu() | ((ushort)bgu() << 8));
+        programCounter = (ushort)(bgu() | ((ushort)bgu() << 8));
     }
 
     internal static void bjl() =>
@@ -703,7 +703,7 @@ internal partial class Module1
     /// <summary>
     /// Skips an instruction's operand bytes based on the low nibble. Nibble 4 skips one byte, and
     /// one more step is added when bit 4 of the code is set. Nibble 12 skips two bytes, and one
-    /// more step is added when bit 4 is set and yg is nonzero. Nibble 10 leaves ym alone. Every
+    /// more step is added when bit 4 is set and indexX is nonzero. Nibble 10 leaves programCounter alone. Every
     /// case ends with one step.
     /// </summary>
     internal static void SkipOperands(byte code)
@@ -711,7 +711,7 @@ internal partial class Module1
         switch (code & 15)
         {
             case 4:
-                ym++;
+                programCounter++;
                 bha();
                 if ((code >> 4 & 1) != 0)
                 {
@@ -719,19 +719,18 @@ internal partial class Module1
                 }
                 break;
             case 10:
-                ym = ym;
                 break;
             case 12:
-                ym += 2;
+                programCounter += 2;
                 bha();
                 bha();
-                if ((code >> 4 & 1) != 0 && yg != 0)
+                if ((code >> 4 & 1) != 0 && indexX != 0)
                 {
                     bha();
                 }
                 break;
             default:
-                ym++;
+                programCounter++;
                 break;
         }
         bha();

@@ -11,10 +11,10 @@ public unsafe class CpuTests
     {
         for (int i = 0; i < 2048; i++) cpuRam[i] = 0;
         Marshal.Copy(program, 0, (IntPtr)(cpuRam + 0x200), program.Length);
-        yt = yg = yh = 0;
-        yo = 0xFD;
+        accumulator = indexX = indexY = 0;
+        stackPointer = 0xFD;
         bfy(cpuFlags, 0);
-        ym = 0x200;
+        programCounter = 0x200;
         cycleCount = 0;
         frameCyclesLeft = 0;
         speedFactor = 1;
@@ -35,10 +35,10 @@ public unsafe class CpuTests
              0x18, 0xA9, 0xFF, 0x69, 0x01,   // CLC; LDA #$FF; ADC #$01
              0x38, 0xA9, 0x00, 0xE9, 0x01,   // SEC; LDA #$00; SBC #$01
              0x38, 0xA9, 0x80, 0xE9, 0x01);  // SEC; LDA #$80; SBC #$01
-        Assert.Equal(0xE0, Step(3)); Assert.Equal(0xA0, yt);
-        Assert.Equal(0x23, Step(3)); Assert.Equal(0x00, yt);
-        Assert.Equal(0xA0, Step(3)); Assert.Equal(0xFF, yt);
-        Assert.Equal(0x61, Step(3)); Assert.Equal(0x7F, yt);
+        Assert.Equal(0xE0, Step(3)); Assert.Equal(0xA0, accumulator);
+        Assert.Equal(0x23, Step(3)); Assert.Equal(0x00, accumulator);
+        Assert.Equal(0xA0, Step(3)); Assert.Equal(0xFF, accumulator);
+        Assert.Equal(0x61, Step(3)); Assert.Equal(0x7F, accumulator);
     }
 
     [Fact]
@@ -62,10 +62,10 @@ public unsafe class CpuTests
              0x66, 0x10, 0x46, 0x10,   // ROR $10; LSR $10
              0x0A, 0xC6, 0x11, 0xE6, 0x11);  // ASL A; DEC $11; INC $11
         cpuRam[0x10] = 0x02;
-        Assert.Equal(0x21, Step(3)); Assert.Equal(0x03, yt);
+        Assert.Equal(0x21, Step(3)); Assert.Equal(0x03, accumulator);
         Assert.Equal(0xA0, Step()); Assert.Equal(0x81, cpuRam[0x10]);
         Assert.Equal(0x21, Step()); Assert.Equal(0x40, cpuRam[0x10]);
-        Assert.Equal(0x20, Step()); Assert.Equal(0x06, yt);
+        Assert.Equal(0x20, Step()); Assert.Equal(0x06, accumulator);
         Assert.Equal(0xA0, Step()); Assert.Equal(0xFF, cpuRam[0x11]);
         Assert.Equal(0x22, Step()); Assert.Equal(0x00, cpuRam[0x11]);
     }
@@ -79,10 +79,10 @@ public unsafe class CpuTests
              0xA9, 0x00, 0x68, 0x08);  // LDA #$00; PLA; PHP
         cpuRam[0x10] = 0x77; cpuRam[0x110] = 0x55;
         cpuRam[0xFF] = 0x34; cpuRam[0x00] = 0x03; cpuRam[0x334] = 0x99;
-        Step(2); Assert.Equal(0x77, yt);
-        Step(2); Assert.Equal(0x99, yt);
-        Step(3); Assert.Equal(0x99, cpuRam[0x100]); Assert.Equal(0xFF, yo);
-        Step(2); Assert.Equal(0x99, yt); Assert.Equal(0, yo);
+        Step(2); Assert.Equal(0x77, accumulator);
+        Step(2); Assert.Equal(0x99, accumulator);
+        Step(3); Assert.Equal(0x99, cpuRam[0x100]); Assert.Equal(0xFF, stackPointer);
+        Step(2); Assert.Equal(0x99, accumulator); Assert.Equal(0, stackPointer);
         Step(); Assert.Equal(0xB0, cpuRam[0x100]);   // N, B and bit 5
     }
 
@@ -99,7 +99,7 @@ public unsafe class CpuTests
         var cycles = new int[8];
         for (int i = 0, before = 0; i < 8; i++, before = cycleCount) { Step(); cycles[i] = cycleCount - before; }
         Assert.Equal(new[] { 2, 5, 4, 7, 2, 2, 3, 4 }, cycles);
-        Assert.Equal(0x1FF, ym);
+        Assert.Equal(0x1FF, programCounter);
     }
 
     [Fact]
@@ -108,13 +108,13 @@ public unsafe class CpuTests
         Load(0x20, 0x10, 0x02, 0x40);   // JSR $0210; RTI
         cpuRam[0x210] = 0x60;            // RTS
         Step();
-        Assert.Equal(0x210, ym); Assert.Equal(0xFB, yo);
+        Assert.Equal(0x210, programCounter); Assert.Equal(0xFB, stackPointer);
         Assert.Equal(0x02, cpuRam[0x1FD]); Assert.Equal(0x02, cpuRam[0x1FC]);
         Step();
-        Assert.Equal(0x203, ym); Assert.Equal(12, cycleCount);
-        yo = 0xFA; cpuRam[0x1FB] = 0xFF; cpuRam[0x1FC] = 0x34; cpuRam[0x1FD] = 0x12;
+        Assert.Equal(0x203, programCounter); Assert.Equal(12, cycleCount);
+        stackPointer = 0xFA; cpuRam[0x1FB] = 0xFF; cpuRam[0x1FC] = 0x34; cpuRam[0x1FD] = 0x12;
         Assert.Equal(0xEF, Step());
-        Assert.Equal(0x1234, ym); Assert.Equal(0xFD, yo); Assert.Equal(18, cycleCount);
+        Assert.Equal(0x1234, programCounter); Assert.Equal(0xFD, stackPointer); Assert.Equal(18, cycleCount);
     }
 
     /// <summary>
@@ -157,10 +157,10 @@ public unsafe class CpuTests
         Cartridge();
         Load(0x00, 0xEA);   // BRK and its padding byte
         Step();
-        Assert.Equal(0xC040, ym); Assert.Equal(7, cycleCount); Assert.True(*bfx(cpuFlags, 2));
+        Assert.Equal(0xC040, programCounter); Assert.Equal(7, cycleCount); Assert.True(*bfx(cpuFlags, 2));
         Assert.Equal(new byte[] { 0x30, 0x02, 0x02 }, new[] { cpuRam[0x1FB], cpuRam[0x1FC], cpuRam[0x1FD] });
         Step(2);
-        Assert.Equal(0x202, ym); Assert.Equal(1, cpuRam[3]);
+        Assert.Equal(0x202, programCounter); Assert.Equal(1, cpuRam[3]);
         Cartridge();
         RaiseIrq();
         EmulateFrame();
@@ -186,14 +186,14 @@ public unsafe class CpuTests
     public void SaveAndLoadRestoreTheCpu()
     {
         Load(0xE8);
-        yt = 1; yo = 0x80; cycleCount = 1234; frameCyclesLeft = -2; irqLine = true;
+        accumulator = 1; stackPointer = 0x80; cycleCount = 1234; frameCyclesLeft = -2; irqLine = true;
         var d = (CPU.SaveData*)Marshal.AllocHGlobal(sizeof(CPU.SaveData));
         cpuRam[0x7FF] = 9;
         CpuSave(d);
         Load(0xEA);
         CpuLoad(d);
         Marshal.FreeHGlobal((IntPtr)d);
-        Assert.Equal(0x200, ym); Assert.Equal(9, cpuRam[0x7FF]); Assert.Equal(0xE8, cpuRam[0x200]);
-        Assert.True(yt == 1 && yo == 0x80 && cycleCount == 1234 && frameCyclesLeft == -2 && irqLine && !nmiLine);
+        Assert.Equal(0x200, programCounter); Assert.Equal(9, cpuRam[0x7FF]); Assert.Equal(0xE8, cpuRam[0x200]);
+        Assert.True(accumulator == 1 && stackPointer == 0x80 && cycleCount == 1234 && frameCyclesLeft == -2 && irqLine && !nmiLine);
     }
 }

@@ -121,9 +121,9 @@ public unsafe class FrontendTests
         GameScreen();
         Assert.True(OpenRom(TinyRom()));
         EmulateFrame();
-        Assert.NotEqual(0x8000, ym);
+        Assert.NotEqual(0x8000, programCounter);
         ResetCommand();
-        Assert.Equal(0x8000, ym);
+        Assert.Equal(0x8000, programCounter);
     }
 
     [Fact]
