@@ -19,7 +19,7 @@ unsafe partial class Module1
     /// dropped while more than 0.2 s waits; a queue run dry first gets 2048 samples of silence, so
     /// a slow frame rate makes a rare gap rather than a short one every few frames.
     /// </summary>
-    internal static void bch(int cycles)
+    internal static void ApuEndFrame(int cycles)
     {
         NesApuEndFrame(apu, cycles);
         apuSampleCount = BlipReadSamples(apuBuffer, apuSamples, BlipSize);
@@ -35,19 +35,19 @@ unsafe partial class Module1
             SDL_QueueAudio(audioDevice, apuSamples, (uint)apuSampleCount * 2);
     }
 
-    internal static byte bci(int cycles, ushort address, byte val)
+    internal static byte ApuWrite(int cycles, ushort address, byte val)
     {
         NesApuWrite(apu, cycles, address, val);
         return val;
     }
 
-    internal static byte bcj(int cycles) => NesApuRead(apu, cycles);
+    internal static byte ApuRead(int cycles) => NesApuRead(apu, cycles);
 
     /// <summary>
     /// Sets up the APU with a 44100 Hz buffer for the 1789773 Hz clock and opens a mono S16 device;
     /// where none opens, the program is silent.
     /// </summary>
-    internal static void bcl()
+    internal static void ApuInit()
     {
         apu = (Nes_Apu*)cbt((uint)sizeof(Nes_Apu));
         apuBuffer = awg((Blip_Buffer*)cbt((uint)sizeof(Blip_Buffer)));
@@ -65,7 +65,7 @@ unsafe partial class Module1
         SDL_PauseAudioDevice(audioDevice, 0);
     }
 
-    internal static void bcn()
+    internal static void ApuReset()
     {
         NesApuReset(apu);
     }

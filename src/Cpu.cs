@@ -19,22 +19,22 @@ unsafe partial class Module1
     internal static int cycleCount;
     /// <summary>The 2 KB of work RAM, mirrored up to $1FFF.</summary>
     internal static byte* cpuRam = (byte*)cbt(2048);
-    /// <summary>C, Z, I, D, V, N (bfx indexes 0..5).</summary>
+    /// <summary>C, Z, I, D, V, N (FlagAt indexes 0..5).</summary>
     internal static CPU.ProcessorFlag* cpuFlags = (CPU.ProcessorFlag*)cbt(6);
     /// <summary>The flag that bits 6-7 of a flag instruction (C, I, V, D) or of a branch (N, V, C, Z) name.</summary>
     internal static readonly int[] SetClearFlag = { 0, 2, 4, 3 }, BranchFlag = { 5, 4, 0, 1 };
 
-    internal static void bhb(byte value)
+    internal static void UpdateNZ(byte value)
     {
-        *bfx(cpuFlags, 1) = value == 0;
-        *bfx(cpuFlags, 5) = value >= 128;
+        *FlagAt(cpuFlags, 1) = value == 0;
+        *FlagAt(cpuFlags, 5) = value >= 128;
     }
 
     internal static void bhj()
     {
         bha();
         bha();
-        bfy(cpuFlags, bgu());
+        UnpackStatus(cpuFlags, bgu());
     }
 
     /// <summary>
@@ -43,7 +43,7 @@ unsafe partial class Module1
     /// </summary>
     internal static void Interrupt(CPU.InteruptType type)
     {
-        if (type == CPU.InteruptType.IRQ && *bfx(cpuFlags, 2))
+        if (type == CPU.InteruptType.IRQ && *FlagAt(cpuFlags, 2))
         {
             return;
         }
@@ -58,8 +58,8 @@ unsafe partial class Module1
         }
         bgt((byte)(programCounter >> 8));
         bgt((byte)programCounter);
-        bgt((byte)(bfz(cpuFlags) | (type == CPU.InteruptType.BRK ? 16 : 0)));
-        *bfx(cpuFlags, 2) = true;
+        bgt((byte)(PackStatus(cpuFlags) | (type == CPU.InteruptType.BRK ? 16 : 0)));
+        *FlagAt(cpuFlags, 2) = true;
         if (type == CPU.InteruptType.NMI)
         {
             ClearNmi();
@@ -74,7 +74,7 @@ unsafe partial class Module1
     internal static void ExecuteInstruction()
     {
         nmiDelay = irqDelay = false;
-        byte code = bgp(bhv());
+        byte code = CpuRead(bhv());
         switch (code)
         {
             case 0x00: bjf(); break;
@@ -83,7 +83,7 @@ unsafe partial class Module1
             case 0x60: bjj(); break;
             case 0x4C: bjg(); break;
             case 0x6C: bjh(); break;
-            case 0x08: bha(); bgt((byte)(bfz(cpuFlags) | 16)); break;
+            case 0x08: bha(); bgt((byte)(PackStatus(cpuFlags) | 16)); break;
             case 0x28: bhj(); break;
             case 0x48: bhi(); break;
             case 0x68: bhh(); break;
@@ -101,40 +101,40 @@ unsafe partial class Module1
             // CLC SEC CLI SEI CLV CLD SED: bit 5 sets the flag, except in CLV.
             case 0x18: case 0x38: case 0x58: case 0x78: case 0xB8: case 0xD8: case 0xF8:
                 bha();
-                *bfx(cpuFlags, SetClearFlag[code >> 6]) = (code & 32) != 0 && code != 0xB8;
+                *FlagAt(cpuFlags, SetClearFlag[code >> 6]) = (code & 32) != 0 && code != 0xB8;
                 break;
             // BPL BMI BVC BVS BCC BCS BNE BEQ: bit 5 is the value that takes the branch.
             case 0x10: case 0x30: case 0x50: case 0x70: case 0x90: case 0xB0: case 0xD0: case 0xF0:
-                Branch(*bfx(cpuFlags, BranchFlag[code >> 6]) == ((code & 32) != 0));
+                Branch(*FlagAt(cpuFlags, BranchFlag[code >> 6]) == ((code & 32) != 0));
                 break;
             case 0x01: case 0x05: case 0x09: case 0x0D: case 0x11: case 0x15: case 0x19: case 0x1D:
-                accumulator |= bgp(OperandAddress(code)); bhb(accumulator); break;
+                accumulator |= CpuRead(OperandAddress(code)); UpdateNZ(accumulator); break;
             case 0x21: case 0x25: case 0x29: case 0x2D: case 0x31: case 0x35: case 0x39: case 0x3D:
-                accumulator &= bgp(OperandAddress(code)); bhb(accumulator); break;
+                accumulator &= CpuRead(OperandAddress(code)); UpdateNZ(accumulator); break;
             case 0x41: case 0x45: case 0x49: case 0x4D: case 0x51: case 0x55: case 0x59: case 0x5D:
-                accumulator ^= bgp(OperandAddress(code)); bhb(accumulator); break;
+                accumulator ^= CpuRead(OperandAddress(code)); UpdateNZ(accumulator); break;
             case 0x61: case 0x65: case 0x69: case 0x6D: case 0x71: case 0x75: case 0x79: case 0x7D:
-                AddWithCarry(bgp(OperandAddress(code))); break;
+                AddWithCarry(CpuRead(OperandAddress(code))); break;
             case 0xE1: case 0xE5: case 0xE9: case 0xED: case 0xF1: case 0xF5: case 0xF9: case 0xFD:
-                AddWithCarry((byte)~bgp(OperandAddress(code))); break;
+                AddWithCarry((byte)~CpuRead(OperandAddress(code))); break;
             case 0xA1: case 0xA5: case 0xA9: case 0xAD: case 0xB1: case 0xB5: case 0xB9: case 0xBD:
-                accumulator = bgp(OperandAddress(code)); bhb(accumulator); break;
+                accumulator = CpuRead(OperandAddress(code)); UpdateNZ(accumulator); break;
             case 0xA2: case 0xA6: case 0xAE: case 0xB6: case 0xBE:
-                indexX = bgp(OperandAddress(code)); bhb(indexX); break;
+                indexX = CpuRead(OperandAddress(code)); UpdateNZ(indexX); break;
             case 0xA0: case 0xA4: case 0xAC: case 0xB4: case 0xBC:
-                indexY = bgp(OperandAddress(code)); bhb(indexY); break;
+                indexY = CpuRead(OperandAddress(code)); UpdateNZ(indexY); break;
             case 0xC1: case 0xC5: case 0xC9: case 0xCD: case 0xD1: case 0xD5: case 0xD9: case 0xDD:
-                Compare(accumulator, bgp(OperandAddress(code))); break;
+                Compare(accumulator, CpuRead(OperandAddress(code))); break;
             case 0xE0: case 0xE4: case 0xEC:
-                Compare(indexX, bgp(OperandAddress(code))); break;
+                Compare(indexX, CpuRead(OperandAddress(code))); break;
             case 0xC0: case 0xC4: case 0xCC:
-                Compare(indexY, bgp(OperandAddress(code))); break;
+                Compare(indexY, CpuRead(OperandAddress(code))); break;
             case 0x24: case 0x2C:
                 {
-                    byte value = bgp(OperandAddress(code));
-                    *bfx(cpuFlags, 1) = (accumulator & value) == 0;
-                    *bfx(cpuFlags, 4) = (value & 64) != 0;
-                    *bfx(cpuFlags, 5) = value >= 128;
+                    byte value = CpuRead(OperandAddress(code));
+                    *FlagAt(cpuFlags, 1) = (accumulator & value) == 0;
+                    *FlagAt(cpuFlags, 4) = (value & 64) != 0;
+                    *FlagAt(cpuFlags, 5) = value >= 128;
                 }
                 break;
             case 0x81: case 0x85: case 0x8D: case 0x95: bis(OperandAddress(code)); break;
@@ -153,9 +153,9 @@ unsafe partial class Module1
                 {
                     // Read, a cycle to change the value, write; abs,X always takes its extra cycle.
                     ushort address = (code & 0x1C) == 0x1C ? bib() : OperandAddress(code);
-                    byte value = bgp(address);
+                    byte value = CpuRead(address);
                     bha();
-                    bgo(address, ShiftOrStep(code, value));
+                    CpuWrite(address, ShiftOrStep(code, value));
                 }
                 break;
             default:
@@ -186,23 +186,23 @@ unsafe partial class Module1
     /// <summary>ADC in binary; SBC is ADC of the operand's complement.</summary>
     internal static void AddWithCarry(byte value)
     {
-        int sum = accumulator + value + (*bfx(cpuFlags, 0) ? 1 : 0);
-        *bfx(cpuFlags, 0) = sum > 255;
-        *bfx(cpuFlags, 4) = ((accumulator ^ sum) & (value ^ sum) & 128) != 0;
+        int sum = accumulator + value + (*FlagAt(cpuFlags, 0) ? 1 : 0);
+        *FlagAt(cpuFlags, 0) = sum > 255;
+        *FlagAt(cpuFlags, 4) = ((accumulator ^ sum) & (value ^ sum) & 128) != 0;
         accumulator = (byte)sum;
-        bhb(accumulator);
+        UpdateNZ(accumulator);
     }
 
     internal static void Compare(byte register, byte value)
     {
-        *bfx(cpuFlags, 0) = register >= value;
-        bhb((byte)(register - value));
+        *FlagAt(cpuFlags, 0) = register >= value;
+        UpdateNZ((byte)(register - value));
     }
 
     /// <summary>ASL, ROL, LSR, ROR, DEC or INC by bits 5-7 of the code, with N, Z and (shifts) C.</summary>
     internal static byte ShiftOrStep(byte code, byte value)
     {
-        bool* carry = bfx(cpuFlags, 0);
+        bool* carry = FlagAt(cpuFlags, 0);
         int result;
         switch (code >> 5)
         {
@@ -221,14 +221,14 @@ unsafe partial class Module1
                 result = value + 1;
                 break;
         }
-        bhb((byte)result);
+        UpdateNZ((byte)result);
         return (byte)result;
     }
 
     /// <summary>Taken: one more cycle, and another when the target is on another page than the next instruction.</summary>
     internal static void Branch(bool taken)
     {
-        sbyte offset = (sbyte)bgp(bhv());
+        sbyte offset = (sbyte)CpuRead(bhv());
         if (taken)
         {
             bha();
@@ -250,18 +250,18 @@ unsafe partial class Module1
         }
         accumulator = indexX = indexY = 0;
         stackPointer = 253;
-        bfy(cpuFlags, 4);
-        programCounter = (ushort)(bgq(65532) | bgq(65533) << 8);
+        UnpackStatus(cpuFlags, 4);
+        programCounter = (ushort)(CpuPeek(65532) | CpuPeek(65533) << 8);
         nmiLine = nmiDelay = irqLine = irqDelay = false;
         cycleCount = lastWriteCycle = 0;
         frameCyclesLeft = 0.0;
         speedFactor = 1.0;
     }
 
-    internal static byte bgy(ushort addr, byte val)
+    internal static byte BusWrite(ushort addr, byte val)
     {
         lastWriteCycle = cycleCount;
-        switch (bgn(addr))
+        switch (MemoryRegion(addr))
         {
             case CPU.CPU_MEMMAP.CPU_MEMMAP_RAM: return cpuRam[addr & 2047] = val;
             case CPU.CPU_MEMMAP.CPU_MEMMAP_PPU: return PpuRegisterWrite(addr, val);
@@ -270,9 +270,9 @@ unsafe partial class Module1
         }
     }
 
-    internal static byte bgz(ushort addr)
+    internal static byte BusRead(ushort addr)
     {
-        switch (bgn(addr))
+        switch (MemoryRegion(addr))
         {
             case CPU.CPU_MEMMAP.CPU_MEMMAP_RAM: return cpuRam[addr & 2047];
             case CPU.CPU_MEMMAP.CPU_MEMMAP_PPU: return PpuRegisterRead(addr);
@@ -281,7 +281,7 @@ unsafe partial class Module1
         }
     }
 
-    /// <summary>RAM at +0, A X Y S at +2048, PC at +2052, the flags at +2054, then bgb's counters and lines.</summary>
+    /// <summary>RAM at +0, A X Y S at +2048, PC at +2052, the flags at +2054, then SaveCpuTiming's counters and lines.</summary>
     internal static void CpuSave(CPU.SaveData* d)
     {
         byte* p = (byte*)d;
@@ -292,7 +292,7 @@ unsafe partial class Module1
         p[2051] = stackPointer;
         *(ushort*)(p + 2052) = programCounter;
         *(CPU.ProcessorFlag*)(p + 2054) = *cpuFlags;
-        bgb(d, cycleCount, lastWriteCycle, frameCyclesLeft, nmiLine, irqLine, nmiDelay, irqDelay);
+        SaveCpuTiming(d, cycleCount, lastWriteCycle, frameCyclesLeft, nmiLine, irqLine, nmiDelay, irqDelay);
     }
 
     internal static void CpuLoad(CPU.SaveData* d)

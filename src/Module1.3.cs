@@ -221,15 +221,15 @@ internal partial class Module1
         return pair;
     }
 
-    internal static unsafe PPU.SaveData* bfw(PPU.SaveData* data) => data;
+    internal static unsafe PPU.SaveData* InitPpuSaveData(PPU.SaveData* data) => data;
 
-    internal static unsafe bool* bfx(CPU.ProcessorFlag* flags, int index) => (bool*)((byte*)flags + index);
+    internal static unsafe bool* FlagAt(CPU.ProcessorFlag* flags, int index) => (bool*)((byte*)flags + index);
 
     /// <summary>
     /// Unpacks a status byte into six flag bytes in the order bits 0,1,2,3,6,7; bits 4 and 5 are
-    /// dropped, so a round trip through bfz forces bit 5 on and bit 4 off.
+    /// dropped, so a round trip through PackStatus forces bit 5 on and bit 4 off.
     /// </summary>
-    internal static unsafe void bfy(CPU.ProcessorFlag* flags, byte pf)
+    internal static unsafe void UnpackStatus(CPU.ProcessorFlag* flags, byte pf)
     {
         *(sbyte*)((byte*)flags + 0) = (sbyte)(pf & 1);
         *(sbyte*)((byte*)flags + 1) = (sbyte)(pf >> 1 & 1);
@@ -243,9 +243,9 @@ internal partial class Module1
     /// Rebuilds the status byte from the six flag bytes; bit 5 (value 32) is always set and bits 4
     /// and 5 never come from a flag byte. Example: flag bytes 1,0,0,0,0,1 give 1|32|128 = 161.
     /// </summary>
-    internal static unsafe byte bfz(CPU.ProcessorFlag* flags) => (byte)(*((byte*)flags + 0) | *((byte*)flags + 1) << 1 | *((byte*)flags + 2) << 2 | *((byte*)flags + 3) << 3 | 32U | *((byte*)flags + 4) << 6 | *((byte*)flags + 5) << 7);
+    internal static unsafe byte PackStatus(CPU.ProcessorFlag* flags) => (byte)(*((byte*)flags + 0) | *((byte*)flags + 1) << 1 | *((byte*)flags + 2) << 2 | *((byte*)flags + 3) << 3 | 32U | *((byte*)flags + 4) << 6 | *((byte*)flags + 5) << 7);
 
-    internal static unsafe void bgb(CPU.SaveData* data, int nCycle, int nWaitCycles, double nTimingCycle, [MarshalAs(UnmanagedType.U1)] bool nNmiFlag, [MarshalAs(UnmanagedType.U1)] bool nIrqFlag, [MarshalAs(UnmanagedType.U1)] bool nNmiCycled, [MarshalAs(UnmanagedType.U1)] bool nIrqCycled)
+    internal static unsafe void SaveCpuTiming(CPU.SaveData* data, int nCycle, int nWaitCycles, double nTimingCycle, [MarshalAs(UnmanagedType.U1)] bool nNmiFlag, [MarshalAs(UnmanagedType.U1)] bool nIrqFlag, [MarshalAs(UnmanagedType.U1)] bool nNmiCycled, [MarshalAs(UnmanagedType.U1)] bool nIrqCycled)
     {
         *(int*)((byte*)data + 2060) = nCycle;
         *(int*)((byte*)data + 2064) = nWaitCycles;
@@ -256,7 +256,7 @@ internal partial class Module1
         *(bool*)((byte*)data + 2083) = nIrqCycled;
     }
 
-    internal static int bge() => lastWriteCycle;
+    internal static int GetLastWriteCycle() => lastWriteCycle;
 
     internal static void RaiseNmi()
     {
@@ -286,7 +286,7 @@ internal partial class Module1
     /// Maps an address to a region: up to 8191 is RAM, 8192 to 16383 is PPU, 16384 to 16415 is
     /// APU/IO, and 16416 to 65535 is EXT. The ERROR branch cannot be reached with a ushort.
     /// </summary>
-    internal static CPU.CPU_MEMMAP bgn(ushort address)
+    internal static CPU.CPU_MEMMAP MemoryRegion(ushort address)
     {
         return (address > 8191) ?
             ((address >= 8192 && address <= 16383) ?
@@ -299,33 +299,33 @@ internal partial class Module1
             CPU.CPU_MEMMAP.CPU_MEMMAP_RAM;
     }
 
-    internal static byte bgo(ushort addr, byte val)
+    internal static byte CpuWrite(ushort addr, byte val)
     {
         bha();
-        return bgy(addr, val);
+        return BusWrite(addr, val);
     }
 
-    internal static byte bgp(ushort addr)
+    internal static byte CpuRead(ushort addr)
     {
         bha();
         byte result;
-        byte value = bgz(addr);
+        byte value = BusRead(addr);
         result = value;
         return result;
     }
 
     /// <summary>
-    /// Reads without calling bha, so no step is charged, unlike bgp.
+    /// Reads without calling bha, so no step is charged, unlike CpuRead.
     /// </summary>
-    internal static byte bgq(ushort addr)
+    internal static byte CpuPeek(ushort addr)
     {
         byte result;
-        byte value = bgz(addr);
+        byte value = BusRead(addr);
         result = value;
         return result;
     }
 
-    internal static ushort bgr(ushort addrA, ushort addrB) => (ushort)(bgp(addrA) | bgp(addrB) << 8);
+    internal static ushort bgr(ushort addrA, ushort addrB) => (ushort)(CpuRead(addrA) | CpuRead(addrB) << 8);
 
     internal static ushort bgs(ushort addr) => bgr(addr, (ushort)(addr + 1));
 
@@ -336,7 +336,7 @@ internal partial class Module1
         // The stack lives in page 0x0100. Values are stored first and stackPointer is decremented
         // afterwards; the byte wrap-around of stackPointer keeps it inside that page.
         ushort addr = (ushort)(stackPointer + 256U);
-        written = bgo(addr, val);
+        written = CpuWrite(addr, val);
         stackPointer = (byte)(stackPointer - 1U);
         result = written;
         return result;
@@ -346,12 +346,12 @@ internal partial class Module1
     {
         // Pop works in the opposite order to push: stackPointer is incremented first, then the byte is read.
         stackPointer = (byte)(stackPointer + 1U);
-        byte result = bgp((ushort)(stackPointer + 256));
+        byte result = CpuRead((ushort)(stackPointer + 256));
         return result;
     }
 
     /// <summary>
-    /// A 256-byte copy from the given page to 8212. Each bgp read and bgo write also calls bha, so
+    /// A 256-byte copy from the given page to 8212. Each CpuRead and CpuWrite also calls bha, so
     /// the loop costs 512 steps on top of one fixed step and one more when lastWriteCycle is odd.
     /// </summary>
     internal static void bgv(ushort bank)
@@ -363,8 +363,8 @@ internal partial class Module1
         }
         for (int i = 0; i < 256; i++)
         {
-            byte val = bgp((ushort)(bank + i));
-            bgo(8212, val);
+            byte val = CpuRead((ushort)(bank + i));
+            CpuWrite(8212, val);
         }
     }
 
@@ -383,11 +383,11 @@ internal partial class Module1
         }
         else if (address == 16407)
         {
-            result = bci(CycleInFrame(), address, val);
+            result = ApuWrite(CycleInFrame(), address, val);
         }
         else
         {
-            result = bci(CycleInFrame(), address, val);
+            result = ApuWrite(CycleInFrame(), address, val);
         }
         return result;
     }
@@ -405,7 +405,7 @@ internal partial class Module1
         }
         else if (address == 16405)
         {
-            result = bcj(CycleInFrame());
+            result = ApuRead(CycleInFrame());
         }
         else
         {
@@ -432,7 +432,7 @@ internal partial class Module1
     {
         bha();
         indexX = stackPointer;
-        bhb(indexX);
+        UpdateNZ(indexX);
     }
 
     internal static void bhg()
@@ -446,7 +446,7 @@ internal partial class Module1
         bha();
         bha();
         accumulator = bgu();
-        bhb(accumulator);
+        UpdateNZ(accumulator);
     }
 
     internal static void bhi()
@@ -459,55 +459,55 @@ internal partial class Module1
     {
         bha();
         indexX = accumulator;
-        bhb(indexX);
+        UpdateNZ(indexX);
     }
 
     internal static void bhm()
     {
         bha();
         accumulator = indexX;
-        bhb(accumulator);
+        UpdateNZ(accumulator);
     }
 
     internal static void bhp()
     {
         indexX = (byte)(indexX - 1U);
-        bhb(indexX);
+        UpdateNZ(indexX);
         bha();
     }
 
     internal static void bhq()
     {
         indexX = (byte)(indexX + 1U);
-        bhb(indexX);
+        UpdateNZ(indexX);
         bha();
     }
 
     internal static void bhr()
     {
         indexY = accumulator;
-        bhb(indexY);
+        UpdateNZ(indexY);
         bha();
     }
 
     internal static void bhs()
     {
         accumulator = indexY;
-        bhb(accumulator);
+        UpdateNZ(accumulator);
         bha();
     }
 
     internal static void bht()
     {
         indexY = (byte)(indexY - 1U);
-        bhb(indexY);
+        UpdateNZ(indexY);
         bha();
     }
 
     internal static void bhu()
     {
         indexY = (byte)(indexY + 1U);
-        bhb(indexY);
+        UpdateNZ(indexY);
         bha();
     }
 
@@ -532,7 +532,7 @@ internal partial class Module1
 
     internal static ushort bhx()
     {
-        ushort result = bgp(bhv());
+        ushort result = CpuRead(bhv());
         return result;
     }
 
@@ -621,7 +621,7 @@ internal partial class Module1
     }
 
     internal static void bis(ushort addr) =>
-        bgo(addr, accumulator);
+        CpuWrite(addr, accumulator);
 
     internal static void bis(CPU.AddressMode mode)
     {
@@ -643,10 +643,10 @@ internal partial class Module1
     }
 
     internal static void bit(ushort addr) =>
-        bgo(addr, indexX);
+        CpuWrite(addr, indexX);
 
     internal static void biu(ushort addr) =>
-        bgo(addr, indexY);
+        CpuWrite(addr, indexY);
 
     internal static void bjf() =>
         Interrupt(CPU.InteruptType.BRK);
@@ -678,7 +678,7 @@ internal partial class Module1
     {
         ushort address = programCounter;
         programCounter = (ushort)(programCounter + 1U);
-        byte ignored = bgp(address);
+        byte ignored = CpuRead(address);
         // The return address popped here has 1 added, to match bji, which pushes the address of
         // the call operand's last byte rather than the next instruction.
         programCounter = (ushort)((bgu() | ((ushort)bgu() << 8)) + 1);
@@ -690,7 +690,7 @@ internal partial class Module1
     {
         ushort address = programCounter;
         programCounter = (ushort)(programCounter + 1U);
-        byte ignored = bgq(address);
+        byte ignored = CpuPeek(address);
         bhj();
         // Unlike bjj, no 1 is added: the popped address is resumed as is. The status byte is
         // pulled (bhj) before the two address bytes, which is the reverse of the push order.
@@ -760,7 +760,7 @@ internal partial class Module1
                 Interrupt(CPU.InteruptType.IRQ);
             }
         }
-        bch(CycleInFrame());
+        ApuEndFrame(CycleInFrame());
     }
 
     internal static unsafe sbyte bkb(int* _Meta) => (sbyte)(*_Meta);
@@ -1120,10 +1120,10 @@ internal partial class Module1
         return result;
     }
 
-    internal static unsafe CPU.SaveData* bga(CPU.SaveData* data)
+    internal static unsafe CPU.SaveData* InitSaveData(CPU.SaveData* data)
     {
         InitMapperSaveData((MAPPER.SaveData*)((byte*)data + 2084));
-        bfw((PPU.SaveData*)((byte*)data + 22676));
+        InitPpuSaveData((PPU.SaveData*)((byte*)data + 22676));
         return data;
     }
 
@@ -1138,7 +1138,7 @@ internal partial class Module1
         bou(renderer);
         bro();
         InitPalette();
-        bcl();
+        ApuInit();
         bpb();
         *(SDL_Renderer**)((byte*)bos() + 48) = renderer;
         ble(renderer);

@@ -97,7 +97,7 @@ internal static void ResetSystem() {
     
     CpuReset();
     PpuReset();
-    bcn();
+    ApuReset();
     
     ResetRewind();
     

@@ -19,7 +19,7 @@ unsafe partial class Module1
     /// <summary>CPU, mapper, PPU and APU into one block.</summary>
     internal static void GrabState(CPU.SaveData* d)
     {
-        bga(d);
+        InitSaveData(d);
         CpuSave(d);
         CartSave(&d->mapper);
         PpuSave(&d->ppu);

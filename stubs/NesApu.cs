@@ -292,7 +292,7 @@ unsafe partial class Module1
     {
         if (d->buf_full != 0 || d->length_counter == 0)
             return;
-        d->buf = bgq((ushort)(0x8000 + d->addr));
+        d->buf = CpuPeek((ushort)(0x8000 + d->addr));
         d->addr = (d->addr + 1) & 0x7FFF;
         d->buf_full = 1;
         if (--d->length_counter != 0)

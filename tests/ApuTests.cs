@@ -5,24 +5,24 @@ using Xunit;
 
 public unsafe class ApuTests
 {
-    /// <summary>Sets the APU up once as the program does (SDL's audio, then bcl), for every test that runs it.</summary>
+    /// <summary>Sets the APU up once as the program does (SDL's audio, then ApuInit), for every test that runs it.</summary>
     internal static void SetUp()
     {
         if (Module1.apu != null)
             return;
         Module1.SDL_Init(Module1.SDL_INIT_AUDIO);
-        Module1.bcl();
+        Module1.ApuInit();
     }
 
-    /// <summary>Resets the APU, writes (address, value) pairs at time 0, runs frames through bch
+    /// <summary>Resets the APU, writes (address, value) pairs at time 0, runs frames through ApuEndFrame
     /// and returns the samples of all frames but the first.</summary>
     static short[] Play(int frames, params int[] writes)
     {
         SetUp();
-        Module1.bcn();
+        Module1.ApuReset();
         Module1.irqLine = false;
         for (int i = 0; i < writes.Length; i += 2)
-            Module1.bci(0, (ushort)writes[i], (byte)writes[i + 1]);
+            Module1.ApuWrite(0, (ushort)writes[i], (byte)writes[i + 1]);
         return Frames(frames);
     }
 
@@ -31,7 +31,7 @@ public unsafe class ApuTests
         var samples = new List<short>();
         for (int f = 0; f < frames; f++)
         {
-            Module1.bch(29781);
+            Module1.ApuEndFrame(29781);
             for (int i = 0; f > 0 && i < Module1.apuSampleCount; i++)
                 samples.Add(Module1.apuSamples[i]);
         }
@@ -59,7 +59,7 @@ public unsafe class ApuTests
     {
         var s = Play(4, 0x4015, 1, 0x4000, control, 0x4002, 253, 0x4003, 0x18);
         Assert.Equal(sounding, s.Skip(s.Length - 300).Any(v => Math.Abs(v) > 100));
-        Assert.Equal(sounding ? 1 : 0, Module1.bcj(0) & 1);
+        Assert.Equal(sounding ? 1 : 0, Module1.ApuRead(0) & 1);
     }
 
     [Fact]
@@ -67,13 +67,13 @@ public unsafe class ApuTests
     {
         Play(2, 0x4015, 0x0F, 0x4003, 0x08, 0x400F, 0x08);
         Assert.True(Module1.irqLine);
-        Assert.Equal(0x49, Module1.bcj(0));
-        Assert.Equal(0x09, Module1.bcj(0));
+        Assert.Equal(0x49, Module1.ApuRead(0));
+        Assert.Equal(0x09, Module1.ApuRead(0));
         Assert.False(Module1.irqLine);
-        Module1.bci(0, 0x4015, 0x01);
-        Assert.Equal(0x01, Module1.bcj(0));
+        Module1.ApuWrite(0, 0x4015, 0x01);
+        Assert.Equal(0x01, Module1.ApuRead(0));
         Play(2, 0x4017, 0x40); // IRQ inhibited
-        Assert.Equal(0, Module1.bcj(0));
+        Assert.Equal(0, Module1.ApuRead(0));
         Play(2, 0x4017, 0x80); // 5 steps: no IRQ
         Assert.False(Module1.irqLine);
     }
@@ -112,7 +112,7 @@ public unsafe class ApuTests
         apu_snapshot_t saved = default;
         Module1.ApuSave(&saved);
         short[] played = Frames(3);
-        Module1.bcn();
+        Module1.ApuReset();
         Module1.ApuLoad(&saved);
         short[] restored = Frames(3);
         Assert.True(played.Max() > 1000);

@@ -24,8 +24,8 @@ public unsafe class CartridgeTests
     }
 
     static void Load(int mapper, int prg16, int chr8, int flags6 = 0) => Assert.True(Load(Rom(mapper, prg16, chr8, flags6)));
-    static void W(int address, int val) => Module1.bgy((ushort)address, (byte)val);
-    static int R(int address) => Module1.bgz((ushort)address);
+    static void W(int address, int val) => Module1.BusWrite((ushort)address, (byte)val);
+    static int R(int address) => Module1.BusRead((ushort)address);
     static string Prg() => string.Join(" ", Enumerable.Range(0, 4).Select(i => R(0x8000 + i * 0x2000)));
     static PPU.Mirroring Mirroring => (PPU.Mirroring)Module1.ps.mirroring;
     static string Chr() => string.Join(" ", Enumerable.Range(0, 8).Select(i => Module1.CartPpuRead((ushort)(i * 0x400))));

@@ -13,7 +13,7 @@ public unsafe class CpuTests
         Marshal.Copy(program, 0, (IntPtr)(cpuRam + 0x200), program.Length);
         accumulator = indexX = indexY = 0;
         stackPointer = 0xFD;
-        bfy(cpuFlags, 0);
+        UnpackStatus(cpuFlags, 0);
         programCounter = 0x200;
         cycleCount = 0;
         frameCyclesLeft = 0;
@@ -25,7 +25,7 @@ public unsafe class CpuTests
     static byte Step(int n = 1)
     {
         for (int i = 0; i < n; i++) ExecuteInstruction();
-        return bfz(cpuFlags);
+        return PackStatus(cpuFlags);
     }
 
     [Fact]
@@ -157,7 +157,7 @@ public unsafe class CpuTests
         Cartridge();
         Load(0x00, 0xEA);   // BRK and its padding byte
         Step();
-        Assert.Equal(0xC040, programCounter); Assert.Equal(7, cycleCount); Assert.True(*bfx(cpuFlags, 2));
+        Assert.Equal(0xC040, programCounter); Assert.Equal(7, cycleCount); Assert.True(*FlagAt(cpuFlags, 2));
         Assert.Equal(new byte[] { 0x30, 0x02, 0x02 }, new[] { cpuRam[0x1FB], cpuRam[0x1FC], cpuRam[0x1FD] });
         Step(2);
         Assert.Equal(0x202, programCounter); Assert.Equal(1, cpuRam[3]);
@@ -165,7 +165,7 @@ public unsafe class CpuTests
         RaiseIrq();
         EmulateFrame();
         Assert.Equal(0, cpuRam[3]);
-        *bfx(cpuFlags, 2) = false;
+        *FlagAt(cpuFlags, 2) = false;
         EmulateFrame();
         Assert.True(cpuRam[3] > 1);
         Assert.Equal(0x20, cpuRam[0x1FB] & 0x30);

@@ -139,7 +139,7 @@ public unsafe class FrontendTests
         Assert.False(IsRomLoaded());
         Assert.True(bos()->frames > 0);
         Assert.True(old == loadedMapper);
-        Assert.Equal(0x80, bgz(0xFFFD));
+        Assert.Equal(0x80, BusRead(0xFFFD));
     }
 
     [Fact]
