@@ -199,7 +199,7 @@ internal static partial class Module1
                     e->internal_exram[address - 0x5C00] = val;
                 }
             }
-            // Mapper5Apply runs after every write not routed to Mapper5WritePrgRam or Mapper5Write, including addresses that no
+            // Mapper5Apply runs after every write not routed above, including addresses that no
             // case matches.
             Mapper5Apply(e);
             result = val;
@@ -379,14 +379,14 @@ internal static partial class Module1
     }
 
     /// <summary>
-    /// Clears ppu_in_frame when RenderingEnabled() is false or CurrentScanline() lies outside 0 through FirstVisibleLine() + 239, so the
-    /// next Mapper5Scanline call starts a new frame.
+    /// Clears ppu_in_frame when RenderingEnabled() is false or CurrentScanline() lies outside 0
+    /// through FirstVisibleLine() + 239, so the next Mapper5Scanline call starts a new frame.
     /// </summary>
     internal static unsafe void Mapper5UpdateInFrame(Mapper5* e)
     {
-        bool inPostRender;
-        inPostRender = CurrentScanline() >= 0 && CurrentScanline() <= FirstVisibleLine() + 239;
-        if (!RenderingEnabled() | !inPostRender)
+        bool inVisibleLines;
+        inVisibleLines = CurrentScanline() >= 0 && CurrentScanline() <= FirstVisibleLine() + 239;
+        if (!RenderingEnabled() | !inVisibleLines)
         {
             e->ppu_in_frame = 0;
         }
@@ -701,7 +701,7 @@ internal static partial class Module1
     internal static unsafe void Mapper64Load(Mapper64* e, in MAPPER.SaveData loadedData)
     {
         LoadSaveData((Mapper*)e, loadedData);
-        // LoadSaveData restores the saved fields, then Mapper64Apply re-derives mapping and mirroring from the
+        // LoadSaveData restores the fields, then Mapper64Apply sets banks and mirroring from the
         // restored bank_control and bank_data.
         Mapper64Apply(e);
     }
@@ -772,8 +772,8 @@ internal static partial class Module1
     }
 
     /// <summary>
-    /// Stores the value for register reg_num only. Mapper69SetRegister does not call Mapper69Apply, so mapping changes need a
-    /// separate Mapper69Apply call.
+    /// Stores the value for register reg_num only. Mapper69SetRegister does not call
+    /// Mapper69Apply, so mapping changes need a separate Mapper69Apply call.
     /// </summary>
     internal static unsafe void Mapper69SetRegister(Mapper69* e)
     {

@@ -78,7 +78,7 @@ internal partial class Module1
     internal static unsafe Mapper* GetLoadedMapper() => loadedMapper;
 
     /// <summary>
-    /// Bit 0 of flags decides whether the memory is also freed after FreeMapperRom runs. The pointer is
+    /// Bit 0 of flags decides whether the memory is also freed after FreeMapperRom. The pointer is
     /// returned either way.
     /// </summary>
     internal static unsafe void* DestroyMapper(Mapper* mapper, uint flags)
@@ -277,8 +277,8 @@ internal partial class Module1
         irqLine = false;
 
     /// <summary>
-    /// Steps left before the 29781-step budget is used up; the result is 29781 when frameCyclesLeft is 0 and
-    /// grows as frameCyclesLeft becomes negative.
+    /// The CPU cycles run so far in this frame, 29781 less the budget left: 29781 when
+    /// frameCyclesLeft is 0, and more as it becomes negative.
     /// </summary>
     internal static int CycleInFrame() => (int)(29781.0 - frameCyclesLeft);
 
@@ -344,7 +344,8 @@ internal partial class Module1
 
     internal static byte bgu()
     {
-        // Pop works in the opposite order to push: stackPointer is incremented first, then the byte is read.
+        // Pop works in the opposite order to push: stackPointer is incremented first, then the
+        // byte is read.
         stackPointer = (byte)(stackPointer + 1U);
         byte result = CpuRead((ushort)(stackPointer + 256));
         return result;
@@ -417,7 +418,8 @@ internal partial class Module1
     internal static void bha()
     {
         cycleCount++;
-        // Each step counts once in cycleCount and takes 1/speedFactor away from frameCyclesLeft. speedFactor must not be zero.
+        // Each step counts once in cycleCount and takes 1/speedFactor away from frameCyclesLeft.
+        // speedFactor must not be zero.
         frameCyclesLeft -= 1.0 / speedFactor;
     }
 
@@ -601,7 +603,7 @@ internal partial class Module1
     {
         ushort result;
         ushort address = bhx();
-        // The pointer lives in the first 256 bytes and wraps like bie; indexY is added only after the
+        // The pointer is in the first 256 bytes and wraps like bie; indexY is added only after the
         // 16-bit value is formed, so this sum may cross a page.
         result = (ushort)(bgr(address, (ushort)((address + 1) % 256)) + indexY);
         return result;
@@ -610,8 +612,8 @@ internal partial class Module1
     internal static ushort big()
     {
         ushort address = bif();
-        // The page-cross test runs on the base address before indexY was added, which is recovered by
-        // taking indexY off the result.
+        // The page-cross test runs on the base address before indexY was added, which is
+        // recovered by taking indexY off the result.
         if (bhc((ushort)(address - indexY), indexY))
         {
             bha();
@@ -665,7 +667,7 @@ internal partial class Module1
 
     internal static void bji()
     {
-        // The call operand's two bytes have not been fetched yet, so programCounter + 1 points at its last
+        // The operand's two bytes are not fetched yet, so programCounter + 1 points at its last
         // byte; the high byte is pushed first so the low byte sits lower on the stack.
         ushort returnAddress = (ushort)(programCounter + 1U);
         bgt((byte)((returnAddress >> 8) & 255));
@@ -703,7 +705,7 @@ internal partial class Module1
     /// <summary>
     /// Skips an instruction's operand bytes based on the low nibble. Nibble 4 skips one byte, and
     /// one more step is added when bit 4 of the code is set. Nibble 12 skips two bytes, and one
-    /// more step is added when bit 4 is set and indexX is nonzero. Nibble 10 leaves programCounter alone. Every
+    /// more step is added when bit 4 is set and indexX is nonzero. Nibble 10 skips nothing. Every
     /// case ends with one step.
     /// </summary>
     internal static void SkipOperands(byte code)
@@ -737,9 +739,10 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// Adds one budget of 29781 to frameCyclesLeft and then loops until bha calls inside the loop push frameCyclesLeft back
-    /// down to zero or below. Any overrun carries into the next call. An NMI is raised only when nmiLine
-    /// is set and nmiDelay is clear, and an IRQ only when irqLine is set and irqDelay is clear.
+    /// Adds one budget of 29781 to frameCyclesLeft and then loops until bha calls inside the loop
+    /// push frameCyclesLeft back down to zero or below. Any overrun carries into the next call. An
+    /// NMI is raised only when nmiLine is set and nmiDelay is clear, and an IRQ only when irqLine
+    /// is set and irqDelay is clear.
     /// </summary>
     internal static void EmulateFrame()
     {

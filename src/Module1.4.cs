@@ -32,7 +32,8 @@ internal static bool IsUserPaused() {
 }
 
 /// <summary>
-/// On a failed load, romLoadFailed is set and SetRomLoaded(false) is called. On success, PowerOn runs instead.
+/// On a failed load, romLoadFailed is set and SetRomLoaded(false) is called. On success, PowerOn
+/// runs instead.
 /// </summary>
 [return: MarshalAs(UnmanagedType.U1)]
 internal static bool LoadRomAndPowerOn(sbyte* romPath) {
@@ -209,7 +210,7 @@ internal static void UpdateViewerTexture(uint *pixels, [MarshalAs(UnmanagedType.
 }
 
 /// <summary>
-/// Tints the game texture before copying it. IsUserPaused() dims it, for example to 32,32,128, which darkens
+/// Tints the game texture before copying it. IsUserPaused() dims it to 32,32,128, which darkens
 /// the image and tilts it toward blue; otherwise it is left near full brightness.
 /// </summary>
 internal static void DrawTextures(SDL_Renderer *renderer, SDL_Renderer *ntRenderer, SDL_Renderer *ptRenderer) {
@@ -515,8 +516,8 @@ internal static void bto(ConnScreen *e) {
 }
 
 /// <summary>
-/// Runs until runEmulator is cleared. It steps only when IsRomLoaded() holds and neither pause flag from
-/// IsPaused is set, but the frame counter still advances on every pass through FrameDone.
+/// Runs until runEmulator is cleared. It steps only when IsRomLoaded() holds and neither pause flag
+/// from IsPaused is set, but the frame counter still advances on every pass through FrameDone.
 /// </summary>
 internal static void RunNESThread() {
     
