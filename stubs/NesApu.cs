@@ -1,4 +1,4 @@
-// Stand-in for the missing parts of the NES sound library whose first pieces are in Module1.2.cs:
+// Stand-in for the missing parts of the NES sound library whose first pieces are in MappersAndSound.cs:
 // the band-limited buffer, the oscillators and their APU.
 using System;
 using System.Runtime.InteropServices;
