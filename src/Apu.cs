@@ -49,9 +49,9 @@ unsafe partial class Module1
     /// </summary>
     internal static void ApuInit()
     {
-        apu = (Nes_Apu*)cbt((uint)sizeof(Nes_Apu));
-        apuBuffer = awg((Blip_Buffer*)cbt((uint)sizeof(Blip_Buffer)));
-        apuSamples = (short*)cbt(BlipSize * 2);
+        apu = (Nes_Apu*)calloc(1, (uint)sizeof(Nes_Apu));
+        apuBuffer = awg((Blip_Buffer*)calloc(1, (uint)sizeof(Blip_Buffer)));
+        apuSamples = (short*)calloc(1, BlipSize * 2);
         BlipSetRates(apuBuffer, 44100, 1789773);
         awl(apuBuffer, 90);
         NesApuSetup(apu, apuBuffer);

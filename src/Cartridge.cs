@@ -182,7 +182,7 @@ unsafe partial class Module1
         Mapper* m = (Mapper*)@new((uint)size);
         // CHR (ROM, or 8 KB of RAM) follows PRG in the one ROM block.
         int chrSize = chrRomSize == 0 ? 8192 : chrRomSize;
-        m->rom = (byte*)cbt((uint)(prgSize + chrSize));
+        m->rom = (byte*)calloc(1, (uint)(prgSize + chrSize));
         Marshal.Copy(file, start, (IntPtr)m->rom, prgSize + chrRomSize);
         m->number = number;
         m->prgUnits = file[4];
@@ -248,7 +248,7 @@ unsafe partial class Module1
         }
     }
 
-    internal static void FreeMapperRom(Mapper* m) => cbv(m->rom);
+    internal static void FreeMapperRom(Mapper* m) => free(m->rom);
 
     internal static MAPPER.SaveData* InitMapperSaveData(MAPPER.SaveData* d)
     {

@@ -18,9 +18,9 @@ unsafe partial class Module1
     /// <summary>CPU cycles since power-on.</summary>
     internal static int cycleCount;
     /// <summary>The 2 KB of work RAM, mirrored up to $1FFF.</summary>
-    internal static byte* cpuRam = (byte*)cbt(2048);
+    internal static byte* cpuRam = (byte*)calloc(1, 2048);
     /// <summary>C, Z, I, D, V, N (FlagAt indexes 0..5).</summary>
-    internal static CPU.ProcessorFlag* cpuFlags = (CPU.ProcessorFlag*)cbt(6);
+    internal static CPU.ProcessorFlag* cpuFlags = (CPU.ProcessorFlag*)calloc(1, 6);
     /// <summary>The flag that bits 6-7 of a flag instruction (C, I, V, D) or of a branch (N, V, C, Z) name.</summary>
     internal static readonly int[] SetClearFlag = { 0, 2, 4, 3 }, BranchFlag = { 5, 4, 0, 1 };
 

@@ -826,7 +826,7 @@ internal partial class Module1
     /// </summary>
     internal static unsafe DispMessage* bkn(DispMessage* message)
     {
-        sbyte* buffer = (sbyte*)cbt(64U);
+        sbyte* buffer = (sbyte*)malloc(64U);
         *(sbyte**)((byte*)message + 72) = buffer;
         *(int*)((byte*)message + 68) = 0;
         *(int*)((byte*)message + 56) = 16;

@@ -30,11 +30,11 @@ unsafe partial class Module1
 
     /// <summary>The game screen [0], the nametable viewer [1] and the pattern-table viewer [2] (CreateViewerTexture's window types).</summary>
     internal static ConnScreen*[] screens = new ConnScreen*[3];
-    static mm* menuForm = (mm*)cbt((uint)sizeof(mm));
-    static mi* toolBar = (mi*)cbt((uint)sizeof(mi));
-    static mj* toolBarContainer = (mj*)cbt((uint)sizeof(mj));
-    static DispMessage* bottomMessage = (DispMessage*)cbt((uint)sizeof(DispMessage));
-    static DispMessage* topMessage = (DispMessage*)cbt((uint)sizeof(DispMessage));
+    static mm* menuForm = (mm*)calloc(1, (uint)sizeof(mm));
+    static mi* toolBar = (mi*)calloc(1, (uint)sizeof(mi));
+    static mj* toolBarContainer = (mj*)calloc(1, (uint)sizeof(mj));
+    static DispMessage* bottomMessage = (DispMessage*)calloc(1, (uint)sizeof(DispMessage));
+    static DispMessage* topMessage = (DispMessage*)calloc(1, (uint)sizeof(DispMessage));
     static IntPtr messageFont;
     /// <summary>The 2x smoothed frame for filteredTexture; all zero (black) until the first filtered frame.</summary>
     internal static uint[] filteredPixels = new uint[512 * 480];
@@ -100,7 +100,7 @@ unsafe partial class Module1
     /// <summary>An SDL window on the control's own window, its renderer (accelerated, else any) and its name.</summary>
     internal static ConnScreen* NewScreen(Control view, string name)
     {
-        ConnScreen* screen = (ConnScreen*)cbt((uint)sizeof(ConnScreen));
+        ConnScreen* screen = (ConnScreen*)calloc(1, (uint)sizeof(ConnScreen));
         screen->window = SDL_CreateWindowFrom(view.Handle);
         screen->renderer = SDL_CreateRenderer(screen->window, -1, SDL_RENDERER_ACCELERATED);
         if (screen->renderer == null)

@@ -262,7 +262,7 @@ internal static void BuildFolderPath(std.cz *theFolderPath, sbyte *folderName) {
     sbyte *dest;
     sbyte *src;
     
-    buffer = (sbyte*)cbt(256);
+    buffer = (sbyte*)malloc(256);
     _getcwd(buffer, 256);
     src = folderName;
     dest = buffer;
@@ -283,7 +283,7 @@ internal static void BuildFolderPath(std.cz *theFolderPath, sbyte *folderName) {
     // The buffer is copied into theFolderPath before it is freed on the next line; the order must
     // stay.
     bff(theFolderPath, buffer);
-    cbv(buffer);
+    free(buffer);
     
 }
 

@@ -13,11 +13,11 @@ unsafe partial class Module1
     /// <summary>Opened joysticks by device index; device 0 serves player 1, device 1 player 2.</summary>
     internal static SDL_Joystick*[] joysticks = new SDL_Joystick*[2];
     /// <summary>Per player a keyboard then a joystick InputConfig: player 1 at [0], [1], player 2 at [2], [3].</summary>
-    internal static Joypad.InputConfig* inputConfig = InputDefaults((Joypad.InputConfig*)cbt((uint)(sizeof(Joypad.InputConfig) * 4)));
+    internal static Joypad.InputConfig* inputConfig = InputDefaults((Joypad.InputConfig*)calloc(1, (uint)(sizeof(Joypad.InputConfig) * 4)));
     /// <summary>Key state by SDL scancode, filled by KeyChanged: SDL sees no keys on the embedded window.</summary>
-    internal static byte* keyState = (byte*)cbt(512);
-    internal static Joypad.AssignInput* assignInput = bqu((Joypad.AssignInput*)cbt((uint)sizeof(Joypad.AssignInput)));
-    internal static mh* inputLabel = btz((mh*)cbt((uint)sizeof(mh)));
+    internal static byte* keyState = (byte*)calloc(1, 512);
+    internal static Joypad.AssignInput* assignInput = bqu((Joypad.AssignInput*)calloc(1, (uint)sizeof(Joypad.AssignInput)));
+    internal static mh* inputLabel = btz((mh*)calloc(1, (uint)sizeof(mh)));
     internal static ConnForm inputForm;
     internal static bool padStrobe;
     internal static byte[] padBits = new byte[2], padReads = new byte[2];

@@ -1110,7 +1110,7 @@ internal static partial class Module1
 
     internal static unsafe void awk(Blip_Buffer* e)
     {
-        cbv(e->buffer_field);
+        free(e->buffer_field);
     }
 
     /// <summary>

@@ -27,7 +27,7 @@ namespace PPU
 unsafe partial class Module1
 {
     internal static PPU.SaveData ps;
-    internal static uint* frameBuffer = (uint*)cbt(256 * 240 * 4), viewerBuffer = (uint*)cbt(512 * 480 * 4);
+    internal static uint* frameBuffer = (uint*)calloc(1, 256 * 240 * 4), viewerBuffer = (uint*)calloc(1, 512 * 480 * 4);
     internal static readonly uint[] colours = new uint[64];
     /// <summary>The 2C02's 64 colours as 0xRRGGBB.</summary>
     static readonly int[] nesRgb = {

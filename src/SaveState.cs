@@ -42,7 +42,7 @@ unsafe partial class Module1
     internal static void UpdateRewind()
     {
         if (rewindHistory == null) {
-            rewindHistory = (CPU.SaveData*)cbt((uint)(sizeof(CPU.SaveData) * RewindSize));
+            rewindHistory = (CPU.SaveData*)calloc(1, (uint)(sizeof(CPU.SaveData) * RewindSize));
         }
         if (RewindHeld()) {
             bCurrentlyRewinding = true;

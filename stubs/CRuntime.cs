@@ -16,6 +16,9 @@ unsafe partial class Module1
     [DllImport("libc")] internal static extern int fgetc(_iobuf* file);
     [DllImport("libc")] internal static extern int fputc(int ch, _iobuf* file);
     [DllImport("libc")] internal static extern int ungetc(int ch, _iobuf* file);
+    [DllImport("libc")] internal static extern void* malloc(nuint size);
+    [DllImport("libc")] internal static extern void* calloc(nuint count, nuint size);
+    [DllImport("libc")] internal static extern void free(void* block);
 
     internal static int CreateDirectoryA(sbyte* lpPathName, _SECURITY_ATTRIBUTES* lpSecurityAttributes)
     {
@@ -48,16 +51,9 @@ unsafe partial class Module1
     internal static void __ExceptionPtrDestroy(void* p) => *(std.exception_ptr*)p = default(std.exception_ptr);
     internal static void __ExceptionPtrCopy(void* dest, void* src) => *(std.exception_ptr*)dest = *(std.exception_ptr*)src;
 
-    internal static void* @new(uint size) => cbt(size);
-    internal static void delete(void* block, uint size) => cbv(block);
-    internal static void* cbt(uint size)
-    {
-        byte* block = (byte*)Marshal.AllocHGlobal((IntPtr)size);
-        for (uint i = 0; i < size; i++) { block[i] = 0; }
-        return block;
-    }
+    internal static void* @new(uint size) => calloc(1, size);
+    internal static void delete(void* block, uint size) => free(block);
     internal static void cbu() => throw new OverflowException("bad array new length");
-    internal static void cbv(void* block) => Marshal.FreeHGlobal((IntPtr)block);
     /// <summary>
     /// Undoes Allocate: its aligned path (4096 bytes or more) keeps the real block's address as a
     /// 32-bit word just below the pointer it returned.
@@ -68,12 +64,12 @@ unsafe partial class Module1
         if (4096u <= count * size && ((ulong)p & 31u) == 0) {
             block = (void*)((uint*)p)[-1];
         }
-        cbv(block);
+        free(block);
     }
     internal static void ano(std.exception* e)
     {
         if (e->owned != 0) {
-            cbv((void*)e->what);
+            free((void*)e->what);
         }
         e->what = IntPtr.Zero;
         e->owned = 0;
@@ -206,7 +202,7 @@ unsafe partial class Module1
     internal static std.ef* bnw(std.locale* loc)
     {
         if (charCodecvt == null) {
-            charCodecvt = (std.ef*)cbt((uint)sizeof(std.ef));
+            charCodecvt = (std.ef*)calloc(1, (uint)sizeof(std.ef));
             charCodecvt->b.noconv = 1;
         }
         return charCodecvt;

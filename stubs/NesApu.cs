@@ -109,7 +109,7 @@ unsafe partial class Module1
         b->buffer_size_field = BlipSize;
         b->length_field = BlipSize * 1000 / sampleRate;
         b->factor_field = (int)(65536.0 * sampleRate / clockRate + 0.5);
-        b->buffer_field = (ushort*)cbt((BlipSize + BlipExtra) * 2);
+        b->buffer_field = (ushort*)calloc(1, (BlipSize + BlipExtra) * 2);
         awl(b, b->bass_freq_field);
         BlipClear(b);
     }
