@@ -98,7 +98,7 @@ internal partial class Module1
         return bfm(StringPtr(data), (uint)(*(int*)((byte*)data + 16)), _Off, _Ptr, bbp(_Ptr));
     }
 
-    internal static unsafe uint bfe(std.cz* str) => (uint)(*(int*)((byte*)GetStringValConst((std.ey*)str) + 16));
+    internal static unsafe uint StringSize(std.cz* str) => (uint)(*(int*)((byte*)GetStringValConst((std.ey*)str) + 16));
 
     internal static unsafe std.cz* bda(std.cz* str, sbyte* _Ptr) => bda(str, _Ptr, bbs(bbp(_Ptr)));
 
@@ -861,7 +861,7 @@ internal partial class Module1
         acw = false;
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool blt() => showFps = !showFps;
+    internal static bool ToggleShowFps() => showFps = !showFps;
 
     internal static float blu()
     {

@@ -290,7 +290,7 @@ unsafe partial class Module1
     {
         fpsTime = blu();
         fpsFrames = FrameIntervals(1);
-        if (!blt())
+        if (!ToggleShowFps())
             blf()->frames = 0;
         return showFps;
     }
