@@ -683,7 +683,7 @@ internal partial class Module1
         byte ignored = CpuRead(address);
         // The return address popped here has 1 added, to match bji, which pushes the address of
         // the call operand's last byte rather than the next instruction.
-        programCounter = (ushort)((bgu() | ((ushort)bgu() << 8)) + 1);
+        programCounter = (ushort)((bgu() | bgu() << 8) + 1);
         bha();
         bha();
     }
@@ -696,7 +696,7 @@ internal partial class Module1
         bhj();
         // Unlike bjj, no 1 is added: the popped address is resumed as is. The status byte is
         // pulled (bhj) before the two address bytes, which is the reverse of the push order.
-        programCounter = (ushort)(bgu() | ((ushort)bgu() << 8));
+        programCounter = (ushort)(bgu() | bgu() << 8);
     }
 
     internal static void bjl() =>
