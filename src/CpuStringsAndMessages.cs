@@ -112,7 +112,7 @@ internal partial class Module1
     {
         if (str != bfn(_Right))
         {
-            bfh((std.ey*)str, GetStringAllocatorConst((std.ey*)_Right));
+            CopyAssignAllocator((std.ey*)str, GetStringAllocatorConst((std.ey*)_Right));
             std.fg* data;
             data = GetStringValConst((std.ey*)_Right);
             bcy(str, StringPtr(data), (uint)(*(int*)((byte*)data + 16)));
@@ -120,9 +120,9 @@ internal partial class Module1
         return str;
     }
 
-    internal static unsafe void bfg(std.ey* str, std.fl* _Al) => bfp(GetStringAllocator(str), _Al);
+    internal static unsafe void MoveAssignAllocator(std.ey* str, std.fl* _Al) => bfp(GetStringAllocator(str), _Al);
 
-    internal static unsafe void bfh(std.ey* str, std.fl* _Al) => bfq(GetStringAllocator(str), _Al);
+    internal static unsafe void CopyAssignAllocator(std.ey* str, std.fl* _Al) => bfq(GetStringAllocator(str), _Al);
 
     internal static unsafe std.fl* bfi(std.cz* str, std.fl* allocator)
     {
