@@ -83,8 +83,8 @@ namespace CPU
     /// <summary>C, Z, I, D, V, N as one byte each.</summary>
     public unsafe struct ProcessorFlag { public fixed byte flags[6]; }
     /// <summary>
-    /// The whole machine: +0 RAM (2048), +2048 A, X, Y, S, +2052 PC, +2054 flags, +2060..+2083 SaveCpuTiming's
-    /// counters and interrupt flags, +2084 the mapper, +22676 the PPU, then the APU.
+    /// The whole machine: +0 RAM (2048), +2048 A, X, Y, S, +2052 PC, +2054 flags, +2060..+2083
+    /// SaveCpuTiming's counters and interrupt flags, +2084 the mapper, +22676 the PPU, then the APU.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
     public unsafe struct SaveData
