@@ -331,8 +331,8 @@ unsafe partial class Module1
     }
 
     /// <summary>
-    /// Opens the viewer of CreateViewerTexture's windowType in its own window, or closes it; closing the window
-    /// drops its texture (so the PPU stops filling it) and its ConnScreen.
+    /// Opens the viewer of CreateViewerTexture's windowType in its own window, or closes it; closing
+    /// the window drops its texture (so the PPU stops filling it) and its ConnScreen.
     /// </summary>
     static void ToggleViewer(ToolStripMenuItem item, int windowType)
     {
